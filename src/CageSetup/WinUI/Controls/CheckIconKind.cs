@@ -1,0 +1,16 @@
+namespace CageSetup.WinUI.Controls;
+
+/// <summary>
+/// Icon choices for check rows; the order carries no meaning in the code shown.
+/// </summary>
+public enum CheckIconKind
+{
+    Pc,
+    Shield,
+    Chip,
+    Layers,
+    Disk,
+    Folder,
+    Android,
+    Installer
+}
