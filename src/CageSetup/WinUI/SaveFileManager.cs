@@ -257,7 +257,7 @@ public sealed class SaveFileManager {
         foreach (var backup in SaveData.LocalBackups()) {
             // Only real saves are offered. Name matching let a renamed .zip, or someone else's backup, onto the list, and
             // Discard deleted the file after the failed inspection.
-            var state = SaveData.Read(backup.Path, acceptExtracted: true);
+            var state = SaveData.Read(backup.Path, readOnly: true);
             if (state.Ok) {
                 found.Add(new Candidate(backup.Path, backup.When, state.Player ?? "unknown player", state.Users, backup.Bytes, "server backup", null));
             }

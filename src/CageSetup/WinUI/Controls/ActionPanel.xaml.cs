@@ -90,7 +90,7 @@ public partial class ActionPanel : UserControl
     /// Calling busy twice in a row keeps the first snapshot, so buttons stay disabled and are
     /// restored to their pre-busy state, not to false.
     /// </summary>
-    public void SetBusy(bool busy, bool cancellable = true)
+    public void SetBusy(bool busy, bool allowCancel = true)
     {
         if (busy != IsBusy)
             _run++;
@@ -100,9 +100,9 @@ public partial class ActionPanel : UserControl
             _secondaryEnabledBefore = SecondaryButton.IsEnabled;
             _tertiaryEnabledBefore  = TertiaryButton.IsEnabled;
         }
-        // Going idle keeps the last cancellable flag because the value passed with busy=false is
+        // Going idle keeps the last allowCancel flag because the value passed with busy=false is
         // ignored.
-        _cancellable = busy ? cancellable : _cancellable;
+        _cancellable = busy ? allowCancel : _cancellable;
         IsBusy = busy;
         BusyRing.Visibility = busy ? Visibility.Visible : Visibility.Collapsed;
         BusyRing.IsActive = busy;

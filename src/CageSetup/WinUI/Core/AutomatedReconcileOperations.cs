@@ -235,7 +235,7 @@ public sealed class AutomatedReconcileOperations : IReconcileOperations
                 "The game client was built by an earlier release: build it first.");
 
         var outcome = await Adb.InstallApkAsync(adb, apk, report, ct);
-        if (outcome != Adb.InstallOutcome.Installed)
+        if (outcome != Adb.InstallOutcome.Ok)
             return new ReconcileOutcome(action, Success: false,
                 "adb install reported " + outcome + ".");
 

@@ -9,5 +9,7 @@ public enum CheckStatus
     Warn,
     Error,
     Unknown,
-    NotApplicable
+    NotApplicable,
+    Missing,
+    Info
 }

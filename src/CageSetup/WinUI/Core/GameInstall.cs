@@ -217,7 +217,7 @@ public static class GameInstall
     }
 
     /// <summary>Downloads the server binaries from the latest public lunar-tear release (pinned to the known-good release).</summary>
-    public static async Task<bool> GetServerBinaries(Downloader.ReportDelegate report, CancellationToken ct)
+    public static async Task<bool> GetServerBinaries(Downloader.ReportDelegate report, CancellationToken ct = default)
     {
         report(-1, @"Server: downloading the binaries (GitHub Releases)");
         if (GameFiles.ServerFilesPresent()) { report(-1, "Server binaries already present"); return true; }

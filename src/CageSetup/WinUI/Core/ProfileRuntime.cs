@@ -66,7 +66,7 @@ namespace CageSetup.WinUI.Core {
             }
         }
 
-        public static void SetClientOptions(int? fps, int? renderSize) {
+        public static void SetClientOptions(int? fps = null, int? renderSize = null) {
             lock (Gate) {
                 EnsureLoaded();
                 if (_current is null) {

@@ -12,11 +12,11 @@ namespace CageSetup.WinUI.Core {
         /// not installation steps.
         /// </summary>
         public bool IsInstallation => Kind is
-            ReconcileKind.InstallFile or
-            ReconcileKind.ExtractGameArchive or
-            ReconcileKind.SeedData or
-            ReconcileKind.DeployServer or
+            ReconcileKind.Download or
+            ReconcileKind.Extract or
+            ReconcileKind.PatchMaster or
+            ReconcileKind.BuildClient or
             ReconcileKind.InstallEmulator or
-            ReconcileKind.ConfigureEmulator;
+            ReconcileKind.InstallPackage;
     }
 }

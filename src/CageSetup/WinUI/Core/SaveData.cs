@@ -680,7 +680,7 @@ public static class SaveData
 
     public static string? LinkTargetForThisPc() => LinkTarget(Current(), KnownClientUuid(), NewestSafetyState());
 
-    public static async Task<RebindResult> RebindLiveAsync(string clientUuid, Downloader.ReportDelegate report, CancellationToken ct)
+    public static async Task<RebindResult> RebindLiveAsync(string clientUuid, Downloader.ReportDelegate report, CancellationToken ct = default)
     {
         var running = ServerRun.Ports.Any(ServerRun.PortListening);
         if (running)
@@ -864,7 +864,8 @@ public static class SaveData
                 .Where(name => Regex.IsMatch(name, "^pre-(restore|reinstall|edit|undo|rebind)-\\d{8}T\\d{6,}Z(-\\d+)?(\\.auth)?\\.db$", RegexOptions.IgnoreCase))
                 .GroupBy(name => Regex.Match(name, "^pre-(?:restore|reinstall|edit|undo|rebind)-\\d{8}T\\d{6,}Z(?:-\\d+)?", RegexOptions.IgnoreCase).Value, StringComparer.OrdinalIgnoreCase)
                 .Where(group => !group.Any(name => keepSafe.Contains(Path.Combine(folder, name))))
-                .OrderByDescending(group => group.Key, StringComparer.Ordinal)
+                // Newest first by the time stamp after the prefix, so no kind of copy outranks a newer one.
+                .OrderByDescending(group => group.Key.Substring(group.Key.IndexOf('-', 4) + 1), StringComparer.Ordinal)
                 .ToList()
                 .Skip(keep);
             foreach (var group in oldCopies)

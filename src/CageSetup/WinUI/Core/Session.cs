@@ -56,7 +56,7 @@ public static class Session
     /// <summary>
     /// Stops the server, then the emulator. Each stop gets its own result; a failure in one never skips the other.
     /// </summary>
-    public static async Task<bool> StopAllAsync(Downloader.ReportDelegate report, CancellationToken ct)
+    public static async Task<bool> StopAllAsync(Downloader.ReportDelegate report, CancellationToken ct = default)
     {
         // Both start true and turn false only on a failed result or an exception.
         bool server = true;

@@ -88,6 +88,21 @@ public static class SetupState
         }
     }
 
+    /// <summary>
+    /// Removes what an interrupted MarkDone leaves behind, its .tmp scratch files; the markers stay.
+    /// </summary>
+    public static void Clear()
+    {
+        try
+        {
+            foreach (string tmp in Directory.EnumerateFiles(Path.GetDirectoryName(DonePath(0))!, "step*.done.tmp"))
+            {
+                File.Delete(tmp);
+            }
+        }
+        catch { }
+    }
+
     public static void Clear(int step)
     {
         // Failures are swallowed, so a marker that cannot be deleted keeps the step showing as

@@ -138,7 +138,7 @@ public partial class Step2Page : Page, IActivatablePage
                 ? string.Join(", ", state.EngineFolders) + " engine folders"
                 : "~4 GB downloads on first launch",
             state.Installed
-                ? (state.EnginePresent ? CheckStatus.Ok : CheckStatus.Warning)
+                ? (state.EnginePresent ? CheckStatus.Ok : CheckStatus.Warn)
                 : CheckStatus.Missing);
         ApplyRow(_rows[3],
             state.Installed ? "Not needed" : state.OfflineInstallerPresent ? "OFFLINE package" : state.InstallerPresent ? "MuMu-installer.exe" : "Not downloaded",
@@ -283,7 +283,7 @@ public partial class Step2Page : Page, IActivatablePage
                 watchDir = Emulator.FindMuMuDir();
                 if (watchDir != null)
                 {
-                    baseSize = Emulator.MeasuredInstallBytes(null);
+                    baseSize = Emulator.MeasuredInstallBytes(watchDir);
                     lastSize = baseSize;
                 }
             }

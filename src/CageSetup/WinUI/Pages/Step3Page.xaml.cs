@@ -246,7 +246,7 @@ public sealed partial class Step3Page : Page, IActivatablePage
         ApplyRow(_rows[2], state.ClientApk is null ? "Not built" : patched ? "Patched" : "Rebuild needed",
             state.ClientApk is null ? "archive.org stock APK, patched locally"
                 : patched ? state.ClientApk : "built by an older release: press Download the files",
-            state.ClientApk is null ? CheckStatus.Missing : (patched ? CheckStatus.Ok : CheckStatus.Warning));
+            state.ClientApk is null ? CheckStatus.Missing : (patched ? CheckStatus.Ok : CheckStatus.Warn));
         bool clientBuilt = state.ClientApk is not null && patched;
         // "Select APK" must keep working until the client is really in place: adopting a
         // valid APK completes the build, while cancelling the dialog must not hide the

@@ -212,7 +212,7 @@ namespace CageSetup.WinUI.Pages
             // A missing adb is an error, because nothing can be checked without it. An adb that
             // finds no ready device is only a warning.
             ApplyRow(_rows[1], instValue, instDetail,
-                state.Running ? CheckStatus.Ok : (state.Adb == null ? CheckStatus.Error : CheckStatus.Warning));
+                state.Running ? CheckStatus.Ok : (state.Adb == null ? CheckStatus.Error : CheckStatus.Warn));
 
             ApplyRow(_rows[2],
                 state.Running ? (state.Debloat ? "Removed" : "Active") : "Not checked",
@@ -221,14 +221,14 @@ namespace CageSetup.WinUI.Pages
                         ? "com.mumu.store and friends are not active"
                         : "the install removes the NetEase/MuMu packs")
                     : "checked on a running instance",
-                !state.Running ? CheckStatus.Info : (state.Debloat ? CheckStatus.Ok : CheckStatus.Warning));
+                !state.Running ? CheckStatus.Info : (state.Debloat ? CheckStatus.Ok : CheckStatus.Warn));
 
             ApplyRow(_rows[3],
                 state.Running ? (state.Game ? "Installed" : "Not installed") : "Not checked",
                 state.Running
                     ? (state.Game ? "com.square_enix.android_googleplay.nierspww" : "the install pushes the APK to MuMu")
                     : "needs a reachable instance",
-                !state.Running ? CheckStatus.Info : (state.Game ? CheckStatus.Ok : CheckStatus.Warning));
+                !state.Running ? CheckStatus.Info : (state.Game ? CheckStatus.Ok : CheckStatus.Warn));
         }
 
         private static void ApplyRow(CheckRow row, string value, string detail, CheckStatus status)
@@ -245,7 +245,7 @@ namespace CageSetup.WinUI.Pages
                 {
                     PipelineLog.Begin();
                     StateChanged?.Invoke();
-                    Actions.SetBusy(true, indeterminate: true);
+                    Actions.SetBusy(true);
                     // The refresh button stays disabled for the whole run. It is enabled again in
                     // finally, whatever the outcome.
                     Actions.SecondaryButtonEnabled = false;
@@ -272,7 +272,7 @@ namespace CageSetup.WinUI.Pages
                     }
                     finally
                     {
-                        Actions.SetBusy(false, stopSeconds: true);
+                        Actions.SetBusy(false);
                         Actions.SecondaryButtonEnabled = true;
                         // The forced refresh bypasses MayRefresh, because the gate is still busy
                         // at this point. It re-reads the device so the rows match whatever the
