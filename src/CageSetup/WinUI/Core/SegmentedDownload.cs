@@ -277,7 +277,7 @@ internal static class SegmentedDownload
         return true;
     }
 
-    static HttpClient CreateClient()
+    internal static HttpClient CreateClient()
     {
         var handler = new SocketsHttpHandler
         {
@@ -503,10 +503,10 @@ internal static class SegmentedDownload
     }
 
     // a progress line every half second, with the speed over the recent window
-    static async Task MonitorAsync(Downloader.ReportDelegate? report, string label,
+    internal static async Task MonitorAsync(Downloader.ReportDelegate? report, string label,
                                    Func<long> readProgress, long totalBytes, CancellationToken ct)
     {
-        var meter = new SpeedMeter(window: 10);
+        var meter = new SpeedMeter(windowSeconds: 10);
         meter.Reset(readProgress());
         while (!ct.IsCancellationRequested)
         {
