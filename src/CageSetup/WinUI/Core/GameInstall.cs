@@ -12,7 +12,7 @@ namespace CageSetup.WinUI.Core;
 public static class GameInstall
 {
     private const string MasterDataOriginalSha1 = "9b7b1a077e557a5b7d3c63f0ef62a2d39fd1d899";
-    private const string ServerReleaseUrl = "https://github.com/example-dev/lunar-tear/releases/download/v1.0.2/lunar-tear-server-v1.0.2-windows-amd64.zip";
+    internal const string ServerReleaseUrl = "https://github.com/example-dev/lunar-tear/releases/download/v1.0.2/lunar-tear-server-v1.0.2-windows-amd64.zip";
     private const long ServerZipBytes = 33872763L;
     private const string ServerZipSha256 = "d8f6330a8f3a8788a89ba8ecfc01a5ff40ab566a9c46d9ff6fd0929503dd5f0a";
     private const string MasterUrl = "https://archive.org/download/20240404193219.bin/20240404193219.bin.e";

@@ -89,7 +89,7 @@ namespace CageSetup.WinUI.Core {
         /// Returns the first line whose text before the first '=' matches the key, ignoring case; a
         /// line starting with '=' is skipped because separator must be above 0.
         /// </summary>
-        private static string ReadIniValue(string path, string key) {
+        internal static string ReadIniValue(string path, string key) {
             try {
                 if (!File.Exists(path)) {
                     return null;
