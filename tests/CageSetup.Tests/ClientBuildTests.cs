@@ -1,0 +1,78 @@
+using System.IO.Compression;
+using CageSetup.WinUI.Core;
+using Xunit;
+
+namespace CageSetup.Tests;
+
+public class ClientBuildTests
+{
+    /// <summary>A zip with the given entries, each holding its own name.</summary>
+    private static string Zip(TempRoot root, string name, params string[] entries)
+    {
+        string path = Path.Combine(root.Dir, name);
+        using var archive = ZipFile.Open(path, ZipArchiveMode.Create);
+        foreach (var entry in entries)
+        {
+            using var writer = new StreamWriter(archive.CreateEntry(entry).Open());
+            writer.Write(entry);
+        }
+        return path;
+    }
+
+    [Fact]
+    public void LooksLikeApk_TakesOnlyAZipWithAnAndroidManifest()
+    {
+        using var root = new TempRoot();
+        Assert.True(ClientBuild.LooksLikeApk(Zip(root, "game.apk", "AndroidManifest.xml", "classes.dex")));
+        Assert.False(ClientBuild.LooksLikeApk(Zip(root, "other.apk", "readme.txt")));
+        Assert.False(ClientBuild.LooksLikeApk(root.Put("text.apk", "not an archive")));
+        Assert.False(ClientBuild.LooksLikeApk(Path.Combine(root.Dir, "missing.apk")));
+    }
+
+    [Fact]
+    public void AdoptedClient_IsCurrentUntilTheOptionsThePortsOrTheFileChange()
+    {
+        using var root = new TempRoot();
+        string picked = Zip(root, "picked.apk", "AndroidManifest.xml", "classes.dex");
+        var lines = new List<string>();
+
+        Assert.True(ClientBuild.AdoptExternal(picked, (_, message) => lines.Add(message)));
+        // Step 3 counts the client as ready the same way.
+        Assert.Equal(Path.Combine(root.Dir, "apk", "out", "client.apk"), GameFiles.GetClientApkPath());
+        Assert.True(GameInstall.ClientReady() && ClientBuild.BuiltForThisRelease());
+
+        Options.Fps = 30;
+        Assert.False(ClientBuild.BuiltForThisRelease());
+        Options.Fps = 60;
+        Assert.True(ClientBuild.BuiltForThisRelease());
+        Options.RenderSize = 2;
+        Assert.False(ClientBuild.BuiltForThisRelease());
+        Options.RenderSize = 0;
+        Assert.True(ClientBuild.BuiltForThisRelease());
+
+        Assert.True(ServerRun.SetPorts(ServerRun.GrpcPort + 1, ServerRun.HttpPort, ServerRun.AuthPort));
+        Assert.False(ClientBuild.BuiltForThisRelease());
+        Assert.True(ServerRun.SetPorts(ServerRun.GrpcPort - 1, ServerRun.HttpPort, ServerRun.AuthPort));
+        Assert.True(ClientBuild.BuiltForThisRelease());
+
+        // An APK dropped into apk\out later is the client now, and the record is not its own.
+        string dropped = Zip(root, Path.Combine("apk", "out", "dropped.apk"), "AndroidManifest.xml");
+        File.SetLastWriteTimeUtc(dropped, DateTime.UtcNow.AddMinutes(1));
+        Assert.Equal(dropped, GameFiles.GetClientApkPath());
+        Assert.False(ClientBuild.HasFpsSupport(dropped));
+        Assert.False(GameInstall.ClientReady() || ClientBuild.BuiltForThisRelease());
+    }
+
+    [Fact]
+    public async Task GetClientApk_WithoutTheStockApk_FailsAndPointsToSelectApk()
+    {
+        using var root = new TempRoot();
+        var lines = new List<string>();
+
+        bool ok = await GameInstall.GetClientApk((_, message) => lines.Add(message), CancellationToken.None);
+
+        Assert.False(ok);
+        Assert.Contains(lines, line => line.Contains("stock APK is missing") && line.Contains("Select APK"));
+        Assert.Null(GameFiles.GetClientApkPath());
+    }
+}
