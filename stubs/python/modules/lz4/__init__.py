@@ -1,0 +1,1 @@
+# Empty stand-in, only for Toolchain's import test (see ../../python.exe).
