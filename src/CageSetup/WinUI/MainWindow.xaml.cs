@@ -73,6 +73,8 @@ public partial class MainWindow : Window
     private string? _updateVersion;
     private Updates.Release? _release;
     private string _updateUrl = "";
+    /// <summary>Why the last update check could not read the release list; null when it could.</summary>
+    private string? _updateCheckFailure;
     private SaveEditorWindow? _saveEditor;
     private readonly WindowDialogGate _dialogGate = new();
     private int _wizardResumeStep = 1;
@@ -222,7 +224,8 @@ public partial class MainWindow : Window
         else
         {
             NavigateWelcome(animate: false);
-            if (!HasArg(args, "--welcome"))
+            // --auto-check stays off the dashboard too, where RunChecks would not run.
+            if (!HasArg(args, "--welcome") && !HasArg(args, "--auto-check"))
                 DispatcherQueue.TryEnqueue(async () =>
                 {
                     // On a machine that already has the game files, the launch opens the dashboard.
@@ -1286,7 +1289,7 @@ public partial class MainWindow : Window
             Foreground = Theme.B("CageBodyBrush"),
             TextWrapping = TextWrapping.Wrap,
             MaxWidth = 460,
-            Text = "The doctor checks the installation and fixes only what it can do safely: the server profile, the server configuration, the installation markers and a first save version. It never downloads anything and never stops the server or the emulator."
+            Text = "The doctor checks the installation and fixes only what it can do safely: the master data patch, the server profile, the server configuration, the installation markers and a first save version. It downloads no game files and never stops the server or the emulator."
         };
         var findings = new StackPanel { Spacing = 8 };
         var run = new Button { Content = "Run doctor", HorizontalAlignment = HorizontalAlignment.Left };
@@ -1882,6 +1885,11 @@ public partial class MainWindow : Window
                     openRelease.Visibility = Visibility.Visible;
                     installButton.Visibility = found.InstallerUrl is null ? Visibility.Collapsed : Visibility.Visible;
                 }
+                else if (_updateCheckFailure is not null)
+                {
+                    // A check that could not read the release list says so and keeps a known update.
+                    updateStatus.Text = $"Update check: {_updateCheckFailure}.";
+                }
                 else
                 {
                     updateStatus.Text = $"You are up to date ({Updates.Describe(CurrentVersion())}).";
@@ -2141,9 +2149,10 @@ public partial class MainWindow : Window
             var release = result.Release;
             if (release is null)
             {
-                // Only an explicit check clears a shown update; a launch check that fails to find
-                // one keeps nothing stale because nothing was set.
-                if (force)
+                _updateCheckFailure = result.Checked ? null : result.Detail;
+                // Only an explicit check that read the release list clears a shown update; a launch
+                // check that fails to find one keeps nothing stale because nothing was set.
+                if (force && result.Checked)
                 {
                     _updateUrl = "";
                     _updateVersion = null;
@@ -2274,8 +2283,6 @@ public partial class MainWindow : Window
             Log($"Update: the session did not stop - {Failure.Describe(ex)}");
         }
 
-        // Cleared before the installer starts, since the window is about to exit.
-        LogToWindow = null;
         try
         {
             var psi = new ProcessStartInfo
@@ -2307,6 +2314,9 @@ public partial class MainWindow : Window
         }
         wait.Hide();
         await waitTask;
+        // Cleared only once the installer runs, since the window is about to exit; a refused or
+        // failed start keeps the app, and its log, running.
+        LogToWindow = null;
         App.ClearShell();
         // The process exits without closing the window, so the Closing handler does not stop the
         // session a second time.

@@ -154,6 +154,12 @@ public sealed partial class SaveEditorWindow : Window
             _names = await NameCatalog.BuildAsync(Report, _namesCts.Token);
             if (_closed)
                 return;
+            // The owned lists were read without these names: read them again so they show names, not #id.
+            _owned = await Task.Run(() => SaveEditor.ReadOwned(null, _names));
+            if (_closed)
+                return;
+            if (_snapshot?.Ok == true)
+                FillOwned(_owned);
             // An empty list makes UpdateAddItemsState rebuild the rows from the new catalog.
             _grantRows.Clear();
             MainWindow.LogToWindow?.Invoke("Save editor: read " + _names.Count + " item names from the game files");

@@ -163,7 +163,7 @@ public static class Doctor
             findings.Add(new DoctorFinding("emulator", "MuMu Player",
                 "The emulator cannot be reached: " + state.EmulatorProblem + ".",
                 DoctorSeverity.Attention, null,
-                "Open MuMu once by hand, or press Start the game: the app starts it when it is closed."));
+                "Open MuMu once by hand, or press Launch the game: the app starts it when it is closed."));
         }
 
         if (!state.ServerBinaries)
@@ -263,7 +263,7 @@ public static class Doctor
             findings.Add(new DoctorFinding("save", "Save database",
                 state.SaveProblem ?? "The save database cannot be read.",
                 DoctorSeverity.Attention, null,
-                "Open Settings > Save data and restore a version."));
+                "Open Save files and restore a version."));
         }
 
         // A first save version is written only for a local server with a readable save that holds
@@ -281,7 +281,7 @@ public static class Doctor
             findings.Add(new DoctorFinding("server", "Local server",
                 "The server is not answering on its ports.",
                 DoctorSeverity.Attention, null,
-                "Start it from step 5 (Launch the game), then run the doctor again."));
+                "Start it from step 5 (Start the server), then run the doctor again."));
         }
 
         // Markers are cleared only when the files for a step marked done are missing, so the
@@ -373,7 +373,7 @@ public static class Doctor
                     if (!state.EmulatorRunning)
                     {
                         state.EmulatorProblem = "the instance does not answer on 127.0.0.1:7555 "
-                            + "(start MuMu once, or press Start the game)";
+                            + "(start MuMu once, or press Launch the game)";
                     }
                 }
                 catch (Exception ex)

@@ -286,8 +286,9 @@ public static class GameInstall
                 pinned ? ServerZipSha256 : "", 6, report, ct);
             // A stale archive is removed only when no partial download remains, because a .part
             // file means the old archive was not replaced and the next press may still resume into
-            // it.
-            if (stale && !File.Exists(zip + ".part")) TryDeleteFile(zip);
+            // it, and only when the file there is still not the one asked for: a download that
+            // succeeded has just replaced it.
+            if (stale && !File.Exists(zip + ".part") && !CanReuseServerZip(url, pinned ? ServerReleaseUrl : null, record, zip)) TryDeleteFile(zip);
         }
         // Ledger what the archive on disk is: a file left there by a release that no longer resolves
         // can still be extracted, but the next press reads whichever URL is asked for here as current.

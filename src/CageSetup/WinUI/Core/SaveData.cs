@@ -663,12 +663,14 @@ public static class SaveData
     /// </summary>
     public static string? LinkTarget(SaveState current, string? remembered, SaveState? safety)
     {
-        // Picks the first uuid that differs from the player's: the save's newest uuid, then the
-        // remembered one, then the newest pre-restore copy's client uuid. That last one is used
-        // only if that copy also holds this player's uuid.
+        // Picks the first uuid that differs from the player's: this PC's (the remembered one while
+        // the save holds it, as a rebind gives the newest account a fresh uuid; else the save's
+        // newest), then the remembered one, then the newest pre-restore copy's client uuid. That
+        // last one is used only if that copy also holds this player's uuid.
         if (!current.Ok || string.IsNullOrEmpty(current.PlayerUuid)) return null;
-        if (!string.IsNullOrEmpty(current.ClientUuid) && !string.Equals(current.ClientUuid, current.PlayerUuid, StringComparison.OrdinalIgnoreCase))
-            return current.ClientUuid;
+        var client = remembered != null && current.Uuids.Contains(remembered, StringComparer.OrdinalIgnoreCase) ? remembered : current.ClientUuid;
+        if (!string.IsNullOrEmpty(client) && !string.Equals(client, current.PlayerUuid, StringComparison.OrdinalIgnoreCase))
+            return client;
         if (!string.IsNullOrEmpty(remembered) && !string.Equals(remembered, current.PlayerUuid, StringComparison.OrdinalIgnoreCase))
             return remembered;
         if (safety != null && safety.Ok && !string.IsNullOrEmpty(safety.ClientUuid)

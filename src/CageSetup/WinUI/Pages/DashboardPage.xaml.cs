@@ -48,7 +48,7 @@ public sealed partial class DashboardPage : Page, IActivatablePage
 
     private bool _cardsWide = true;
     private bool _buttonsWide = true;
-    private int _buttonColumns = 4;
+    private int _buttonColumns = 3;
     private bool _layoutKnown;
 
     private bool _starting;
@@ -525,7 +525,7 @@ public sealed partial class DashboardPage : Page, IActivatablePage
         double width = e.NewSize.Width;
         bool cardsWide = Decide(_cardsWide, _layoutKnown, width, CardsWideEnter, CardsWideLeave);
         bool buttonsWide = Decide(_buttonsWide, _layoutKnown, width, ButtonsWideEnter, ButtonsWideLeave);
-        int buttonColumns = buttonsWide ? 4 : 2;
+        int buttonColumns = buttonsWide ? 3 : 2;
 
         // SizeChanged also fires for height, and rearranging on every such event means touching
         // every child each time the window is resized.

@@ -12,7 +12,7 @@ public partial class Step1Page : Page
 {
     /// <summary>
     /// Order matters: ApplyResults and the constructor address rows by index, so row 1 must stay
-    /// Administrator and row 4 the folder row that carries Choose folder.
+    /// Administrator and row 5 the folder row that carries Choose folder.
     /// </summary>
     static readonly string[] RowTitles = { "Windows", "Administrator", "Virtualization", "Hypervisor", "Free space", "Game folder" };
 
@@ -50,7 +50,7 @@ public partial class Step1Page : Page
         Rows = rows;
 
         rows[1].ActionRequested += RestartElevated;
-        rows[4].ActionRequested += ChooseFolder;
+        rows[5].ActionRequested += ChooseFolder;
     }
 
     public void SetPendingAll()
@@ -82,7 +82,7 @@ public partial class Step1Page : Page
             Rows[1].ShowAction("Fix");
         // The folder choice stays offered whatever the result, so the user can always pick another
         // game folder.
-        Rows[4].ShowAction("Choose folder");
+        Rows[5].ShowAction("Choose folder");
     }
 
     async void ChooseFolder()

@@ -73,6 +73,8 @@ public sealed partial class Step3Page : Page, IActivatablePage
         Options.Fps = on ? 60 : 30;
         SizeCheck.IsEnabled = on;
         UpdateNote();
+        // The client is built for the display options, so the rows must show it as out of date.
+        _ = RefreshStateAsync();
     }
 
     private void SizeCheck_Click(object sender, RoutedEventArgs e)
@@ -81,6 +83,7 @@ public sealed partial class Step3Page : Page, IActivatablePage
         // resolution.
         Options.RenderSize = SizeCheck.IsChecked == true ? 3 : 0;
         UpdateNote();
+        _ = RefreshStateAsync();
     }
 
     private async void ChooseFolderButton_Click(object sender, RoutedEventArgs e)
@@ -105,6 +108,7 @@ public sealed partial class Step3Page : Page, IActivatablePage
         catch (Exception ex)
         {
             MainWindow.LogToWindow?.Invoke("Folder selection failed: " + PickerFailure.Explain(ex, "folder"));
+            if (ex is System.Runtime.InteropServices.COMException && PickerFailure.IsElevated()) await ShowElevatedPickerDialogAsync();
         }
     }
 
@@ -158,6 +162,7 @@ public sealed partial class Step3Page : Page, IActivatablePage
         catch (Exception ex)
         {
             MainWindow.LogToWindow?.Invoke("APK selection failed: " + PickerFailure.Explain(ex, "file"));
+            if (ex is System.Runtime.InteropServices.COMException && PickerFailure.IsElevated()) await ShowElevatedPickerDialogAsync();
         }
         // This runs on every path except the early busy return, including cancel and failure, and
         // is forced because it may follow adoption work.

@@ -130,7 +130,7 @@ public partial class Step6Page : Page, IActivatablePage
     private void ApplyRows(LaunchState state)
     {
         ApplyRow(_rows[0], state.ServerRunning ? "Running" : "Not running",
-            state.ServerRunning ? "8003 and 8080 answer" : "the launch starts it automatically",
+            state.ServerRunning ? $"{ServerRun.GrpcPort} and {ServerRun.HttpPort} answer" : "the launch starts it automatically",
             state.ServerRunning ? CheckStatus.Ok : CheckStatus.Missing);
         ApplyRow(_rows[1], state.Adb == null ? "adb not found" : (state.EmuRunning ? "Running" : "Not reachable"),
             state.EmuRunning ? "serial 127.0.0.1:7555" : "adb connect 127.0.0.1:7555 finds no device",

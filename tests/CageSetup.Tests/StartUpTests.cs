@@ -1,0 +1,90 @@
+using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using CageSetup.WinUI.Core;
+using Xunit;
+
+namespace CageSetup.Tests;
+
+/// <summary>
+/// What the window does at start and at close: the first screen (and --plan) follow
+/// GameInstall.MissingPart, and closing stops the server before it turns to the emulator.
+/// </summary>
+public sealed class StartUpTests : IDisposable
+{
+    private readonly List<string> _log = new();
+
+    private void Report(double _, string message)
+    {
+        lock (_log) _log.Add(message);
+    }
+
+    // Other tests see the default ports again.
+    public void Dispose() => ServerRun.ApplyProfile(null);
+
+    [Fact]
+    public async Task TheFirstScreenIsTheDashboard_OnlyOnceEveryGameFileIsInPlace()
+    {
+        using var root = new TempRoot();
+        Assert.Equal("the server binaries are missing", GameInstall.MissingPart());
+        root.Put(Path.Combine("server", "wizard.exe"));
+        Assert.Equal("the server binaries are missing", GameInstall.MissingPart());
+        Directory.CreateDirectory(Path.Combine(GameFiles.ServerDir, "bin"));
+        Assert.Equal("the master data is missing or not patched", GameInstall.MissingPart());
+
+        // Master data the user put in place: an unreadable file is left alone and not used, an
+        // archive is kept as it is and counts as ready.
+        string master = root.Put(Path.GetRelativePath(root.Dir, GameFiles.MasterFile), "not an archive");
+        Assert.False(await GameInstall.GetMasterData(Report, CancellationToken.None));
+        Assert.Equal("not an archive", File.ReadAllText(master));
+        File.Delete(master);
+        using (var zip = ZipFile.Open(master, ZipArchiveMode.Create))
+        using (var writer = new StreamWriter(zip.CreateEntry("master.bin", CompressionLevel.NoCompression).Open()))
+            writer.Write(new string('m', 2048));
+        Assert.True(await GameInstall.GetMasterData(Report, CancellationToken.None));
+        Assert.Equal("the game assets are missing", GameInstall.MissingPart());
+
+        GameFiles.MarkAssetsComplete();
+        Assert.Equal("the patched client is missing", GameInstall.MissingPart());
+        string apk = Path.Combine(root.Dir, "picked.apk");
+        using (var zip = ZipFile.Open(apk, ZipArchiveMode.Create)) zip.CreateEntry("AndroidManifest.xml");
+        Assert.True(ClientBuild.AdoptExternal(apk, Report));
+        Assert.Null(GameInstall.MissingPart());
+
+        // Master data changed since it was taken: the dashboard is no longer the first screen.
+        File.AppendAllText(master, "x");
+        Assert.Equal("the master data is missing or not patched", GameInstall.MissingPart());
+    }
+
+    [Fact]
+    public async Task ClosingTheWindow_StopsTheServer_AndThenStillTurnsToTheEmulator()
+    {
+        using var root = new TempRoot();
+        var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(StartUpTests).Assembly.Location)!);
+        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent!;
+        Directory.CreateDirectory(Path.Combine(GameFiles.ServerDir, "bin"));
+        File.Copy(Path.Combine(dir.FullName, "stubs", "server", "wizard.py"), GameFiles.ServerExe);
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(GameFiles.ServerExe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var probes = Enumerable.Range(0, 3).Select(_ => new TcpListener(IPAddress.Loopback, 0)).ToList();
+        probes.ForEach(probe => probe.Start());
+        var ports = probes.Select(probe => ((IPEndPoint)probe.LocalEndpoint).Port).ToArray();
+        probes.ForEach(probe => probe.Stop());
+        Assert.True(ServerRun.SetPorts(ports[0], ports[1], ports[2]));
+        try
+        {
+            Assert.True(await Session.EnsureServerAsync(Report, CancellationToken.None));
+
+            bool stopped = await Session.StopAllAsync(Report);
+
+            Assert.False(ServerRun.AnyPortListening());
+            Assert.Empty(ServerRun.ServerProcesses(GameFiles.ServerDir));
+            // No MuMu Player here: either none is found (nothing to stop) or the registry cannot
+            // be read on this system (a failed stop); the emulator's turn comes all the same and
+            // decides the result.
+            string emulator = Assert.Single(_log, line => line.StartsWith("Emulator: the stop failed") || line.Contains("MuMu Player folder"));
+            Assert.Equal(!emulator.StartsWith("Emulator: the stop failed"), stopped);
+        }
+        finally { await ServerRun.StopAsync(GameFiles.ServerDir, (_, _) => { }, CancellationToken.None); }
+    }
+}
