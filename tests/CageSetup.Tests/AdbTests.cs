@@ -1,6 +1,4 @@
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json.Nodes;
 using CageSetup.WinUI.Core;
@@ -30,28 +28,13 @@ public sealed class AdbTests : IDisposable
         ServerRun.ApplyProfile(null);
     }
 
-    private static string Stub(string relative)
-    {
-        var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(AdbTests).Assembly.Location)!);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent!;
-        return Path.Combine(dir.FullName, "stubs", relative);
-    }
-
-    private static void Place(string source, string target)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-        File.Copy(source, target);
-        if (!OperatingSystem.IsWindows())
-            File.SetUnixFileMode(target, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-    }
-
     /// <summary>The stand-in device in a stopped state; returns the MuMu folder and adb.exe.</summary>
     private static (string MuMuDir, string Adb) PlaceDevice(TempRoot root)
     {
         Environment.SetEnvironmentVariable("CAGE_DEVICE_DIR", Path.Combine(root.Dir, "device"));
         string muMuDir = Path.Combine(root.Dir, "MuMuPlayer");
-        Place(Stub(Path.Combine("emulator", "device.py")), Path.Combine(muMuDir, "nx_main", "MuMuManager.exe"));
-        Place(Stub(Path.Combine("emulator", "device.py")), Path.Combine(root.Dir, "tools", "platform-tools", "adb.exe"));
+        TempRoot.CopyExecutable(TempRoot.Stub("emulator", "device.py"), Path.Combine(muMuDir, "nx_main", "MuMuManager.exe"));
+        TempRoot.CopyExecutable(TempRoot.Stub("emulator", "device.py"), Path.Combine(root.Dir, "tools", "platform-tools", "adb.exe"));
         return (muMuDir, Adb.FindAdbExe(muMuDir, GameFiles.Root)!);
     }
 
@@ -72,7 +55,7 @@ public sealed class AdbTests : IDisposable
         => JsonNode.Parse(File.ReadAllText(Path.Combine(root.Dir, "device", "state.json")))!;
 
     [Fact]
-    public async Task Step4_boots_the_emulator_debloats_installs_and_confirms_the_game()
+    public async Task Step4BootsTheEmulatorDebloatsInstallsAndConfirmsTheGame()
     {
         using var root = new TempRoot();
         var (muMuDir, adb) = PlaceDevice(root);
@@ -98,7 +81,7 @@ public sealed class AdbTests : IDisposable
     }
 
     [Fact]
-    public async Task A_client_with_another_key_is_a_mismatch_that_without_root_only_a_fresh_reinstall_replaces()
+    public async Task AClientWithAnotherKeyIsAMismatchThatWithoutRootOnlyAFreshReinstallReplaces()
     {
         using var root = new TempRoot();
         var (muMuDir, adb) = PlaceDevice(root);
@@ -119,19 +102,13 @@ public sealed class AdbTests : IDisposable
     }
 
     [Fact]
-    public async Task Launch_stops_at_a_cancelled_conflict_and_otherwise_starts_server_emulator_and_game()
+    public async Task LaunchStopsAtACancelledConflictAndOtherwiseStartsServerEmulatorAndGame()
     {
         using var root = new TempRoot();
         var (muMuDir, adb) = PlaceDevice(root);
         Assert.True(await EnsureEmulatorRunningAsync(muMuDir, GameFiles.Root, Report, _ct));
         Assert.Equal(InstallOutcome.Ok, await InstallApkAsync(adb, Apk(root, "client.apk", "key-1"), Report, _ct));
-        Place(Stub(Path.Combine("server", "wizard.py")), GameFiles.ServerExe);
-        Directory.CreateDirectory(Path.Combine(GameFiles.ServerDir, "bin"));
-        var probes = Enumerable.Range(0, 3).Select(_ => new TcpListener(IPAddress.Loopback, 0)).ToList();
-        probes.ForEach(probe => probe.Start());
-        var ports = probes.Select(probe => ((IPEndPoint)probe.LocalEndpoint).Port).ToArray();
-        probes.ForEach(probe => probe.Stop());
-        Assert.True(ServerRun.SetPorts(ports[0], ports[1], ports[2]));
+        var ports = root.PlaceServer();
         Options.Fps = 60;
         Options.RenderSize = 3;
         try

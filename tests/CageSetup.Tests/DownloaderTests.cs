@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using CageSetup.WinUI.Core;
 using Xunit;
@@ -148,10 +147,7 @@ public class DownloaderTests
         public FileServer(byte[] data)
         {
             _data = data;
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            int port = TempRoot.FreePorts(1)[0];
             _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             _listener.Start();
             Url = $"http://127.0.0.1:{port}/file.bin";

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using CageSetup.WinUI;
 using CageSetup.WinUI.Core;
 using Xunit;
@@ -10,16 +9,14 @@ public class NameCatalogTests
     private readonly List<string> _lines = new();
     private void Report(double percent, string message) => _lines.Add(message);
 
-    private static string Stubs([CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs");
-
     [Fact]
     public async Task BuiltNames_AreFoundAgain_AndTheEditorAddsAWeaponACostumeAndAStackWithThem()
     {
         using var root = new TempRoot();
         // the downloaded runtime and script, played by the stand-ins; the master file in the stand-in's format
         Directory.CreateDirectory(GameFiles.ToolsDir);
-        Directory.CreateSymbolicLink(GameFiles.PythonDir, Path.GetFullPath(Path.Combine(Stubs(), "python")));
-        root.Put(Path.Combine("scripts", "dump_item_names.py"), File.ReadAllText(Path.Combine(Stubs(), "scripts", "dump_item_names.py")));
+        Directory.CreateSymbolicLink(GameFiles.PythonDir, TempRoot.Stub("python"));
+        root.Put(Path.Combine("scripts", "dump_item_names.py"), File.ReadAllText(TempRoot.Stub("scripts", "dump_item_names.py")));
         Directory.CreateDirectory(GameFiles.AssetsDir);
         File.WriteAllText(GameFiles.MasterFile, """
             {"material": [[100001, "Iron ore"], [100002, "Copper ore"]], "consumable": [[200, "Tonic"]], "important": [],

@@ -22,34 +22,12 @@ public sealed class ServerRunTests : IDisposable
     // Other tests see the default ports again.
     public void Dispose() => ApplyProfile(null);
 
-    /// <summary>
-    /// Copies the stand-in to DataRoot/server/wizard.exe beside a bin folder, and gives the server
-    /// three ports nothing listens on (held together while chosen, so they differ). Without a
-    /// profile the ports are kept in memory only.
-    /// </summary>
-    private static (string ServerDir, int[] Ports) PlaceStandIn()
-    {
-        var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(ServerRunTests).Assembly.Location)!);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent!;
-        string serverDir = GameFiles.ServerDir;
-        Directory.CreateDirectory(Path.Combine(serverDir, "bin"));
-        File.Copy(Path.Combine(dir.FullName, "stubs", "server", "wizard.py"), GameFiles.ServerExe);
-        if (!OperatingSystem.IsWindows())
-            File.SetUnixFileMode(GameFiles.ServerExe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-
-        var probes = Enumerable.Range(0, 3).Select(_ => new TcpListener(IPAddress.Loopback, 0)).ToList();
-        probes.ForEach(probe => probe.Start());
-        var ports = probes.Select(probe => ((IPEndPoint)probe.LocalEndpoint).Port).ToArray();
-        probes.ForEach(probe => probe.Stop());
-        Assert.True(SetPorts(ports[0], ports[1], ports[2]));
-        return (serverDir, ports);
-    }
-
     [Fact]
-    public async Task Session_starts_the_server_detects_it_as_ours_and_stops_it()
+    public async Task SessionStartsTheServerDetectsItAsOursAndStopsIt()
     {
         using var root = new TempRoot();
-        var (serverDir, ports) = PlaceStandIn();
+        var ports = root.PlaceServer();
+        string serverDir = GameFiles.ServerDir;
         try
         {
             Assert.True(await Session.EnsureServerAsync(Report, CancellationToken.None));
@@ -71,10 +49,11 @@ public sealed class ServerRunTests : IDisposable
     }
 
     [Fact]
-    public async Task A_foreign_listener_fails_the_start_is_never_stopped_and_moves_the_ports()
+    public async Task AForeignListenerFailsTheStartIsNeverStoppedAndMovesThePorts()
     {
         using var root = new TempRoot();
-        var (serverDir, ports) = PlaceStandIn();
+        var ports = root.PlaceServer();
+        string serverDir = GameFiles.ServerDir;
         var foreign = new TcpListener(IPAddress.Loopback, ports[0]);
         foreign.Start();
         try
@@ -108,7 +87,7 @@ public sealed class ServerRunTests : IDisposable
     }
 
     [Fact]
-    public void Snapshot_rules_from_a_socket_owner_table()
+    public void SnapshotRulesFromASocketOwnerTable()
     {
         ApplyProfile(null);
         Func<int, string> names = pid => pid == 200 ? "openvpn" : "wizard";
@@ -138,7 +117,7 @@ public sealed class ServerRunTests : IDisposable
     }
 
     [Fact]
-    public void SetPorts_reaches_the_saved_profile_the_next_ApplyProfile_and_the_configuration()
+    public void SetPortsReachesTheSavedProfileTheNextApplyProfileAndTheConfiguration()
     {
         using var root = new TempRoot();
         InstallProfile.CreateMigrated(root.Dir, root.Dir, null, 60, 0).Save(InstallProfile.DefaultPath(root.Dir));

@@ -1,6 +1,4 @@
 using System.IO.Compression;
-using System.Net;
-using System.Net.Sockets;
 using CageSetup.WinUI.Core;
 using Xunit;
 
@@ -60,17 +58,7 @@ public sealed class StartUpTests : IDisposable
     public async Task ClosingTheWindow_StopsTheServer_AndThenStillTurnsToTheEmulator()
     {
         using var root = new TempRoot();
-        var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(StartUpTests).Assembly.Location)!);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent!;
-        Directory.CreateDirectory(Path.Combine(GameFiles.ServerDir, "bin"));
-        File.Copy(Path.Combine(dir.FullName, "stubs", "server", "wizard.py"), GameFiles.ServerExe);
-        if (!OperatingSystem.IsWindows())
-            File.SetUnixFileMode(GameFiles.ServerExe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        var probes = Enumerable.Range(0, 3).Select(_ => new TcpListener(IPAddress.Loopback, 0)).ToList();
-        probes.ForEach(probe => probe.Start());
-        var ports = probes.Select(probe => ((IPEndPoint)probe.LocalEndpoint).Port).ToArray();
-        probes.ForEach(probe => probe.Stop());
-        Assert.True(ServerRun.SetPorts(ports[0], ports[1], ports[2]));
+        root.PlaceServer();
         try
         {
             Assert.True(await Session.EnsureServerAsync(Report, CancellationToken.None));

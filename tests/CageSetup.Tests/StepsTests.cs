@@ -23,18 +23,8 @@ public sealed class StepsTests : IDisposable
     // Other tests see the default ports again.
     public void Dispose() => ServerRun.ApplyProfile(null);
 
-    /// <summary>Ports nothing listens on, held together while chosen so they differ.</summary>
-    private static int[] FreePorts(int count)
-    {
-        var probes = Enumerable.Range(0, count).Select(_ => new TcpListener(IPAddress.Loopback, 0)).ToList();
-        probes.ForEach(probe => probe.Start());
-        var ports = probes.Select(probe => ((IPEndPoint)probe.LocalEndpoint).Port).ToArray();
-        probes.ForEach(probe => probe.Stop());
-        return ports;
-    }
-
     [Fact]
-    public void Step1_checks_the_folder_chosen_with_Choose_folder()
+    public void Step1ChecksTheFolderChosenWithChooseFolder()
     {
         using var root = new TempRoot();
         string chosen = Path.Combine(root.Dir, "games");
@@ -72,21 +62,21 @@ public sealed class StepsTests : IDisposable
     }
 
     [Fact]
-    public async Task Step2_installer_download_lands_where_detection_looks_and_an_unsigned_one_is_refused()
+    public async Task Step2InstallerDownloadLandsWhereDetectionLooksAndAnUnsignedOneIsRefused()
     {
         using var root = new TempRoot();
         var state = Emulator.Detect(GameFiles.BaseDir);
         Assert.False(state.Installed || state.InstallerPresent || state.OfflineInstallerPresent);
 
         // A failed download is reported, not thrown, and leaves no installer: the page stops there.
-        await Downloader.SendDownloadAsync($"http://127.0.0.1:{FreePorts(1)[0]}/win", state.InstallerPath,
+        await Downloader.SendDownloadAsync($"http://127.0.0.1:{TempRoot.FreePorts(1)[0]}/win", state.InstallerPath,
             "MuMu Player installer", 0, "", "", 1, Report, CancellationToken.None);
         Assert.Contains(_log, line => line.Contains("not downloaded"));
         Assert.False(Emulator.Detect(GameFiles.BaseDir).InstallerPresent);
 
         byte[] data = new byte[4096];
         Random.Shared.NextBytes(data);
-        int port = FreePorts(1)[0];
+        int port = TempRoot.FreePorts(1)[0];
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -109,7 +99,7 @@ public sealed class StepsTests : IDisposable
     }
 
     [Fact]
-    public void Engine_folders_are_version_shaped_and_hold_the_adb_that_steps_4_and_6_use()
+    public void EngineFoldersAreVersionShapedAndHoldTheAdbThatSteps4And6Use()
     {
         using var root = new TempRoot();
         string muMu = Path.Combine(root.Dir, "MuMuPlayer");
@@ -131,16 +121,13 @@ public sealed class StepsTests : IDisposable
     }
 
     [Fact]
-    public async Task Step5_close_that_server_stops_only_this_installations_server_started_elsewhere()
+    public async Task Step5CloseThatServerStopsOnlyThisInstallationsServerStartedElsewhere()
     {
         using var root = new TempRoot();
         // A program whose executable lies in the server folder, started outside this program.
-        Directory.CreateDirectory(GameFiles.ServerDir);
-        File.Copy("/bin/sleep", GameFiles.ServerExe);
-        if (!OperatingSystem.IsWindows())
-            File.SetUnixFileMode(GameFiles.ServerExe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        TempRoot.CopyExecutable("/bin/sleep", GameFiles.ServerExe);
         // Ports nothing else holds, so the stop's final check sees only what this test leaves.
-        var ports = FreePorts(3);
+        var ports = TempRoot.FreePorts(3);
         Assert.True(ServerRun.SetPorts(ports[0], ports[1], ports[2]));
         using var outside = Process.Start(GameFiles.ServerExe, "60");
         using var foreign = Process.Start("/bin/sleep", "60");
@@ -172,10 +159,10 @@ public sealed class StepsTests : IDisposable
     }
 
     [Fact]
-    public async Task Dashboard_server_tile_reads_the_current_ports_and_Run_game_waits_for_the_files()
+    public async Task DashboardServerTileReadsTheCurrentPortsAndRunGameWaitsForTheFiles()
     {
         using var root = new TempRoot();
-        var ports = FreePorts(3);
+        var ports = TempRoot.FreePorts(3);
         Assert.True(ServerRun.SetPorts(ports[0], ports[1], ports[2]));
         var grpc = new TcpListener(IPAddress.Loopback, ServerRun.GrpcPort);
         var cdn = new TcpListener(IPAddress.Loopback, ServerRun.HttpPort);

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using CageSetup.WinUI.Core;
 using Xunit;
 
@@ -30,6 +32,49 @@ public sealed class TempRoot : IDisposable
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         File.WriteAllText(path, contents);
         return path;
+    }
+
+    /// <summary>
+    /// Places the stand-in server (stubs/server) as the server folder's wizard.exe beside a bin
+    /// folder and gives it three free ports; without a profile they are kept in memory only.
+    /// </summary>
+    public int[] PlaceServer()
+    {
+        CopyExecutable(Stub("server", "wizard.py"), GameFiles.ServerExe);
+        Directory.CreateDirectory(Path.Combine(GameFiles.ServerDir, "bin"));
+        var ports = FreePorts(3);
+        Assert.True(ServerRun.SetPorts(ports[0], ports[1], ports[2]));
+        return ports;
+    }
+
+    /// <summary>
+    /// A path under the repository's stubs folder (the stand-ins), found above the test assembly:
+    /// not above AppContext.BaseDirectory, which a TempRoot moves.
+    /// </summary>
+    public static string Stub(params string[] parts)
+    {
+        var dir = new DirectoryInfo(Path.GetDirectoryName(typeof(TempRoot).Assembly.Location)!);
+        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent!;
+        return Path.Combine([dir.FullName, "stubs", .. parts]);
+    }
+
+    /// <summary>Copies a stand-in to target as a file that runs, creating its folder.</summary>
+    public static void CopyExecutable(string source, string target)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+        File.Copy(source, target);
+        if (!OperatingSystem.IsWindows())
+            File.SetUnixFileMode(target, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+    }
+
+    /// <summary>Loopback ports nothing listens on, held together while chosen so they differ.</summary>
+    public static int[] FreePorts(int count)
+    {
+        var probes = Enumerable.Range(0, count).Select(_ => new TcpListener(IPAddress.Loopback, 0)).ToList();
+        probes.ForEach(probe => probe.Start());
+        var ports = probes.Select(probe => ((IPEndPoint)probe.LocalEndpoint).Port).ToArray();
+        probes.ForEach(probe => probe.Stop());
+        return ports;
     }
 
     public void Dispose()
