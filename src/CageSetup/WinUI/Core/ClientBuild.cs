@@ -66,7 +66,9 @@ public static class ClientBuild
         {
             var target = Path.Combine(ApkDir, "out", ClientName);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(path, target, overwrite: true);
+            // A client already dropped in apk\out is adopted where it lies.
+            if (!string.Equals(Path.GetFullPath(path), Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase))
+                File.Copy(path, target, overwrite: true);
             // The copy keeps the source's time, and the newest APK in apk\out is the client.
             File.SetLastWriteTimeUtc(target, DateTime.UtcNow);
             WriteRecord(Current(target));
