@@ -198,7 +198,7 @@ public static class ClientBuild
 
     /// <summary>What a client made now for this file would be recorded as.</summary>
     private static Record Current(string apk) => new(
-        (typeof(App).Assembly.GetName().Version ?? new Version(0, 0, 0, 0)).ToString(),
+        Diagnostics.AppVersion().ToString(),
         Options.Fps, Options.RenderSize, ServerRun.GrpcPort, ServerRun.HttpPort, ServerRun.AuthPort,
         Path.GetFileName(apk), new FileInfo(apk).Length);
 

@@ -227,7 +227,7 @@ public static class Diagnostics
         return plus < 0 || plus + 1 >= informational.Length ? "" : " (" + informational[(plus + 1)..] + ")";
     }
 
-    private static Version AppVersion() => typeof(App).Assembly.GetName().Version ?? new Version(0, 0, 0, 0);
+    internal static Version AppVersion() => typeof(App).Assembly.GetName().Version ?? new Version(0, 0, 0, 0);
 
     private static string InformationalVersion()
         => typeof(App).Assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "";
