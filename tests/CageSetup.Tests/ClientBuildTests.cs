@@ -30,7 +30,7 @@ public class ClientBuildTests
     }
 
     [Fact]
-    public void AdoptedClient_IsCurrentUntilTheOptionsThePortsOrTheFileChange()
+    public void AdoptedClient_StaysCurrentWhenTheOptionsChange_UntilThePortsOrTheFileChange()
     {
         using var root = new TempRoot();
         string picked = Zip(root, "picked.apk", "AndroidManifest.xml", "classes.dex");
@@ -41,14 +41,10 @@ public class ClientBuildTests
         Assert.Equal(Path.Combine(root.Dir, "apk", "out", "client.apk"), GameFiles.GetClientApkPath());
         Assert.True(GameInstall.ClientReady() && ClientBuild.BuiltForThisRelease());
 
+        // The display options are sent at each start, so changing them leaves the row "Patched".
         Options.Fps = 30;
-        Assert.False(ClientBuild.BuiltForThisRelease());
-        Options.Fps = 60;
-        Assert.True(ClientBuild.BuiltForThisRelease());
-        Options.RenderSize = 2;
-        Assert.False(ClientBuild.BuiltForThisRelease());
-        Options.RenderSize = 0;
-        Assert.True(ClientBuild.BuiltForThisRelease());
+        Options.RenderSize = 3;
+        Assert.True(GameInstall.ClientReady() && ClientBuild.BuiltForThisRelease());
 
         Assert.True(ServerRun.SetPorts(ServerRun.GrpcPort + 1, ServerRun.HttpPort, ServerRun.AuthPort));
         Assert.False(ClientBuild.BuiltForThisRelease());

@@ -6,8 +6,8 @@ namespace CageSetup.WinUI.Core;
 
 /// <summary>
 /// Builds the patched game client from the stock APK, adopts one the user already patched, and
-/// keeps the record (state/client.json) that says which release, display options and ports the
-/// client in apk\out was made for.
+/// keeps the record (state/client.json) that says which release and ports the client in apk\out
+/// was made for. The display options are not built in: they are sent at each start.
 /// </summary>
 public static class ClientBuild
 {
@@ -28,7 +28,7 @@ public static class ClientBuild
     private static string RecordPath => Path.Combine(GameFiles.Root, "state", "client.json");
 
     /// <summary>What a build or an adoption was made for, and the file it belongs to (name and length, so no hashing on every check).</summary>
-    private sealed record Record(string Release, int Fps, int RenderSize, int GrpcPort, int HttpPort, int AuthPort, string Apk, long Length);
+    private sealed record Record(string Release, int GrpcPort, int HttpPort, int AuthPort, string Apk, long Length);
 
     /// <summary>Whether the file is an APK archive: a zip that carries an Android manifest.</summary>
     public static bool LooksLikeApk(string path)
@@ -52,7 +52,7 @@ public static class ClientBuild
         return record is not null && record.Apk == Path.GetFileName(apk) && record.Length == new FileInfo(apk).Length;
     }
 
-    /// <summary>Whether the last build or adoption was made by this release, with today's display options and ports, for the client now in apk\out.</summary>
+    /// <summary>Whether the last build or adoption was made by this release, with today's ports, for the client now in apk\out.</summary>
     public static bool BuiltForThisRelease()
     {
         var apk = GameFiles.GetClientApkPath();
@@ -83,7 +83,7 @@ public static class ClientBuild
     }
 
     /// <summary>
-    /// Decodes the stock APK, patches it for this server's ports and the display options,
+    /// Decodes the stock APK, patches it for this server's address and ports,
     /// rebuilds, aligns and signs it, and places it in apk\out. A path that is not plain ASCII
     /// builds in a staged copy (see <see cref="BuildWorkdir"/>).
     /// </summary>
@@ -159,7 +159,7 @@ public static class ClientBuild
             var aligned = Path.Combine(work, "aligned.apk");
             var signed = Path.Combine(work, "signed.apk");
             await Downloader.InvokeToolAsync(java, new[] { heap, "-jar", apktool, "d", "-f", "-o", decoded, stock }, "Client: decoding the stock APK", report, 3600, ct);
-            await Downloader.InvokeToolAsync(python, PatchArguments(script, decoded), "Client: patching for this server and the display options", report, 3600, ct);
+            await Downloader.InvokeToolAsync(python, PatchArguments(script, decoded), "Client: patching for this server", report, 3600, ct);
             await Downloader.InvokeToolAsync(java, new[] { heap, "-jar", apktool, "b", "-o", unsigned, decoded }, "Client: rebuilding the APK", report, 3600, ct);
             await Downloader.InvokeToolAsync(zipalign!, new[] { "-f", "-p", "4", unsigned, aligned }, "Client: aligning the APK", report, 600, ct);
             await Downloader.InvokeToolAsync(java, new[] { "-jar", signer, "sign", "--ks", key, "--ks-key-alias", KeyAlias,
@@ -187,19 +187,18 @@ public static class ClientBuild
 
     /// <summary>
     /// The one place the patch script's call is stated: it patches the decoded tree in place for
-    /// the server's address and ports and the display options.
+    /// the server's address and ports.
     /// </summary>
     private static string[] PatchArguments(string script, string decoded) => new[]
     {
         "-X", "utf8", script, "--input", decoded, "--host", ServerAddress,
         "--grpc-port", ServerRun.GrpcPort.ToString(), "--http-port", ServerRun.HttpPort.ToString(), "--auth-port", ServerRun.AuthPort.ToString(),
-        "--fps", Options.Fps.ToString(), "--render-size", Options.RenderSize.ToString(),
     };
 
     /// <summary>What a client made now for this file would be recorded as.</summary>
     private static Record Current(string apk) => new(
         Diagnostics.AppVersion().ToString(),
-        Options.Fps, Options.RenderSize, ServerRun.GrpcPort, ServerRun.HttpPort, ServerRun.AuthPort,
+        ServerRun.GrpcPort, ServerRun.HttpPort, ServerRun.AuthPort,
         Path.GetFileName(apk), new FileInfo(apk).Length);
 
     private static Record? ReadRecord()

@@ -73,8 +73,6 @@ public sealed partial class Step3Page : Page, IActivatablePage
         Options.Fps = on ? 60 : 30;
         SizeCheck.IsEnabled = on;
         UpdateNote();
-        // The client is built for the display options, so the rows must show it as out of date.
-        _ = RefreshStateAsync();
     }
 
     private void SizeCheck_Click(object sender, RoutedEventArgs e)
@@ -83,7 +81,6 @@ public sealed partial class Step3Page : Page, IActivatablePage
         // resolution.
         Options.RenderSize = SizeCheck.IsChecked == true ? 3 : 0;
         UpdateNote();
-        _ = RefreshStateAsync();
     }
 
     private async void ChooseFolderButton_Click(object sender, RoutedEventArgs e)
