@@ -95,6 +95,16 @@ public class SaveTests
         Assert.Equal(thisPc, now.PlayerUuid);
         Assert.Equal(thisPc, SaveData.KnownClientUuid());
         Assert.Null(SaveData.LinkTargetForThisPc());
+
+        // a version restored over a changed save leaves a pre-restore copy whose newest uuid is the
+        // displaced account's fresh one: the linked save is not offered that uuid
+        await SaveHistory.CreateAsync("manual", Report, default);
+        SmallSave.Run("INSERT INTO user_materials VALUES (1, 5, 1)");
+        var version = await SaveHistory.InspectAsync(Assert.Single(SaveHistory.List()).Path, Report, default);
+        await SaveHistory.RestoreAsync(version, version.HasAuth, Report, default);
+        SaveData.Discard(version);
+        Assert.Contains(SaveData.LocalBackups(), backup => Path.GetFileName(backup.Path).StartsWith("pre-restore-"));
+        Assert.Null(SaveData.LinkTargetForThisPc());
     }
 
     [Fact]

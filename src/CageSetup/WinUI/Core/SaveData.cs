@@ -663,20 +663,22 @@ public static class SaveData
     /// </summary>
     public static string? LinkTarget(SaveState current, string? remembered, SaveState? safety)
     {
-        // Picks the first uuid that differs from the player's: this PC's (the remembered one while
-        // the save holds it, as a rebind gives the newest account a fresh uuid; else the save's
-        // newest), then the remembered one, then the newest pre-restore copy's client uuid. That
-        // last one is used only if that copy also holds this player's uuid.
+        // Picks the first uuid that differs from the player's: this PC's in the save, then the
+        // remembered one, then this PC's in the newest pre-restore copy. That last one is used only
+        // if that copy also holds this player's uuid. This PC's uuid in a save is the remembered
+        // one while the save holds it, as a rebind gives the newest account a fresh uuid; else the
+        // save's newest.
         if (!current.Ok || string.IsNullOrEmpty(current.PlayerUuid)) return null;
-        var client = remembered != null && current.Uuids.Contains(remembered, StringComparer.OrdinalIgnoreCase) ? remembered : current.ClientUuid;
+        string? ThisPc(SaveState state) => remembered != null && state.Uuids.Contains(remembered, StringComparer.OrdinalIgnoreCase) ? remembered : state.ClientUuid;
+        var client = ThisPc(current);
         if (!string.IsNullOrEmpty(client) && !string.Equals(client, current.PlayerUuid, StringComparison.OrdinalIgnoreCase))
             return client;
         if (!string.IsNullOrEmpty(remembered) && !string.Equals(remembered, current.PlayerUuid, StringComparison.OrdinalIgnoreCase))
             return remembered;
-        if (safety != null && safety.Ok && !string.IsNullOrEmpty(safety.ClientUuid)
-            && !string.Equals(safety.ClientUuid, current.PlayerUuid, StringComparison.OrdinalIgnoreCase)
-            && safety.Uuids.Contains(current.PlayerUuid, StringComparer.OrdinalIgnoreCase))
-            return safety.ClientUuid;
+        var copy = safety != null && safety.Ok ? ThisPc(safety) : null;
+        if (!string.IsNullOrEmpty(copy) && !string.Equals(copy, current.PlayerUuid, StringComparison.OrdinalIgnoreCase)
+            && safety!.Uuids.Contains(current.PlayerUuid, StringComparer.OrdinalIgnoreCase))
+            return copy;
         return null;
     }
 
