@@ -22,11 +22,7 @@ public sealed class AdbTests : IDisposable
         lock (_log) _log.Add(message);
     }
 
-    public void Dispose()
-    {
-        Environment.SetEnvironmentVariable("CAGE_DEVICE_DIR", null);
-        ServerRun.ApplyProfile(null);
-    }
+    public void Dispose() => Environment.SetEnvironmentVariable("CAGE_DEVICE_DIR", null);
 
     /// <summary>The stand-in device in a stopped state; returns the MuMu folder and adb.exe.</summary>
     private static (string MuMuDir, string Adb) PlaceDevice(TempRoot root)

@@ -12,7 +12,7 @@ public class CareTests
     public async Task TheDoctorMakesItsSafeRepairs_AndSendsTheMissingDownloadsToStep3()
     {
         using var root = new TempRoot();
-        SmallSave.FreePorts();
+        TempRoot.UseFreePorts();
         root.Put(Path.Combine("server", "wizard.exe"));
         Directory.CreateDirectory(Path.Combine(root.Dir, "server", "bin"));
         // a save with an account but no backup folder, no configuration, no version, step 3 marked done without its files
@@ -39,7 +39,7 @@ public class CareTests
     public async Task AFixThatDoesNotTakeStaysAsAttention_AndFixesThatNeedAStoppedServerAreOnlyAdvice()
     {
         using var root = new TempRoot();
-        SmallSave.FreePorts();
+        TempRoot.UseFreePorts();
         // a file where the save folder belongs: the profile cannot be rebuilt
         root.Put(Path.Combine("server", "db"), "not a folder");
         var report = await Doctor.RunAsync(Report, default);

@@ -32,7 +32,7 @@ public class NameCatalogTests
         Assert.True(DateTimeOffset.TryParse(names.Built, out _));
 
         // the rows the editor window offers, picked and added as its "Add selected" does
-        SmallSave.FreePorts();
+        TempRoot.UseFreePorts();
         SmallSave.Create("Ann");
         var rows = new[] { new GrantRow("material", 1, 100001, "Iron ore", ""), new GrantRow("weapon", 4, 3001, "Long sword", ""),
                            new GrantRow("costume", 5, 4001, "Blue coat", "") };

@@ -21,23 +21,17 @@ internal static class SmallSave
         """;
 
     public static void Create(string? player) => Run(Schema + (player == null ? ""
-        : "INSERT INTO users VALUES (1, 'c0ffee00-0000-4000-8000-000000000001'); INSERT INTO user_profile VALUES (1, '" + player + "', 0);"));
+        : "INSERT INTO users VALUES (1, 'c0ffee00-0000-4000-8000-000000000001'); INSERT INTO user_profile VALUES (1, $player, 0);"), ("$player", player ?? ""));
 
-    public static object? Run(string sql)
+    public static object? Run(string sql, params (string Name, object Value)[] values)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(SaveData.GameDbPath)!);
         using var connection = new SqliteConnection("Data Source=" + SaveData.GameDbPath + ";Pooling=False");
         connection.Open();
         using var command = connection.CreateCommand();
         command.CommandText = sql;
+        foreach (var (name, value) in values) command.Parameters.AddWithValue(name, value);
         return command.ExecuteScalar();
-    }
-
-    /// <summary>Moves the server ports off any that something on this machine already listens on.</summary>
-    public static void FreePorts()
-    {
-        var ports = ServerRun.ChooseFreePorts();
-        ServerRun.SetPorts(ports.Grpc, ports.Http, ports.Auth);
     }
 }
 
@@ -50,7 +44,7 @@ public class SaveHistoryTests
     public async Task Version_IsListedWithItsPlayer_AndARestoreBringsItBackAfterKeepingTheChangedSave()
     {
         using var root = new TempRoot();
-        SmallSave.FreePorts();
+        TempRoot.UseFreePorts();
         SmallSave.Create("Ann");
 
         // as the save file manager's "Save a version now" and its restore list

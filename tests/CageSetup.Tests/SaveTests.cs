@@ -13,7 +13,7 @@ public class SaveTests
     public async Task ABackupFileRestoresThePlayer_AndTheReplacedSaveIsListedAndRestoredAsAServerBackup()
     {
         using var root = new TempRoot();
-        SmallSave.FreePorts();
+        TempRoot.UseFreePorts();
         SmallSave.Create("Ann");
 
         // as the save file manager's "Back up to a file…" and "Restore from a file…"
@@ -39,7 +39,7 @@ public class SaveTests
     public async Task AFileThatHoldsNoUsableSaveIsRefused_AndARefusedSaveChangesNothing()
     {
         using var root = new TempRoot();
-        SmallSave.FreePorts();
+        TempRoot.UseFreePorts();
         SmallSave.Create("Ann");
 
         string empty = Path.Combine(root.Dir, "empty.zip");
@@ -79,11 +79,11 @@ public class SaveTests
     public async Task LinkingASaveFromAnotherPc_PointsThePlayerAtThisPc_AndIsNotOfferedAgain()
     {
         using var root = new TempRoot();
-        SmallSave.FreePorts();
+        TempRoot.UseFreePorts();
         // Ann's account came from another PC; this PC's game then made an account of its own
         SmallSave.Create("Ann");
         const string thisPc = "c0ffee00-0000-4000-8000-0000000000b2";
-        SmallSave.Run("INSERT INTO users VALUES (2, '" + thisPc + "')");
+        SmallSave.Run("INSERT INTO users VALUES (2, $uuid)", ("$uuid", thisPc));
 
         // as the save file manager's "Link this save to this PC"
         Assert.Equal(thisPc, SaveData.LinkTargetForThisPc());
@@ -111,7 +111,7 @@ public class SaveTests
     public async Task EditorChangesAreWrittenAndUndone_AndAChangeThatDoesNotVerifyLeavesTheSaveButHandsOutItsCopy()
     {
         using var root = new TempRoot();
-        SmallSave.FreePorts();
+        TempRoot.UseFreePorts();
         SmallSave.Create("Ann");
         SmallSave.Run("""
             CREATE TABLE user_status(user_id INTEGER PRIMARY KEY, level, exp, stamina_milli_value);

@@ -10,7 +10,7 @@ namespace CageSetup.Tests;
 /// The local game server's start, detection and stop, with the stand-in server (stubs/server)
 /// placed as the server folder's wizard.exe, and the status rules from a given socket-owner table.
 /// </summary>
-public sealed class ServerRunTests : IDisposable
+public sealed class ServerRunTests
 {
     private readonly List<string> _log = new();
 
@@ -18,9 +18,6 @@ public sealed class ServerRunTests : IDisposable
     {
         lock (_log) _log.Add(message);
     }
-
-    // Other tests see the default ports again.
-    public void Dispose() => ApplyProfile(null);
 
     [Fact]
     public async Task SessionStartsTheServerDetectsItAsOursAndStopsIt()
@@ -78,6 +75,10 @@ public sealed class ServerRunTests : IDisposable
             Assert.True(free.Changed);
             Assert.NotEqual(ports[0], free.Grpc);
             Assert.Equal((ports[1], ports[2]), (free.Http, free.Auth));
+            // Numbered in a row, the free ports keep their numbers and the held one skips them.
+            Assert.True(SetPorts(ports[0], ports[0] + 1, ports[0] + 2));
+            free = ChooseFreePorts();
+            Assert.Equal((ports[0] + 3, ports[0] + 1, ports[0] + 2), (free.Grpc, free.Http, free.Auth));
         }
         finally
         {

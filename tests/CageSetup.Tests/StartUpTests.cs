@@ -8,7 +8,7 @@ namespace CageSetup.Tests;
 /// What the window does at start and at close: the first screen (and --plan) follow
 /// GameInstall.MissingPart, and closing stops the server before it turns to the emulator.
 /// </summary>
-public sealed class StartUpTests : IDisposable
+public sealed class StartUpTests
 {
     private readonly List<string> _log = new();
 
@@ -16,9 +16,6 @@ public sealed class StartUpTests : IDisposable
     {
         lock (_log) _log.Add(message);
     }
-
-    // Other tests see the default ports again.
-    public void Dispose() => ServerRun.ApplyProfile(null);
 
     [Fact]
     public async Task TheFirstScreenIsTheDashboard_OnlyOnceEveryGameFileIsInPlace()

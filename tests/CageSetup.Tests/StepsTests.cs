@@ -11,7 +11,7 @@ namespace CageSetup.Tests;
 /// The wizard's steps 1, 2 and 5 and the dashboard, through the Core calls their pages make. Step 4
 /// and step 6 (AdbTests) and the server's start and stop (ServerRunTests) are tested there.
 /// </summary>
-public sealed class StepsTests : IDisposable
+public sealed class StepsTests
 {
     private readonly List<string> _log = new();
 
@@ -19,9 +19,6 @@ public sealed class StepsTests : IDisposable
     {
         lock (_log) _log.Add(message);
     }
-
-    // Other tests see the default ports again.
-    public void Dispose() => ServerRun.ApplyProfile(null);
 
     [Fact]
     public void Step1ChecksTheFolderChosenWithChooseFolder()

@@ -36,12 +36,18 @@ public sealed class TempRoot : IDisposable
 
     /// <summary>
     /// Places the stand-in server (stubs/server) as the server folder's wizard.exe beside a bin
-    /// folder and gives it three free ports; without a profile they are kept in memory only.
+    /// folder and gives it three free ports.
     /// </summary>
     public int[] PlaceServer()
     {
         CopyExecutable(Stub("server", "wizard.py"), GameFiles.ServerExe);
         Directory.CreateDirectory(Path.Combine(GameFiles.ServerDir, "bin"));
+        return UseFreePorts();
+    }
+
+    /// <summary>Gives the server three free ports; without a profile they are kept in memory only.</summary>
+    public static int[] UseFreePorts()
+    {
         var ports = FreePorts(3);
         Assert.True(ServerRun.SetPorts(ports[0], ports[1], ports[2]));
         return ports;
@@ -81,6 +87,8 @@ public sealed class TempRoot : IDisposable
     {
         AppContext.SetData("APP_CONTEXT_BASE_DIRECTORY", _previous);
         ProfileRuntime.Invalidate();
+        // Other tests see the default ports again.
+        ServerRun.ApplyProfile(null);
         try { Directory.Delete(Dir, true); } catch { }
     }
 }

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Globalization;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Http;
@@ -298,20 +297,8 @@ public static class Downloader
         return lines.TakeLast(maxLines).ToArray();
     }
 
-    /// <summary>A size in binary units with one decimal, e.g. 4194304 gives "4.0 MB".</summary>
-    public static string FormatSize(long bytes)
-    {
-        if (bytes <= 0) return "0 B";
-        string[] units = ["B", "KB", "MB", "GB", "TB"];
-        double value = bytes;
-        int unit = 0;
-        while (value >= 1024 && unit < units.Length - 1)
-        {
-            value /= 1024;
-            unit++;
-        }
-        return unit == 0 ? bytes + " B" : value.ToString("F1", CultureInfo.InvariantCulture) + " " + units[unit];
-    }
+    /// <summary>A size as the plan states it (<see cref="ReconcilePlan"/>): binary units with one decimal, e.g. 4194304 gives "4.0 MB".</summary>
+    public static string FormatSize(long bytes) => ReconcilePlan.Size(bytes);
 
     /// <summary>
     /// "label: 1.2 GB of 13.9 GB (8 %), 5.3 MB/s, 43:10 left". The part that is not known (a zero

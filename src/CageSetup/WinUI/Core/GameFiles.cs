@@ -12,10 +12,6 @@ public static class GameFiles
 
     // The extracted asset tree is about 48.8 GB; a tree of at least 48 GB looks complete.
     private const long AssetsTreeBytes = 48L * 1024 * 1024 * 1024;
-    // The asset archive's size (GameInstall's AssetsBytes), for the space a download still needs.
-    private const long AssetsArchiveBytes = 14928186871L;
-    // What the extraction needs on top of the archive (GameInstall's extractionNeededGB).
-    private const double ExtractionGB = 51;
     private const double GB = 1024.0 * 1024 * 1024;
 
     /// <summary>The program's folder: cage.log, crash.txt, settings.ini and the install profile.</summary>
@@ -124,7 +120,7 @@ public static class GameFiles
 
     /// <summary>The free space a download of the archive needs: what is still to come, plus the extraction.</summary>
     public static double AssetsDiskRequirementGB(long alreadyDownloaded)
-        => Math.Round(Math.Max(0, AssetsArchiveBytes - alreadyDownloaded) / GB + ExtractionGB, 1);
+        => Math.Round(Math.Max(0, GameInstall.AssetsBytes - alreadyDownloaded) / GB + GameInstall.ExtractionNeededGB, 1);
 
     public static bool AssetsTreeLooksComplete() => AssetsBytesOnDisk() >= AssetsTreeBytes;
 

@@ -18,8 +18,10 @@ public static class GameInstall
     private const string MasterUrl = "https://archive.org/download/20240404193219.bin/20240404193219.bin.e";
     private const long MasterBytes = 7801104L;
     private const string AssetsUrl = "https://archive.org/download/nier_reincarnation_assets/resource_dump_android.7z";
-    private const long AssetsBytes = 14928186871L;
+    internal const long AssetsBytes = 14928186871L;
     private const string AssetsSha1 = "49ad027ee838811ecf37dacfbdac1b3e7711253e";
+    // The 48.8 GB tree the server expects, plus room to spare.
+    internal const double ExtractionNeededGB = 51;
 
     public static bool ClientReady()
     {
@@ -517,13 +519,11 @@ public static class GameInstall
         }
 
         Directory.CreateDirectory(GameFiles.AssetsDir);
-        // The 48.8 GB tree the server expects, plus room to spare.
-        const double extractionNeededGB = 51;
         // This check runs after the download as well, since the archive now takes up space on the
         // same drive.
-        if (GameFiles.FreeSpaceGB() < extractionNeededGB)
+        if (GameFiles.FreeSpaceGB() < ExtractionNeededGB)
         {
-            report(-1, $"Not enough disk space: extracting the assets needs about {extractionNeededGB} GB free (you have {GameFiles.FreeSpaceGB()} GB). Free up space, or use Choose local files to point the setup at another drive.");
+            report(-1, $"Not enough disk space: extracting the assets needs about {ExtractionNeededGB} GB free (you have {GameFiles.FreeSpaceGB()} GB). Free up space, or use Choose local files to point the setup at another drive.");
             return false;
         }
         // An extraction replaces the asset tree the server expects: keep the server's own master

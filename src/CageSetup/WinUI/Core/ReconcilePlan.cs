@@ -397,7 +397,7 @@ public sealed class ReconcilePlan
     /// <summary>
     /// A rough size in GB or MB with one decimal, since the figure is only ever an estimate.
     /// </summary>
-    private static string Size(long bytes)
+    internal static string Size(long bytes)
     {
         if (bytes <= 0) return "0 B";
         // Binary units: 14,928,186,871 bytes is about 13.9 GB, while 33,872,763 bytes is under 1

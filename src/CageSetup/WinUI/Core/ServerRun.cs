@@ -84,19 +84,20 @@ public static class ServerRun
     }
 
     /// <summary>
-    /// A port that is free stays; a taken one moves to the next free number above it. Changed is
-    /// false when every port is free already or a taken one found no free number.
+    /// A port that is free stays; a taken one moves to the next free number above it that is not
+    /// one of the other two. Changed is false when every port is free already or a taken one found
+    /// no free number.
     /// </summary>
     public static FreePorts ChooseFreePorts()
     {
+        static bool Free(int port) => port <= 65535 && !PortListening(port) && CanBind(port);
         var current = Ports.ToList();
-        var chosen = new List<int>();
-        foreach (int port in current)
+        var chosen = current.Select(port => Free(port) ? port : 0).ToList();
+        for (int i = 0; i < chosen.Count; i++)
         {
-            int next = Enumerable.Range(port, 100)
-                .FirstOrDefault(p => p <= 65535 && !chosen.Contains(p) && !PortListening(p) && CanBind(p));
-            if (next == 0) return new FreePorts { Grpc = current[0], Http = current[1], Auth = current[2] };
-            chosen.Add(next);
+            if (chosen[i] != 0) continue;
+            chosen[i] = Enumerable.Range(current[i], 100).FirstOrDefault(p => !chosen.Contains(p) && Free(p));
+            if (chosen[i] == 0) return new FreePorts { Grpc = current[0], Http = current[1], Auth = current[2] };
         }
         return new FreePorts { Changed = !chosen.SequenceEqual(current), Grpc = chosen[0], Http = chosen[1], Auth = chosen[2] };
     }
