@@ -52,8 +52,8 @@ public static class BuildWorkdir
     /// <para>
     /// Fixed so a build can be cleaned up after the process that made it has
     /// gone, and per installation: two copies of the program on one machine
-    /// must not share a work tree. The tag is not the record of which
-    /// display options a staged tree was built with (<see cref="ClientBuild"/>
+    /// must not share a work tree. The tag is not the record of what a
+    /// staged tree was built for (<see cref="ClientBuild"/>
     /// is for that): it only keeps two installations apart, so any change of it
     /// costs at most one re-copy of the work tree.
     /// </para>
