@@ -38,6 +38,12 @@ def fail(message, code=1):
     sys.exit(code)
 
 
+def uninstall(state, package):
+    if state["packages"].pop(package, None) is None:
+        fail("Failure [DELETE_FAILED_INTERNAL_ERROR]")
+    print("Success")
+
+
 def manager(state, args):
     if args[:3] != ["control", "-v", "0"] or len(args) != 4 or args[3] not in ("launch", "shutdown"):
         fail("unknown command: " + " ".join(args))
@@ -85,9 +91,7 @@ def shell(state, words):
             if all(f in name for f in filters):
                 print("package:" + name)
     elif words[:2] == ["pm", "uninstall"]:
-        if state["packages"].pop(words[-1], None) is None:
-            fail("Failure [DELETE_FAILED_INTERNAL_ERROR]")
-        print("Success")
+        uninstall(state, words[-1])
     elif words[:1] == ["su"]:
         fail("/system/bin/sh: su: not found", 127)
     elif words[:1] == ["monkey"]:
@@ -120,9 +124,7 @@ def adb(state, args):
     if command == "install":
         install(state, rest)
     elif command == "uninstall":
-        if state["packages"].pop(rest[-1], None) is None:
-            fail("Failure [DELETE_FAILED_INTERNAL_ERROR]")
-        print("Success")
+        uninstall(state, rest[-1])
     elif command == "shell":
         # adb joins the words with spaces and the device's shell splits them again.
         shell(state, shlex.split(" ".join(rest)))

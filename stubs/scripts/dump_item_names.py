@@ -20,9 +20,10 @@ with open(args.input, encoding="utf-8") as f:
 def column(table, index):
     return {str(row[0]): row[index] for row in master.get(table, [])}
 
-catalog = {kind: column(kind, 1) for kind in ("material", "consumable", "important", "character", "weapon", "costume", "parts")}
+KINDS = ("material", "consumable", "important", "character", "weapon", "costume", "parts")
+catalog = {kind: column(kind, 1) for kind in KINDS}
 catalog.update(costumeCharacter=column("costume", 2), weaponSkillSlots=column("weapon", 2),
                weaponAbilitySlots=column("weapon", 3), partsMain=column("parts", 2), partsGroup=column("parts", 3))
 with open(args.output, "w", encoding="utf-8") as f:
     json.dump(catalog, f, ensure_ascii=False)
-print(f"item names: {sum(len(catalog[kind]) for kind in ('material', 'consumable', 'important', 'character', 'weapon', 'costume', 'parts'))}")
+print(f"item names: {sum(len(catalog[kind]) for kind in KINDS)}")

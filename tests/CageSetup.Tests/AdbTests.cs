@@ -11,16 +11,10 @@ namespace CageSetup.Tests;
 /// Step 4's install pipeline and the game launch against the stand-in device (stubs/emulator),
 /// placed as the root's tools/platform-tools/adb.exe and as a MuMu folder's nx_main/MuMuManager.exe.
 /// </summary>
-public sealed class AdbTests : IDisposable
+public sealed class AdbTests : ReportingTests, IDisposable
 {
     private const string Game = "com.square_enix.android_googleplay.nierspww";
     private readonly CancellationToken _ct = CancellationToken.None;
-    private readonly List<string> _log = new();
-
-    private void Report(double _, string message)
-    {
-        lock (_log) _log.Add(message);
-    }
 
     public void Dispose() => Environment.SetEnvironmentVariable("CAGE_DEVICE_DIR", null);
 

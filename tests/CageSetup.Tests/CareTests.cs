@@ -3,11 +3,8 @@ using Xunit;
 
 namespace CageSetup.Tests;
 
-public class CareTests
+public class CareTests : ReportingTests
 {
-    private readonly List<string> _lines = new();
-    private void Report(double percent, string message) => _lines.Add(message);
-
     [Fact]
     public async Task TheDoctorMakesItsSafeRepairs_AndSendsTheMissingDownloadsToStep3()
     {

@@ -8,15 +8,8 @@ namespace CageSetup.Tests;
 
 /// <summary>Downloads, unpacks and tool runs, called as GameInstall, Toolchain and SaveData call
 /// them, against a file server on 127.0.0.1.</summary>
-public class DownloaderTests
+public class DownloaderTests : ReportingTests
 {
-    private readonly List<string> _lines = new();
-
-    private void Report(double percent, string message)
-    {
-        lock (_lines) _lines.Add(message);
-    }
-
     [Fact]
     public async Task SmallFile_IsVerifiedAndMovedIntoPlace_ResumedByRange_AndNeverLeftWrong()
     {
@@ -52,8 +45,8 @@ public class DownloaderTests
         await Downloader.SendDownloadAsync(server.Url + ".missing", wrong, "Server binaries", 0, "", "", 1, Report, default);
         Assert.False(File.Exists(wrong));
         Assert.False(File.Exists(wrong + ".part"));
-        Assert.Contains(_lines, line => line.Contains("discarded"));
-        Assert.Contains(_lines, line => line.Contains("404"));
+        Assert.Contains(Lines, line => line.Contains("discarded"));
+        Assert.Contains(Lines, line => line.Contains("404"));
     }
 
     [Fact]
@@ -117,7 +110,7 @@ public class DownloaderTests
             new[] { "-X", "utf8", script, "in é.bin" }, "Patching the master data", Report, 60, default));
         Assert.Contains("exit code 3", failed.Message);
         Assert.Contains("bad header", failed.Message);
-        Assert.Contains("reading in é.bin", _lines);
+        Assert.Contains("reading in é.bin", Lines);
 
         var clock = Stopwatch.StartNew();
         await Assert.ThrowsAsync<TimeoutException>(() => Downloader.InvokeToolAsync("python3",

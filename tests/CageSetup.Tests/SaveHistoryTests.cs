@@ -35,11 +35,8 @@ internal static class SmallSave
     }
 }
 
-public class SaveHistoryTests
+public class SaveHistoryTests : ReportingTests
 {
-    private readonly List<string> _lines = new();
-    private void Report(double percent, string message) => _lines.Add(message);
-
     [Fact]
     public async Task Version_IsListedWithItsPlayer_AndARestoreBringsItBackAfterKeepingTheChangedSave()
     {

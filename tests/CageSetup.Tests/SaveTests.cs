@@ -4,11 +4,8 @@ using Xunit;
 
 namespace CageSetup.Tests;
 
-public class SaveTests
+public class SaveTests : ReportingTests
 {
-    private readonly List<string> _lines = new();
-    private void Report(double percent, string message) => _lines.Add(message);
-
     [Fact]
     public async Task ABackupFileRestoresThePlayer_AndTheReplacedSaveIsListedAndRestoredAsAServerBackup()
     {

@@ -10,15 +10,8 @@ namespace CageSetup.Tests;
 /// The local game server's start, detection and stop, with the stand-in server (stubs/server)
 /// placed as the server folder's wizard.exe, and the status rules from a given socket-owner table.
 /// </summary>
-public sealed class ServerRunTests
+public sealed class ServerRunTests : ReportingTests
 {
-    private readonly List<string> _log = new();
-
-    private void Report(double _, string message)
-    {
-        lock (_log) _log.Add(message);
-    }
-
     [Fact]
     public async Task SessionStartsTheServerDetectsItAsOursAndStopsIt()
     {
@@ -57,13 +50,13 @@ public sealed class ServerRunTests
         {
             // The stand-in cannot bind gRPC and exits; its last lines reach the report.
             Assert.False(await ServerRun.EnsureRunningAsync(serverDir, Report, CancellationToken.None));
-            Assert.Contains(_log, line => line.Contains("exited during start-up"));
-            Assert.Contains(_log, line => line.Contains("Address already in use"));
+            Assert.Contains(Lines, line => line.Contains("exited during start-up"));
+            Assert.Contains(Lines, line => line.Contains("Address already in use"));
 
             // Stop leaves the foreign listener alone and says the port still listens.
             Assert.False(await StopAsync(serverDir, Report, CancellationToken.None));
             Assert.True(PortListening(ports[0]));
-            Assert.Contains(_log, line => line.Contains("still listening") && line.Contains(ports[0].ToString()));
+            Assert.Contains(Lines, line => line.Contains("still listening") && line.Contains(ports[0].ToString()));
 
             var owner = new PortOwner { Port = ports[0], ProcessId = Environment.ProcessId, Name = "testhost" };
             Assert.False(IsThisGameServer(owner, serverDir));

@@ -8,15 +8,8 @@ namespace CageSetup.Tests;
 /// What the window does at start and at close: the first screen (and --plan) follow
 /// GameInstall.MissingPart, and closing stops the server before it turns to the emulator.
 /// </summary>
-public sealed class StartUpTests
+public sealed class StartUpTests : ReportingTests
 {
-    private readonly List<string> _log = new();
-
-    private void Report(double _, string message)
-    {
-        lock (_log) _log.Add(message);
-    }
-
     [Fact]
     public async Task TheFirstScreenIsTheDashboard_OnlyOnceEveryGameFileIsInPlace()
     {
@@ -67,7 +60,7 @@ public sealed class StartUpTests
             // No MuMu Player here: either none is found (nothing to stop) or the registry cannot
             // be read on this system (a failed stop); the emulator's turn comes all the same and
             // decides the result.
-            string emulator = Assert.Single(_log, line => line.StartsWith("Emulator: the stop failed") || line.Contains("MuMu Player folder"));
+            string emulator = Assert.Single(Lines, line => line.StartsWith("Emulator: the stop failed") || line.Contains("MuMu Player folder"));
             Assert.Equal(!emulator.StartsWith("Emulator: the stop failed"), stopped);
         }
         finally { await ServerRun.StopAsync(GameFiles.ServerDir, (_, _) => { }, CancellationToken.None); }

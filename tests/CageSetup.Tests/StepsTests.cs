@@ -11,15 +11,8 @@ namespace CageSetup.Tests;
 /// The wizard's steps 1, 2 and 5 and the dashboard, through the Core calls their pages make. Step 4
 /// and step 6 (AdbTests) and the server's start and stop (ServerRunTests) are tested there.
 /// </summary>
-public sealed class StepsTests
+public sealed class StepsTests : ReportingTests
 {
-    private readonly List<string> _log = new();
-
-    private void Report(double _, string message)
-    {
-        lock (_log) _log.Add(message);
-    }
-
     [Fact]
     public void Step1ChecksTheFolderChosenWithChooseFolder()
     {
@@ -68,7 +61,7 @@ public sealed class StepsTests
         // A failed download is reported, not thrown, and leaves no installer: the page stops there.
         await Downloader.SendDownloadAsync($"http://127.0.0.1:{TempRoot.FreePorts(1)[0]}/win", state.InstallerPath,
             "MuMu Player installer", 0, "", "", 1, Report, CancellationToken.None);
-        Assert.Contains(_log, line => line.Contains("not downloaded"));
+        Assert.Contains(Lines, line => line.Contains("not downloaded"));
         Assert.False(Emulator.Detect(GameFiles.BaseDir).InstallerPresent);
 
         byte[] data = new byte[4096];
@@ -124,8 +117,7 @@ public sealed class StepsTests
         // A program whose executable lies in the server folder, started outside this program.
         TempRoot.CopyExecutable("/bin/sleep", GameFiles.ServerExe);
         // Ports nothing else holds, so the stop's final check sees only what this test leaves.
-        var ports = TempRoot.FreePorts(3);
-        Assert.True(ServerRun.SetPorts(ports[0], ports[1], ports[2]));
+        TempRoot.UseFreePorts();
         using var outside = Process.Start(GameFiles.ServerExe, "60");
         using var foreign = Process.Start("/bin/sleep", "60");
         try
@@ -159,8 +151,7 @@ public sealed class StepsTests
     public async Task DashboardServerTileReadsTheCurrentPortsAndRunGameWaitsForTheFiles()
     {
         using var root = new TempRoot();
-        var ports = TempRoot.FreePorts(3);
-        Assert.True(ServerRun.SetPorts(ports[0], ports[1], ports[2]));
+        TempRoot.UseFreePorts();
         var grpc = new TcpListener(IPAddress.Loopback, ServerRun.GrpcPort);
         var cdn = new TcpListener(IPAddress.Loopback, ServerRun.HttpPort);
         grpc.Start();

@@ -92,3 +92,15 @@ public sealed class TempRoot : IDisposable
         try { Directory.Delete(Dir, true); } catch { }
     }
 }
+
+/// <summary>A test class whose calls report into one list of lines, which a test may read.</summary>
+public abstract class ReportingTests
+{
+    protected readonly List<string> Lines = new();
+
+    /// <summary>Collects a reported line; the program may report from any thread.</summary>
+    protected void Report(double percent, string message)
+    {
+        lock (Lines) Lines.Add(message);
+    }
+}

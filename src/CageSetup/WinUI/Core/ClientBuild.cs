@@ -25,6 +25,7 @@ public static class ClientBuild
     private const string KeyPassword = "cagesetup";
 
     private static string ApkDir => Path.Combine(GameFiles.Root, "apk");
+    private static string ClientTarget => Path.Combine(ApkDir, "out", ClientName);
     private static string RecordPath => Path.Combine(GameFiles.Root, "state", "client.json");
 
     /// <summary>What a build or an adoption was made for, and the file it belongs to (name and length, so no hashing on every check).</summary>
@@ -64,7 +65,7 @@ public static class ClientBuild
     {
         try
         {
-            var target = Path.Combine(ApkDir, "out", ClientName);
+            var target = ClientTarget;
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             // A client already dropped in apk\out is adopted where it lies.
             if (!string.Equals(Path.GetFullPath(path), Path.GetFullPath(target), StringComparison.OrdinalIgnoreCase))
@@ -165,7 +166,7 @@ public static class ClientBuild
             await Downloader.InvokeToolAsync(java, new[] { "-jar", signer, "sign", "--ks", key, "--ks-key-alias", KeyAlias,
                 "--ks-pass", "pass:" + KeyPassword, "--key-pass", "pass:" + KeyPassword, "--out", signed, aligned }, "Client: signing the APK", report, 600, ct);
 
-            var target = Path.Combine(ApkDir, "out", ClientName);
+            var target = ClientTarget;
             BuildWorkdir.PlaceFile(signed, target);
             WriteRecord(Current(target));
             report(-1, "Patched APK ready: " + target);
@@ -210,8 +211,6 @@ public static class ClientBuild
     private static void WriteRecord(Record record)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(RecordPath)!);
-        var temporary = RecordPath + ".tmp";
-        File.WriteAllText(temporary, JsonSerializer.Serialize(record, new JsonSerializerOptions { WriteIndented = true }));
-        File.Move(temporary, RecordPath, overwrite: true);
+        GameInstall.WriteAtomic(RecordPath, JsonSerializer.Serialize(record, new JsonSerializerOptions { WriteIndented = true }));
     }
 }

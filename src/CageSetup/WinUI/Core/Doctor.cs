@@ -27,7 +27,7 @@ public sealed record DoctorFinding(
     string Title,
     string Detail,
     DoctorSeverity Severity,
-    string Action,
+    string? Action,
     string? Advice = null,
     int? RepairStep = null);
 

@@ -181,44 +181,41 @@ public static class Downloader
         CancellationToken ct)
     {
         report(-1, $"{label}: {Path.GetFileName(archive)}");
-        await Task.Run(() =>
+        long done = 0;
+        using var stop = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        Task monitor = Task.CompletedTask;
+        try
         {
-            try
+            await Task.Run(() =>
             {
                 using var sevenZip = SevenZipArchive.Open(archive, new ReaderOptions());
-                long total = sevenZip.TotalUncompressSize;
+                monitor = SegmentedDownload.MonitorAsync(report, label, () => Interlocked.Read(ref done), sevenZip.TotalUncompressSize, stop.Token);
                 using IReader reader = sevenZip.ExtractAllEntries();
                 var options = new ExtractionOptions { ExtractFullPath = true, Overwrite = true };
-                var meter = new SpeedMeter();
-                meter.Reset(0);
-                long done = 0;
-                long reported = Environment.TickCount64;
                 // SharpCompress writes only into a folder that exists
                 Directory.CreateDirectory(destination);
                 while (reader.MoveToNextEntry())
                 {
                     ct.ThrowIfCancellationRequested();
                     reader.WriteEntryToDirectory(destination, options);
-                    done += reader.Entry.Size;
-                    // a line about every half second, however many small files go by
-                    if (Environment.TickCount64 - reported >= 500)
-                    {
-                        reported = Environment.TickCount64;
-                        meter.Add(done);
-                        report(total > 0 ? done * 100.0 / total : -1, ProgressText(label, done, total, meter.Speed));
-                    }
+                    Interlocked.Add(ref done, reader.Entry.Size);
                 }
-                report(100, $"{label}: {FormatSize(done)} extracted");
-            }
-            catch (OperationCanceledException)
-            {
-                throw;
-            }
-            catch (Exception exception)
-            {
-                throw new IOException($"{label}: {Path.GetFileName(archive)} could not be extracted ({Failure.Describe(exception)})", exception);
-            }
-        }, ct);
+            }, ct);
+        }
+        catch (OperationCanceledException)
+        {
+            throw;
+        }
+        catch (Exception exception)
+        {
+            throw new IOException($"{label}: {Path.GetFileName(archive)} could not be extracted ({Failure.Describe(exception)})", exception);
+        }
+        finally
+        {
+            stop.Cancel();
+            await monitor;
+        }
+        report(100, $"{label}: {FormatSize(done)} extracted");
     }
 
     /// <summary>

@@ -44,8 +44,7 @@ public static class GameFiles
                                             && line.TrimStart()[4..].TrimStart().StartsWith('='));
         if (match >= 0) lines[match] = "root=" + root;
         else lines.Add("root=" + root);
-        File.WriteAllLines(SettingsFile + ".tmp", lines);
-        File.Move(SettingsFile + ".tmp", SettingsFile, true);
+        GameInstall.WriteAtomic(SettingsFile, string.Concat(lines.Select(line => line + Environment.NewLine)));
         ProfileRuntime.SetDataRoot(root);
     }
 

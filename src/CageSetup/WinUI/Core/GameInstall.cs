@@ -339,7 +339,7 @@ public static class GameInstall
 
     /// <summary>Writes through a sibling file and a single replacing move, never truncating the target.
     /// A crash in the middle of the write leaves the prior complete record in place.</summary>
-    private static void WriteAtomic(string path, string contents)
+    internal static void WriteAtomic(string path, string contents)
     {
         string sibling = path + ".tmp";
         File.WriteAllText(sibling, contents);

@@ -98,8 +98,7 @@ public sealed class InstallProfile
     public void Save(string path)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
-        File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(this, Json));
-        File.Move(path + ".tmp", path, true);
+        GameInstall.WriteAtomic(path, JsonSerializer.Serialize(this, Json));
     }
 }
 

@@ -265,7 +265,7 @@ public static class ServerRun
         }
         if (snap.Status == ServerStatus.Conflict)
         {
-            report(-1, "Server: cannot start - " + string.Join("; ", snap.Conflicts.Select(c => c.Describe())));
+            report(-1, "Server: cannot start - " + snap.Describe());
             return false;
         }
         if (!File.Exists(Path.Combine(serverDir, ExeName)))
