@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using CageSetup.WinUI.Core;
 using Xunit;
@@ -73,6 +74,36 @@ public class DownloaderTests : ReportingTests
         Assert.Equal(data, File.ReadAllBytes(archive));
         Assert.True(server.Served - served <= data.Length - 4 * 1024 * 1024, "the chunks already there were fetched again");
         Assert.Equal(new[] { archive }, Directory.GetFiles(Path.GetDirectoryName(archive)!));
+    }
+
+    [Fact]
+    public async Task ArchiveMetadataThatNeverAnswers_OnlySkipsTheMirrors()
+    {
+        using var root = new TempRoot();
+        // A proxy that takes every connection and never answers: the range probes and the
+        // metadata request each run into their own deadline, and the caller cancelled nothing.
+        var proxy = new TcpListener(IPAddress.Loopback, 0);
+        proxy.Start();
+        var held = new List<TcpClient>();
+        _ = Task.Run(async () =>
+        {
+            try { while (true) { var client = await proxy.AcceptTcpClientAsync(); lock (held) held.Add(client); } }
+            catch { }
+        });
+        IWebProxy previous = HttpClient.DefaultProxy;
+        HttpClient.DefaultProxy = new WebProxy($"http://127.0.0.1:{((IPEndPoint)proxy.LocalEndpoint).Port}");
+        try
+        {
+            string part = Path.Combine(root.Dir, "downloads", "resource_dump_android.7z.part");
+            Assert.False(await SegmentedDownload.TryDownloadAsync("https://archive.org/download/item/dump.7z", part, "Game assets",
+                64L << 20, Report, default, SegmentedDownload.DefaultChunkSize, TimeSpan.FromSeconds(1)));
+        }
+        finally
+        {
+            HttpClient.DefaultProxy = previous;
+            proxy.Stop();
+            lock (held) held.ForEach(client => client.Dispose());
+        }
     }
 
     [Fact]

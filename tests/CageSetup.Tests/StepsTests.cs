@@ -86,6 +86,20 @@ public sealed class StepsTests : ReportingTests
         Assert.Equal(data, File.ReadAllBytes(state.InstallerPath));
         // The installer runs elevated, so a file without the publisher's signature never starts.
         Assert.False(Emulator.IsSignedBy(state.InstallerPath, "Netease"));
+
+        // The watch waits on a MuMu installer, not on the system's own module installer.
+        string system = Path.Combine(root.Dir, "TrustedInstaller"), offline = Path.Combine(root.Dir, "MuMuNG-offline-setup");
+        TempRoot.CopyExecutable("/bin/sleep", system);
+        TempRoot.CopyExecutable("/bin/sleep", offline);
+        using var module = Process.Start(system, "60");
+        try
+        {
+            Assert.False(Emulator.InstallerRunning());
+            using var mumu = Process.Start(offline, "60");
+            try { Assert.True(Emulator.InstallerRunning()); }
+            finally { mumu.Kill(); }
+        }
+        finally { module.Kill(); }
     }
 
     [Fact]

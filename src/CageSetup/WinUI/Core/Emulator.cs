@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
@@ -213,13 +214,16 @@ public static class Emulator
 	}
 
 	/// <summary>
-	///  Whether the file carries an Authenticode signature naming this publisher, checked on the
-	///  certificate rather than on the file name.
+	///  Whether the file carries an intact Authenticode signature naming this publisher, checked on
+	///  the file's contents and the certificate rather than on the file name.
 	/// </summary>
 	public static bool IsSignedBy(string path, string publisher)
 	{
 		try
 		{
+			// Reading the certificate alone does not check the signature, so a file changed after
+			// signing is refused here first.
+			if (!SignatureIntact(path)) return false;
 			using X509Certificate x509 = X509Certificate.CreateFromSignedFile(path);
 			using var certificate = new X509Certificate2(x509);
 			// The subject is matched by substring, so any subject containing the publisher text
@@ -242,20 +246,70 @@ public static class Emulator
 	}
 
 	/// <summary>
+	///  Whether WinVerifyTrust finds the file's embedded signature valid, so its signed hash still
+	///  matches the contents; no prompt is shown and, as in IsSignedBy, revocation is not checked.
+	/// </summary>
+	private static bool SignatureIntact(string path)
+	{
+		var file = new WinTrustFileInfo { Size = Marshal.SizeOf<WinTrustFileInfo>(), FilePath = path };
+		System.IntPtr fileInfo = Marshal.AllocHGlobal(file.Size);
+		try
+		{
+			Marshal.StructureToPtr(file, fileInfo, false);
+			// WTD_UI_NONE, WTD_CHOICE_FILE and WTD_REVOCATION_CHECK_NONE.
+			var data = new WinTrustData { Size = Marshal.SizeOf<WinTrustData>(), UiChoice = 2, UnionChoice = 1, File = fileInfo, ProvFlags = 0x10 };
+			var verifyV2 = new System.Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+			return WinVerifyTrust(System.IntPtr.Zero, ref verifyV2, ref data) == 0;
+		}
+		finally
+		{
+			Marshal.DestroyStructure<WinTrustFileInfo>(fileInfo);
+			Marshal.FreeHGlobal(fileInfo);
+		}
+	}
+
+	[StructLayout(LayoutKind.Sequential)]
+	private struct WinTrustFileInfo
+	{
+		public int Size;
+		[MarshalAs(UnmanagedType.LPWStr)] public string FilePath;
+		public System.IntPtr File;
+		public System.IntPtr KnownSubject;
+	}
+
+	[StructLayout(LayoutKind.Sequential)]
+	private struct WinTrustData
+	{
+		public int Size;
+		public System.IntPtr PolicyCallbackData, SipClientData;
+		public int UiChoice, RevocationChecks, UnionChoice;
+		public System.IntPtr File;
+		public int StateAction;
+		public System.IntPtr StateData, UrlReference;
+		public int ProvFlags, UiContext;
+		public System.IntPtr SignatureSettings;
+	}
+
+	[DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+	private static extern int WinVerifyTrust(System.IntPtr window, ref System.Guid action, ref WinTrustData data);
+
+	/// <summary>
 	///  Whether a MuMu install or offline step is still running. Detection cannot carry on from
 	///  under it, and a second one must not race it.
 	/// </summary>
 	public static bool InstallerRunning()
 	{
-		// Any process whose name contains "installer" or "offline-setup" counts, whoever's it is;
-		// access failures on one process skip only that process.
+		// A MuMu process whose name contains "installer" or "offline-setup" counts, so the
+		// system's own TrustedInstaller does not; access failures on one process skip only that
+		// process.
 		foreach (System.Diagnostics.Process process in System.Diagnostics.Process.GetProcesses())
 		{
 			try
 			{
 				string name = process.ProcessName;
-				if (name.Contains("installer", System.StringComparison.OrdinalIgnoreCase)
-					|| name.Contains("offline-setup", System.StringComparison.OrdinalIgnoreCase))
+				if (name.StartsWith("MuMu", System.StringComparison.OrdinalIgnoreCase)
+					&& (name.Contains("installer", System.StringComparison.OrdinalIgnoreCase)
+					|| name.Contains("offline-setup", System.StringComparison.OrdinalIgnoreCase)))
 				{
 					return true;
 				}

@@ -284,20 +284,26 @@ public static class GameInstall
             report(-1, "Server binaries: using the archive already downloaded from " + url);
         else
         {
+            DateTime before = File.GetLastWriteTimeUtc(zip);
             await Downloader.SendDownloadAsync(url, zip, "Server binaries", pinned ? ServerZipBytes : 0, "",
                 pinned ? ServerZipSha256 : "", 6, report, ct);
+            // A download that succeeded has just moved a new file over the stale archive.
+            stale &= File.GetLastWriteTimeUtc(zip) == before;
             // A stale archive is removed only when no partial download remains, because a .part
             // file means the old archive was not replaced and the next press may still resume into
-            // it, and only when the file there is still not the one asked for: a download that
-            // succeeded has just replaced it.
-            if (stale && !File.Exists(zip + ".part") && !CanReuseServerZip(url, pinned ? ServerReleaseUrl : null, record, zip)) TryDeleteFile(zip);
+            // it.
+            if (stale && !File.Exists(zip + ".part")) TryDeleteFile(zip);
         }
         // Ledger what the archive on disk is: a file left there by a release that no longer resolves
-        // can still be extracted, but the next press reads whichever URL is asked for here as current.
+        // can still be extracted under the URL asked for here, while a stale archive kept beside a
+        // partial download keeps the ledger of its own release.
         if (File.Exists(zip))
         {
-            string sha256 = HashHelper.Sha256(zip);
-            WriteAtomic(record, url + Environment.NewLine + new FileInfo(zip).Length + Environment.NewLine + sha256 + Environment.NewLine);
+            if (!stale)
+            {
+                string sha256 = HashHelper.Sha256(zip);
+                WriteAtomic(record, url + Environment.NewLine + new FileInfo(zip).Length + Environment.NewLine + sha256 + Environment.NewLine);
+            }
         }
         else TryDeleteFile(record);
     }

@@ -138,8 +138,10 @@ public static class Options
                 File.WriteAllLines(temporary, lines);
                 File.Move(temporary, FilePath, overwrite: true);
             }
-            catch
+            catch (Exception exception)
             {
+                // The setting is not saved; the log says so instead of dropping the error.
+                AgentLog.Write(GameFiles.BaseDir, $"Options: {key} was not saved to {FilePath} ({Failure.Describe(exception)})");
             }
         }
     }

@@ -37,9 +37,10 @@ public sealed class ApplyReport
         if (Outcomes.Count == 0)
             return Status == ApplyStatus.Cancelled ? "Cancelled before the first action." : "Nothing to do.";
 
-        // The count includes the failed action's outcome, so a failure at the second action reads
-        // "2 actions completed".
-        var completed = Outcomes.Count == 1 ? "1 action completed" : $"{Outcomes.Count} actions completed";
+        // Only the actions that succeeded count, so a failure at the second action reads "1 action
+        // completed".
+        var done = Outcomes.Count(outcome => outcome.Success);
+        var completed = done == 1 ? "1 action completed" : $"{done} actions completed";
 
         return Status switch
         {

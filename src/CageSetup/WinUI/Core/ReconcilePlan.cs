@@ -343,6 +343,10 @@ public sealed class ReconcilePlan
                 items.Add(new Artifact(ArtifactId.Package, ArtifactStatus.Unknown, "checked on a reachable instance"));
             }
         }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
+        }
         catch (Exception error)
         {
             var detail = Failure.Describe(error);

@@ -494,11 +494,13 @@ internal static class SegmentedDownload
                     // copies cannot mix.
                     if (probe != null && probe.TotalBytes == totalBytes) sources.Add(candidate);
                 }
-                catch (OperationCanceledException) { throw; }
+                // Only the caller's cancel stops the download; a probe's own deadline skips the mirror.
+                catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
                 catch { }
             }
         }
-        catch (OperationCanceledException) { throw; }
+        // Only the caller's cancel stops the download; the metadata's own deadline skips the mirrors.
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch { }
     }
 

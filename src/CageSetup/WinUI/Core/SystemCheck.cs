@@ -111,8 +111,9 @@ public static class SystemCheck
         try
         {
             using (var searcher = new ManagementObjectSearcher("SELECT VirtualizationFirmwareEnabled, SecondLevelAddressTranslationExtensions FROM Win32_Processor"))
+            using (var processors = searcher.Get())
             {
-                foreach (ManagementObject processor in searcher.Get())
+                foreach (ManagementObject processor in processors)
                 {
                     object enabled = processor["VirtualizationFirmwareEnabled"];
                     object slat = processor["SecondLevelAddressTranslationExtensions"];
@@ -120,8 +121,9 @@ public static class SystemCheck
                     {
                         firmwareVirtualization = Convert.ToBoolean(enabled);
                     }
-                    // SLAT support counts as enabled even when the firmware flag reads false.
-                    if (slat != null && Convert.ToBoolean(slat))
+                    // SLAT support is only what the processor can do, so it stands in for the firmware
+                    // flag only when that flag is not reported; a flag that reads false stays false.
+                    if (enabled == null && slat != null && Convert.ToBoolean(slat))
                     {
                         firmwareVirtualization = true;
                     }
@@ -149,9 +151,10 @@ public static class SystemCheck
             try
             {
                 using (var searcher = new ManagementObjectSearcher("SELECT Name FROM Win32_SystemDriver WHERE Name='MuMuNxSup'"))
+                using (var drivers = searcher.Get())
                 {
                     // An installed MuMuNxSup driver is taken as proof that virtualization works.
-                    if (searcher.Get().Count > 0)
+                    if (drivers.Count > 0)
                     {
                         firmwareVirtualization = true;
                     }
@@ -164,8 +167,9 @@ public static class SystemCheck
                 {
                     // Failing that, an aehd service is taken the same way.
                     using (var searcher = new ManagementObjectSearcher("SELECT Name FROM Win32_Service WHERE Name='aehd'"))
+                    using (var services = searcher.Get())
                     {
-                        if (searcher.Get().Count > 0)
+                        if (services.Count > 0)
                         {
                             firmwareVirtualization = true;
                         }
@@ -193,8 +197,9 @@ public static class SystemCheck
         try
         {
             using (var searcher = new ManagementObjectSearcher("SELECT HypervisorPresent FROM Win32_ComputerSystem"))
+            using (var computers = searcher.Get())
             {
-                foreach (ManagementObject computer in searcher.Get())
+                foreach (ManagementObject computer in computers)
                 {
                     object running = computer["HypervisorPresent"];
                     // A missing value yields null (unknown), not false.
@@ -246,8 +251,9 @@ public static class SystemCheck
         {
             // The name is spliced into the WQL text, so callers pass fixed feature names only.
             using (var searcher = new ManagementObjectSearcher("SELECT InstallState FROM Win32_OptionalFeature WHERE Name='" + name + "'"))
+            using (var features = searcher.Get())
             {
-                foreach (ManagementObject feature in searcher.Get())
+                foreach (ManagementObject feature in features)
                 {
                     object state = feature["InstallState"];
                     // No matching feature, or any failure, reads as not enabled.
@@ -267,8 +273,9 @@ public static class SystemCheck
             using (var searcher = new ManagementObjectSearcher(
                 new ManagementScope(@"\\.\root\Microsoft\Windows\DeviceGuard"),
                 new ObjectQuery("SELECT VirtualizationBasedSecurityStatus, SecurityServicesRunning FROM Win32_DeviceGuard")))
+            using (var guards = searcher.Get())
             {
-                foreach (ManagementObject guard in searcher.Get())
+                foreach (ManagementObject guard in guards)
                 {
                     object status = guard["VirtualizationBasedSecurityStatus"];
                     // A status of 2 means VBS is running.
