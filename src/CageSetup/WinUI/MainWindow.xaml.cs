@@ -924,7 +924,7 @@ public partial class MainWindow : Window
         RefreshCompletedThrough();
         StepStrip.Completed = _mode == ShellMode.Dashboard
             ? StepStrip.Count
-            : _completedThrough;
+            : Math.Min(_step, _completedThrough);
         UpdateCardTexts();
         UpdateAction();
     }
@@ -949,11 +949,12 @@ public partial class MainWindow : Window
         bool step5Busy = _step == 4 && (StepsFrame.Content as Step5Page)?.IsBusy == true;
         bool step6Busy = _step == 5 && (StepsFrame.Content as Step6Page)?.IsBusy == true;
         bool otherBusy = step2Busy || step3Busy || step4Busy || step5Busy || step6Busy;
-        // Recomputed on every button refresh so the strip follows page progress.
+        // Recomputed on every button refresh so the strip follows page progress, never marking the
+        // current step or later ones as done, as NavigateStep does.
         RefreshCompletedThrough();
         StepStrip.Completed = _mode == ShellMode.Dashboard
             ? StepStrip.Count
-            : _completedThrough;
+            : Math.Min(_step, _completedThrough);
         BackChip.IsEnabled = !otherBusy;
 
         if (_mode == ShellMode.Welcome)
@@ -2293,7 +2294,8 @@ public partial class MainWindow : Window
             using var process = Process.Start(psi);
             // Only an exit within 8 seconds with a non-zero code counts as refusal; a
             // still-running installer means success and the app exits for it.
-            if (process is not null && process.WaitForExit(8000) && process.ExitCode != 0)
+            // The wait runs off the UI thread, so the window and the progress dialog keep drawing.
+            if (process is not null && await Task.Run(() => process.WaitForExit(8000)) && process.ExitCode != 0)
             {
                 // The installer could not write: say so and keep the app running.
                 wait.Hide();

@@ -324,10 +324,11 @@ public sealed class SaveFileManager {
                 return;
             }
             _status.Text = "Restoring…";
-            var result = await Task.Run(() => SaveHistory.RestoreAsync(save, save.HasAuth, Report, CancellationToken.None));
-            // Discarded before the close check so the inspected copy is released even when the
-            // window is already gone.
-            SaveData.Discard(save);
+            SaveData.RestoreResult result;
+            // Discarded whether the restore ends or throws, and before the close check, so the
+            // inspected copy is released even when the window is already gone.
+            try { result = await Task.Run(() => SaveHistory.RestoreAsync(save, save.HasAuth, Report, CancellationToken.None)); }
+            finally { SaveData.Discard(save); }
             // The restore itself has finished; only the report is skipped because the window is
             // closed.
             if (_closed) {
@@ -375,8 +376,9 @@ public sealed class SaveFileManager {
             }
             _status.Text = "Restoring…";
             // The account database is replaced only when the inspected file contains one.
-            var result = await Task.Run(() => SaveHistory.RestoreAsync(save, save.HasAuth, Report, CancellationToken.None));
-            SaveData.Discard(save);
+            SaveData.RestoreResult result;
+            try { result = await Task.Run(() => SaveHistory.RestoreAsync(save, save.HasAuth, Report, CancellationToken.None)); }
+            finally { SaveData.Discard(save); }
             if (_closed) {
                 return;
             }
@@ -433,6 +435,10 @@ public sealed class SaveFileManager {
 
     /// <summary>Ask a yes or no inside this window. Returns false when the window goes away in the meantime.</summary>
     async Task<bool> AskAsync(string title, string detail, string yes, string no) {
+        // A window closed before the question is asked has already answered every question "no".
+        if (_closed) {
+            return false;
+        }
         // A fresh source per question, with asynchronous continuations so the button's Click
         // handler returns before the waiting restore resumes.
         var answer = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);

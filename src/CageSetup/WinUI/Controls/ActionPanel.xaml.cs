@@ -136,9 +136,9 @@ public partial class ActionPanel : UserControl
         var run = _run;
         DispatcherQueue.TryEnqueue(() =>
         {
-            // Drops updates captured under an older run number, so a late report cannot reopen the
-            // bar or overwrite text after SetBusy(false).
-            if (run != _run)
+            // Drops updates captured under an older run number or made while idle, so a late report
+            // cannot reopen the bar or overwrite text after SetBusy(false).
+            if (run != _run || !IsBusy)
                 return;
             if (percent >= 0)
             {

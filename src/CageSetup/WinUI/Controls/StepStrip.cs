@@ -103,6 +103,8 @@ public partial class StepStrip : UserControl
                     To = target,
                     Duration = new Duration(TimeSpan.FromMilliseconds(240)),
                     EasingFunction = new CircleEase { EasingMode = EasingMode.EaseOut },
+                    // Height is laid out, so WinUI runs this animation only when it is allowed to.
+                    EnableDependentAnimation = true,
                 };
                 Storyboard.SetTarget(animation, segment);
                 Storyboard.SetTargetProperty(animation, "Height");

@@ -209,7 +209,7 @@ public sealed partial class DashboardPage : Page, IActivatablePage
         ApplyLocal(EmuStatus, EmuOwner, EmuSerial, emulator);
 
         // The agent is not probed here; its tile says so and stamps the time of this read.
-        AgentStatus.Text = "Measured directly";
+        AgentStatus.Text = "Not probed: the tiles are measured directly";
         AgentStatus.Foreground = Theme.B("CageMutedBrush");
         // The time is local wall-clock time at the moment the session is applied, not when the
         // logs were read.

@@ -48,8 +48,10 @@ namespace CageSetup.WinUI.Pages
             {
                 if (_gate.IsBusy) return;
                 // A manual refresh is skipped while an install runs, so the install keeps control
-                // of the rows until its own forced refresh in the finally block.
-                await RefreshStateAsync(report: true);
+                // of the rows until its own forced refresh in the finally block. A detection that
+                // throws is logged, as this handler has no caller to take it.
+                try { await RefreshStateAsync(report: true); }
+                catch (Exception ex) { MainWindow.LogToWindow?.Invoke("Game client: refresh failed - " + Failure.Describe(ex)); }
             };
 
             BuildRows();
@@ -369,7 +371,7 @@ namespace CageSetup.WinUI.Pages
                     string player = SaveData.Current().Player;
                     report(-1, "The client is installed, but its identity file was not found. Launch the game once, then claim the account:");
                     // With no known player name, a placeholder is printed for the user to fill in.
-                    report(-1, "server\\bin\\claim-account.exe -name \"" + (player ?? "<name>") + "\" -db server\\db\\game.db");
+                    report(-1, "server\\bin\\claim-account.exe -name \"" + (string.IsNullOrEmpty(player) ? "<name>" : player) + "\" -db server\\db\\game.db");
                     reinstall = Adb.ReinstallOutcome.Done;
                 }
                 // Orphaned is checked before the generic failure, so the user is told the data is

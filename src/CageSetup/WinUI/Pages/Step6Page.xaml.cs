@@ -64,7 +64,8 @@ public partial class Step6Page : Page, IActivatablePage
         Actions.SecondaryRequested += async () =>
         {
             if (_gate.IsBusy) return;
-            await RefreshStateAsync(report: true);
+            try { await RefreshStateAsync(report: true); }
+            catch (Exception ex) { MainWindow.LogToWindow?.Invoke($"Launch: refresh failed - {Failure.Describe(ex)}"); }
         };
         BuildRows();
         _ = RefreshStateAsync();
@@ -137,7 +138,7 @@ public partial class Step6Page : Page, IActivatablePage
             state.EmuRunning ? CheckStatus.Ok : state.Adb == null ? CheckStatus.Missing : CheckStatus.Unknown);
         ApplyRow(_rows[2], state.EmuRunning ? (state.Game ? "Installed" : "Not detected") : "Unknown",
             state.EmuRunning ? (state.Game ? "com.square_enix.android_googleplay.nierspww" : "install it in step 4 first") : "checked on a reachable instance",
-            !state.EmuRunning ? CheckStatus.Missing : (state.Game ? CheckStatus.Ok : CheckStatus.Unknown));
+            !state.EmuRunning ? CheckStatus.Unknown : (state.Game ? CheckStatus.Ok : CheckStatus.Missing));
         ApplyRow(_rows[3], state.FilesReady ? "Ready" : "Incomplete",
             state.FilesReady ? "server, master data, client and assets" : "open step 3 to download or repair them",
             state.FilesReady ? CheckStatus.Ok : CheckStatus.Unknown);
