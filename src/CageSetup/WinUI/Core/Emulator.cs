@@ -315,6 +315,7 @@ public static class Emulator
 				}
 			}
 			catch { /* one process down is not the answer */ }
+			finally { process.Dispose(); }
 		}
 
 		return false;

@@ -239,10 +239,11 @@ public static class GameInstall
             await Downloader.ExtractZipAsync(zip, temp, report);
             report(-1, "Extracting the server binaries... placing into server\\");
             // An archive holding one top-level folder has that folder's contents placed; with no
-            // folder, the files at the temp root are placed instead.
-            string? src = Directory.GetDirectories(temp).FirstOrDefault();
-            // Directories are looked for first, so an archive holding both a folder and loose root
-            // files places only that folder.
+            // folder, or with the executable itself at the root, the files at the temp root are
+            // placed instead.
+            string? src = File.Exists(Path.Combine(temp, Path.GetFileName(GameFiles.ServerExe))) ? null : Directory.GetDirectories(temp).FirstOrDefault();
+            // Short of the executable at the root, directories are looked for first, so an archive
+            // holding both a folder and loose root files places only that folder.
             if (src == null) src = temp;   // binaries at the root of the archive
             Directory.CreateDirectory(GameFiles.WorkServerDir);
             foreach (string entry in Directory.EnumerateFileSystemEntries(src!))

@@ -465,10 +465,10 @@ internal static class SegmentedDownload
 
             var segments = uri.AbsolutePath.Trim('/').Split('/');
             // The path expected is /download/identifier/.../file. The identifier is the second
-            // segment, and the file name is the last.
+            // segment, and the file is the path after it, subfolders included.
             if (segments.Length < 3 || !segments[0].Equals("download", StringComparison.OrdinalIgnoreCase)) return;
             string identifier = Uri.UnescapeDataString(segments[1]);
-            string file = Uri.UnescapeDataString(segments[^1]);
+            string[] file = segments[2..].Select(Uri.UnescapeDataString).ToArray();
 
             using var guard = CancellationTokenSource.CreateLinkedTokenSource(ct);
             guard.CancelAfter(TimeSpan.FromSeconds(15));
@@ -485,8 +485,8 @@ internal static class SegmentedDownload
                 if (!root.TryGetProperty(name, out var storage)) continue;
                 string? host = storage.ValueKind == JsonValueKind.String ? storage.GetString() : null;
                 if (string.IsNullOrEmpty(host)) continue;
-                // The file name is escaped again because it was unescaped from the path above.
-                var candidate = new Uri($"https://{host}{directory.TrimEnd('/')}/{Uri.EscapeDataString(file)}");
+                // Each part of the file's path is escaped again because it was unescaped from the path above.
+                var candidate = new Uri($"https://{host}{directory.TrimEnd('/')}/{string.Join('/', file.Select(Uri.EscapeDataString))}");
                 try
                 {
                     var probe = await ProbeAsync(client, candidate.ToString(), ct, TimeSpan.FromSeconds(20));
