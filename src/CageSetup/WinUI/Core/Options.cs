@@ -141,7 +141,7 @@ public static class Options
             catch (Exception exception)
             {
                 // The setting is not saved; the log says so instead of dropping the error.
-                AgentLog.Write(GameFiles.BaseDir, $"Options: {key} was not saved to {FilePath} ({Failure.Describe(exception)})");
+                AgentLog.Write(GameFiles.Root, $"Options: {key} was not saved to {FilePath} ({Failure.Describe(exception)})");
             }
         }
     }
