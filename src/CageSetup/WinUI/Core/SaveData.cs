@@ -781,9 +781,9 @@ public static class SaveData
             catch { when = DateTime.MinValue; }
             // The stamp is taken from the first "20" in the name. When it does not parse as 15
             // characters of yyyyMMddTHHmmss, the file's write time is kept instead.
-            var stamp = name.IndexOf("20", StringComparison.Ordinal);
-            if (stamp >= 0 && name.Length >= stamp + 15
-                && DateTime.TryParseExact(name.Substring(stamp, 15), "yyyyMMdd'T'HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var parsed))
+            var stampStart = name.IndexOf("20", StringComparison.Ordinal);
+            if (stampStart >= 0 && name.Length >= stampStart + 15
+                && DateTime.TryParseExact(name.Substring(stampStart, 15), "yyyyMMdd'T'HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var parsed))
                 when = parsed.ToLocalTime();
             backups.Add(new LocalBackup { Path = path, When = when, Bytes = new FileInfo(path).Length });
         }

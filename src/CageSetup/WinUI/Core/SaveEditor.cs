@@ -398,10 +398,9 @@ public static class SaveEditor
         // under the 5000 ms busy timeout. It cannot fail halfway through the edits because another
         // connection holds the file. Disposing it without Commit rolls back every statement,
         // including rows added by AddItems.
-        var transaction = connection.BeginTransaction(deferred: false);
-        try
+        using (var transaction = connection.BeginTransaction(deferred: false))
         {
-            long Run(string sql, params (string Name, object Value)[] values)
+            int Run(string sql, params (string Name, object Value)[] values)
             {
                 // Every command on this connection must carry the open transaction.
                 // Microsoft.Data.Sqlite refuses to run a command on a connection with a pending
@@ -421,10 +420,10 @@ public static class SaveEditor
                 // HasGemRow picks update or insert. Without a row, the side the plan leaves null
                 // falls back to the snapshot's default of 0, so the insert writes 0 for it.
                 if (current.HasGemRow)
-                    result.Rows += (int)Run("UPDATE user_gem SET paid_gem = $p, free_gem = $f WHERE user_id = $u",
+                    result.Rows += Run("UPDATE user_gem SET paid_gem = $p, free_gem = $f WHERE user_id = $u",
                         ("$p", paid), ("$f", free), ("$u", userId));
                 else
-                    result.Rows += (int)Run("INSERT INTO user_gem (user_id, paid_gem, free_gem) VALUES ($u, $p, $f)",
+                    result.Rows += Run("INSERT INTO user_gem (user_id, paid_gem, free_gem) VALUES ($u, $p, $f)",
                         ("$u", userId), ("$p", paid), ("$f", free));
                 result.Applied.Add(FormattableString.Invariant($"Gems: {paid:N0} paid, {free:N0} free"));
             }
@@ -436,7 +435,7 @@ public static class SaveEditor
                 var stamina = plan.StaminaMilli ?? current.StaminaMilli;
                 // When the save has no status row, this update changes nothing and Verify then
                 // reports the row missing, so the whole change rolls back.
-                result.Rows += (int)Run(
+                result.Rows += Run(
                     "UPDATE user_status SET level = $l, exp = $e, stamina_milli_value = $s WHERE user_id = $u",
                     ("$l", level), ("$e", exp), ("$s", stamina), ("$u", userId));
                 result.Applied.Add(FormattableString.Invariant($"Player: level {level}, experience {exp:N0}, stamina {stamina / 1000.0:0.###}"));
@@ -449,55 +448,51 @@ public static class SaveEditor
                 var name = plan.PlayerName.Trim();
                 // The rename time is stored in Unix milliseconds.
                 var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-                result.Rows += (int)Run(
+                result.Rows += Run(
                     "UPDATE user_profile SET name = $n, name_update_datetime = $t WHERE user_id = $u",
                     ("$n", name), ("$t", now), ("$u", userId));
                 result.Applied.Add("Player name: " + name);
             }
 
-            if (plan.MaterialTopUp is { } materials)
+            if (plan.MaterialTopUp is { } materialAmount)
             {
-                result.Rows += (int)Run(
+                result.Rows += Run(
                     "UPDATE user_materials SET count = $n WHERE user_id = $u AND count < $n",
-                    ("$n", materials), ("$u", userId));
-                result.Applied.Add("Materials: every owned stack raised to " + materials.ToString("N0", CultureInfo.InvariantCulture));
+                    ("$n", materialAmount), ("$u", userId));
+                result.Applied.Add("Materials: every owned stack raised to " + materialAmount.ToString("N0", CultureInfo.InvariantCulture));
             }
 
-            if (plan.ConsumableTopUp is { } consumables)
+            if (plan.ConsumableTopUp is { } consumableAmount)
             {
-                result.Rows += (int)Run(
+                result.Rows += Run(
                     "UPDATE user_consumable_items SET count = $n WHERE user_id = $u AND count < $n",
-                    ("$n", consumables), ("$u", userId));
-                result.Applied.Add("Consumables: every owned stack raised to " + consumables.ToString("N0", CultureInfo.InvariantCulture));
+                    ("$n", consumableAmount), ("$u", userId));
+                result.Applied.Add("Consumables: every owned stack raised to " + consumableAmount.ToString("N0", CultureInfo.InvariantCulture));
             }
 
-            if (plan.AllLevels is { } all)
+            if (plan.AllLevels is { } targetLevel)
             {
-                result.Rows += (int)Run(
+                result.Rows += Run(
                     "UPDATE user_characters SET level = $n, exp = 0 WHERE user_id = $u AND level < $n",
-                    ("$n", all), ("$u", userId));
-                result.Rows += (int)Run(
+                    ("$n", targetLevel), ("$u", userId));
+                result.Rows += Run(
                     "UPDATE user_weapons SET level = $n, exp = 0 WHERE user_id = $u AND level < $n",
-                    ("$n", all), ("$u", userId));
-                result.Rows += (int)Run(
+                    ("$n", targetLevel), ("$u", userId));
+                result.Rows += Run(
                     "UPDATE user_costumes SET level = $n, exp = 0 WHERE user_id = $u AND level < $n",
-                    ("$n", all), ("$u", userId));
-                result.Applied.Add("Levels: every owned character, weapon and costume raised to " + all);
+                    ("$n", targetLevel), ("$u", userId));
+                result.Applied.Add("Levels: every owned character, weapon and costume raised to " + targetLevel);
             }
 
             if (plan.AddItems is { IsEmpty: false } add)
                 AddItems(connection, transaction, userId, add, result);
 
             // Verify runs inside the open transaction and throws on any mismatch. The commit below
-            // is then skipped and the finally block rolls back the whole change, so the save is
-            // either fully edited or left as it was.
+            // is then skipped and disposing the transaction rolls back the whole change, so the
+            // save is either fully edited or left as it was.
             Verify(connection, transaction, plan, userId);
             transaction.Commit();
             return result;
-        }
-        finally
-        {
-            transaction?.Dispose();
         }
     }
 
@@ -587,16 +582,16 @@ public static class SaveEditor
             if (!ownedCostumes.Add(costumeId)) continue;
             // The new UUID ties the costume row to its active skill row below; both must use the
             // same value.
-            var unique = Guid.NewGuid().ToString();
+            var uuid = Guid.NewGuid().ToString();
             changed += InsertRow(connection, transaction,
                 "INSERT INTO user_costumes (user_id, user_costume_uuid, costume_id, limit_break_count, level, exp, "
                 + "headup_display_view_id, acquisition_datetime, awaken_count, latest_version, "
                 + "costume_lottery_effect_unlocked_slot_count) VALUES ($u, $w, $i, 0, 1, 0, 1, $t, 0, 0, 0)",
-                ("$u", userId), ("$w", unique), ("$i", costumeId), ("$t", now));
+                ("$u", userId), ("$w", uuid), ("$i", costumeId), ("$t", now));
             changed += InsertRow(connection, transaction,
                 "INSERT INTO user_costume_active_skills (user_id, user_costume_uuid, level, acquisition_datetime, "
                 + "latest_version) VALUES ($u, $w, 1, $t, 0)",
-                ("$u", userId), ("$w", unique), ("$t", now));
+                ("$u", userId), ("$w", uuid), ("$t", now));
             var character = catalog.CostumeCharacter(costumeId);
             // The character is added only when the catalog maps the costume to one and the save
             // lacks it. Adding it to ownedCharacters also stops two costumes of the same character
@@ -622,12 +617,12 @@ public static class SaveEditor
         foreach (var weaponId in weaponIds)
         {
             if (!ownedWeapons.Add(weaponId)) continue;
-            var unique = Guid.NewGuid().ToString();
+            var uuid = Guid.NewGuid().ToString();
             changed += InsertRow(connection, transaction,
                 "INSERT INTO user_weapons (user_id, user_weapon_uuid, weapon_id, level, exp, limit_break_count, "
                 + "is_protected, acquisition_datetime, latest_version) "
                 + "VALUES ($u, $w, $i, 1, 0, 0, 0, $t, 0)",
-                ("$u", userId), ("$w", unique), ("$i", weaponId), ("$t", now));
+                ("$u", userId), ("$w", uuid), ("$i", weaponId), ("$t", now));
             // Weapon notes are keyed without the UUID. INSERT OR IGNORE leaves an existing note as
             // it is, which adds 0 to changed.
             changed += InsertRow(connection, transaction,
@@ -640,12 +635,12 @@ public static class SaveEditor
                 changed += InsertRow(connection, transaction,
                     "INSERT INTO user_weapon_skills (user_id, user_weapon_uuid, slot_number, level) "
                     + "VALUES ($u, $w, $s, 1)",
-                    ("$u", userId), ("$w", unique), ("$s", slot));
+                    ("$u", userId), ("$w", uuid), ("$s", slot));
             foreach (var slot in catalog.WeaponAbilitySlots(weaponId))
                 changed += InsertRow(connection, transaction,
                     "INSERT INTO user_weapon_abilities (user_id, user_weapon_uuid, slot_number, level) "
                     + "VALUES ($u, $w, $s, 1)",
-                    ("$u", userId), ("$w", unique), ("$s", slot));
+                    ("$u", userId), ("$w", uuid), ("$s", slot));
             granted++;
         }
         result.Rows += changed;
@@ -662,12 +657,12 @@ public static class SaveEditor
         foreach (var partsId in partsIds)
         {
             if (!ownedParts.Add(partsId)) continue;
-            var unique = Guid.NewGuid().ToString();
+            var uuid = Guid.NewGuid().ToString();
             changed += InsertRow(connection, transaction,
                 "INSERT INTO user_parts (user_id, user_parts_uuid, parts_id, level, parts_status_main_id, "
                 + "is_protected, acquisition_datetime, latest_version) "
                 + "VALUES ($u, $p, $i, 1, $m, 0, $t, 0)",
-                ("$u", userId), ("$p", unique), ("$i", partsId),
+                ("$u", userId), ("$p", uuid), ("$i", partsId),
                 ("$m", catalog.PartsMain(partsId) ?? 0), ("$t", now));
             if (catalog.PartsGroup(partsId) is { } group)
                 changed += InsertRow(connection, transaction,
@@ -782,13 +777,13 @@ public static class SaveEditor
         }
         // This counts every owned stack still below the amount, matching the top-up's own count <
         // $n filter.
-        if (plan.MaterialTopUp is { } materials && Below(connection, transaction, "user_materials", "count", userId, materials) > 0)
+        if (plan.MaterialTopUp is { } materialAmount && Below(connection, transaction, "user_materials", "count", userId, materialAmount) > 0)
             throw new Exception("Some material stacks are still below the requested amount.");
-        if (plan.ConsumableTopUp is { } consumables && Below(connection, transaction, "user_consumable_items", "count", userId, consumables) > 0)
+        if (plan.ConsumableTopUp is { } consumableAmount && Below(connection, transaction, "user_consumable_items", "count", userId, consumableAmount) > 0)
             throw new Exception("Some consumable stacks are still below the requested amount.");
-        if (plan.AllLevels is { } all)
+        if (plan.AllLevels is { } targetLevel)
             foreach (var table in new[] { "user_characters", "user_weapons", "user_costumes" })
-                if (Below(connection, transaction, table, "level", userId, all) > 0)
+                if (Below(connection, transaction, table, "level", userId, targetLevel) > 0)
                     throw new Exception("Some rows in " + table + " are still below the requested level.");
 
         if (plan.AddItems is { IsEmpty: false } add)
