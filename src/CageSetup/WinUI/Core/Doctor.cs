@@ -60,7 +60,7 @@ public sealed class DoctorReport
     /// </summary>
     public int? RepairStep => Findings
         .Where(f => f.Severity == DoctorSeverity.Attention && f.RepairStep.HasValue)
-        .Select(f => (int?)f.RepairStep)
+        .Select(f => f.RepairStep)
         .FirstOrDefault();
 
     /// <summary>Whether the member can open Fix from the result (there is something to repair).</summary>
@@ -218,7 +218,7 @@ public static class Doctor
 
         if (!state.ProfileReady)
         {
-            string which = state.ProfileMissing == null
+            string detail = state.ProfileMissing == null
                 ? "The server profile is incomplete."
                 : "The server profile is missing " + state.ProfileMissing + ".";
             // Rebuilding the profile while the server runs could change files it has open, so the
@@ -226,14 +226,14 @@ public static class Doctor
             if (state.ServerRunning)
             {
                 findings.Add(new DoctorFinding("server-profile", "Server profile",
-                    which + " The server is running.",
+                    detail + " The server is running.",
                     DoctorSeverity.Attention, null,
                     "Stop the server from step 5, then run the doctor again."));
             }
             else
             {
                 findings.Add(new DoctorFinding("server-profile", "Server profile",
-                    which, DoctorSeverity.Fixed, RebuildProfileId));
+                    detail, DoctorSeverity.Fixed, RebuildProfileId));
             }
         }
 

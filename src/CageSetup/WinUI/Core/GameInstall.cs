@@ -13,10 +13,10 @@ public static class GameInstall
 {
     private const string MasterDataOriginalSha1 = "9b7b1a077e557a5b7d3c63f0ef62a2d39fd1d899";
     internal const string ServerReleaseUrl = "https://github.com/example-dev/lunar-tear/releases/download/v1.0.2/lunar-tear-server-v1.0.2-windows-amd64.zip";
-    private const long ServerZipBytes = 33872763L;
+    internal const long ServerZipBytes = 33872763L;
     private const string ServerZipSha256 = "d8f6330a8f3a8788a89ba8ecfc01a5ff40ab566a9c46d9ff6fd0929503dd5f0a";
     private const string MasterUrl = "https://archive.org/download/20240404193219.bin/20240404193219.bin.e";
-    private const long MasterBytes = 7801104L;
+    internal const long MasterBytes = 7801104L;
     private const string AssetsUrl = "https://archive.org/download/nier_reincarnation_assets/resource_dump_android.7z";
     internal const long AssetsBytes = 14928186871L;
     private const string AssetsSha1 = "49ad027ee838811ecf37dacfbdac1b3e7711253e";
@@ -246,7 +246,7 @@ public static class GameInstall
             // holding both a folder and loose root files places only that folder.
             if (src == null) src = temp;   // binaries at the root of the archive
             Directory.CreateDirectory(GameFiles.WorkServerDir);
-            foreach (string entry in Directory.EnumerateFileSystemEntries(src!))
+            foreach (string entry in Directory.EnumerateFileSystemEntries(src))
             {
                 string dest = Path.Combine(GameFiles.WorkServerDir, Path.GetFileName(entry));
                 if (Directory.Exists(entry)) CopyTree(entry, dest);

@@ -94,7 +94,7 @@ public sealed class ReconcilePlan
         var actions = new List<ReconcileAction>();
 
         var emulator = actual.Get(ArtifactId.Emulator);
-        var engine = emulator.Status == ArtifactStatus.Complete;
+        var emulatorInstalled = emulator.Status == ArtifactStatus.Complete;
         var running = actual.IsComplete(ArtifactId.EmulatorProcess);
 
         // A port conflict is reported before anything else so it heads the list; a conflicting
@@ -107,7 +107,7 @@ public sealed class ReconcilePlan
 
         // Without the emulator folder the engine status is moot, so only one emulator action is
         // ever added, and both share step 2.
-        if (!engine)
+        if (!emulatorInstalled)
         {
             actions.Add(new ReconcileAction("install-emulator", 2, ReconcileKind.InstallEmulator,
                 "Install MuMu Player", "The emulator is " + Describe(emulator) + ".", 0, true));
@@ -124,7 +124,7 @@ public sealed class ReconcilePlan
             // are approximations.
             actions.Add(new ReconcileAction("download-server", 3, ReconcileKind.Download,
                 "Download the server binaries", "The server files are " + Describe(actual.Get(ArtifactId.ServerFiles)) + ".",
-                33872763L, true));
+                GameInstall.ServerZipBytes, true));
         }
 
         var master = actual.Get(ArtifactId.MasterData);
@@ -139,7 +139,7 @@ public sealed class ReconcilePlan
         {
             actions.Add(new ReconcileAction("download-master", 3, ReconcileKind.Download,
                 "Download the master data", "The master data is " + Describe(master) + ".",
-                7801104L, true));
+                GameInstall.MasterBytes, true));
         }
 
         var assets = actual.Get(ArtifactId.GameAssets);
@@ -153,7 +153,7 @@ public sealed class ReconcilePlan
                 ReconcileKind.Download,
                 assets.Status == ArtifactStatus.Partial ? "Resume the game assets" : "Download the game assets",
                 "The game assets are " + Describe(assets) + ".",
-                14928186871L,
+                GameInstall.AssetsBytes,
                 true
             ));
         }
@@ -178,7 +178,7 @@ public sealed class ReconcilePlan
 
         // An emulator that is installed but whose engine is incomplete still gets a start action
         // here, because only the emulator folder gates this.
-        if (engine && !running)
+        if (emulatorInstalled && !running)
         {
             actions.Add(new ReconcileAction("start-emulator", 6, ReconcileKind.StartEmulator,
                 "Start the MuMu instance", "The emulator is " + Describe(actual.Get(ArtifactId.EmulatorProcess)) + ".", 0, false));

@@ -178,7 +178,7 @@ internal static class SegmentedDownload
                     if (map.IsDone(index)) continue;
 
                     long length = map.LengthOf(index);
-                    long start = (long)index * map.ChunkSize;
+                    long start = index * map.ChunkSize;
                     long end = start + length - 1;
                     // The timer starts before a source is picked, so the measured speed includes
                     // any wait for a slot.

@@ -13,8 +13,8 @@ namespace CageSetup.WinUI.Core;
 /// </summary>
 public static class ServerRun
 {
-    // gRPC and CDN are the ports step 6 names; the code names no auth port, so the next free
-    // number after the CDN port is the default.
+    // gRPC and CDN are the ports step 6 names; the auth port defaults to the next number after
+    // the CDN port.
     private const int DefaultGrpc = 8003, DefaultHttp = 8080, DefaultAuth = 8081;
     // The address the emulator reaches the host PC at; SaveData.IsLocalServer counts it as local.
     private const string DefaultIp = "10.0.2.2";
@@ -67,7 +67,7 @@ public static class ServerRun
         InvalidateStatus();
     }
 
-    private static int OrDefault(int? port, int fallback) => port is > 0 and <= 65535 ? port.Value : fallback;
+    private static int OrDefault(int? port, int fallback) => port is > 0 and <= IPEndPoint.MaxPort ? port.Value : fallback;
 
     /// <summary>
     /// Saves the ports in the profile and uses them from now on. They are taken only after the
@@ -90,7 +90,7 @@ public static class ServerRun
     /// </summary>
     public static FreePorts ChooseFreePorts()
     {
-        static bool Free(int port) => port <= 65535 && !PortListening(port) && CanBind(port);
+        static bool Free(int port) => port <= IPEndPoint.MaxPort && !PortListening(port) && CanBind(port);
         var current = Ports.ToList();
         var chosen = current.Select(port => Free(port) ? port : 0).ToList();
         for (int i = 0; i < chosen.Count; i++)

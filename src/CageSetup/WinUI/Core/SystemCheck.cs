@@ -39,14 +39,14 @@ public static class SystemCheck
         int build = Environment.OSVersion.Version.Build;
         try
         {
-            const string key = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
-            using (RegistryKey k = Registry.LocalMachine.OpenSubKey(key))
+            const string subKeyPath = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion";
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(subKeyPath))
             {
-                if (k != null)
+                if (key != null)
                 {
-                    object product = k.GetValue("ProductName");
-                    object display = k.GetValue("DisplayVersion");
-                    object cur = k.GetValue("CurrentBuild");
+                    object product = key.GetValue("ProductName");
+                    object display = key.GetValue("DisplayVersion");
+                    object currentBuild = key.GetValue("CurrentBuild");
                     if (product != null)
                     {
                         name = product.ToString();
@@ -56,7 +56,7 @@ public static class SystemCheck
                         release = display.ToString();
                     }
                     // A parseable CurrentBuild replaces the OSVersion build.
-                    if (cur != null && int.TryParse(cur.ToString(), out int b))
+                    if (currentBuild != null && int.TryParse(currentBuild.ToString(), out int b))
                     {
                         build = b;
                     }
@@ -298,8 +298,7 @@ public static class SystemCheck
 
     private static CheckResult CheckHypervisor()
     {
-        HypervisorKind kind = Hypervisor();
-        switch (kind)
+        switch (Hypervisor())
         {
             case HypervisorKind.HyperV:
                 return new CheckResult("Hypervisor", "Hyper-V", "Turn off Hyper-V and Virtual Machine Platform in Windows features", CheckStatus.Error);

@@ -187,8 +187,8 @@ public static class Updates
     // The checksum file is project-written, so one line carrying the expected file name decides.
     internal static string ParseChecksum(string text, string fileName)
     {
-        string? match = null;
-        var hits = 0;
+        string? otherHash = null;
+        var otherLines = 0;
         // Accepts "hash  name" and "hash *name" lines; CR from CRLF files is removed by Trim.
         foreach (var raw in text.Split('\n'))
         {
@@ -200,10 +200,10 @@ public static class Updates
                 return parts[0];
             // A lone valid line with another name is accepted, but two or more non-matching lines
             // throw.
-            hits++;
-            match = parts[0];
+            otherLines++;
+            otherHash = parts[0];
         }
-        if (hits == 1) return match!;
+        if (otherLines == 1) return otherHash!;
         throw new InvalidDataException("The checksum file does not list " + fileName + ".");
     }
 
