@@ -31,7 +31,7 @@ public class MendsTests
         Assert.True(SetupState.MarkDone(2));
         string scratch = root.Put(Path.Combine("state", "step4.done.tmp"), "half");
 
-        SetupState.Clear();
+        SetupState.ClearScratchFiles();
 
         Assert.False(File.Exists(scratch));
         Assert.True(SetupState.IsDone(2));

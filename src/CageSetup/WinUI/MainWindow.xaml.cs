@@ -185,7 +185,7 @@ public partial class MainWindow : Window
                 async () =>
                 {
                     SaveData.PruneBackups();
-                    SetupState.Clear();
+                    SetupState.ClearScratchFiles();
                     // The pre-run copy keeps a good save before a later run rewrites it.
                     try
                     {

@@ -91,7 +91,7 @@ public static class SetupState
     /// <summary>
     /// Removes what an interrupted MarkDone leaves behind, its .tmp scratch files; the markers stay.
     /// </summary>
-    public static void Clear()
+    public static void ClearScratchFiles()
     {
         try
         {

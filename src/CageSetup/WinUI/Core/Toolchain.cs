@@ -6,7 +6,7 @@ namespace CageSetup.WinUI.Core;
 
 /// <summary>
 /// Ensures that the local tools needed for patching and rebuilding the Android APK are
-/// available. EN: apktool 3.0.3, the Java JDK 17, the Android build tools (zipalign and
+/// available: apktool 3.0.3, the Java JDK 17, the Android build tools (zipalign and
 /// apksigner), an embedded Python runtime and the lunar-scripts are downloaded automatically
 /// the first time they are needed - nothing has to be installed by the user beforehand.
 /// </summary>
@@ -58,7 +58,7 @@ public static class Toolchain {
     }
 
     /// <summary>
-    /// EN: Makes sure that a Java runtime with keytool is available on this machine;
+    /// Makes sure that a Java runtime with keytool is available on this machine;
     /// otherwise the JDK 17 is downloaded and extracted.
     /// </summary>
     public static async Task<bool> EnsureJdk(Downloader.ReportDelegate report, CancellationToken ct)
@@ -136,7 +136,7 @@ public static class Toolchain {
     }
 
     /// <summary>
-    /// EN: Paths of zipalign and apksigner, or null where a tool is not found.
+    /// Paths of zipalign and apksigner, or null where a tool is not found.
     /// </summary>
     public static (string? ZipAlign, string? ApkSigner) BuildToolsState
         => (FindBuildTool("zipalign.exe"), FindBuildTool("apksigner.jar"));
@@ -163,7 +163,7 @@ public static class Toolchain {
     }
 
     /// <summary>
-    /// EN: Makes sure that lunar-scripts.py works on this machine.
+    /// Makes sure that lunar-scripts.py works on this machine.
     /// </summary>
     public static async Task<string?> EnsurePython(Downloader.ReportDelegate report, CancellationToken ct)
     {
@@ -218,7 +218,7 @@ public static class Toolchain {
     }
 
     /// <summary>
-    /// EN: Looks up the newest Windows wheel on PyPI - instead of a hard-coded version
+    /// Looks up the newest Windows wheel on PyPI - instead of a hard-coded version
     /// the current one is always used (a wheel is a zip archive).
     /// </summary>
     static async Task<string> GetPyPiWheelUrl(string package, CancellationToken ct)
@@ -245,7 +245,7 @@ public static class Toolchain {
     }
 
     /// <summary>
-    /// EN: Runs a short module import test with the given python.exe; it succeeds when
+    /// Runs a short module import test with the given python.exe; it succeeds when
     /// the combined output contains the marker, and gives up after 60 seconds.
     /// </summary>
     static async Task<bool> TestPythonModulesAsync(string python, CancellationToken ct)
@@ -277,7 +277,7 @@ public static class Toolchain {
     }
 
     /// <summary>
-    /// EN: Ensures a script from lunar-scripts exists at the given relative path
+    /// Ensures a script from lunar-scripts exists at the given relative path
     /// (e.g. "SuperSinden/build.bat") and returns its full path.
     /// </summary>
     public static async Task<string> GetLunarScript(string name, Downloader.ReportDelegate report, CancellationToken ct)
