@@ -181,7 +181,7 @@ namespace CageSetup.WinUI
             // to this folder.
             foreach (var p in System.Diagnostics.Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Environment.ProcessPath ?? "TheCageSetup")))
             {
-                bool here_ = false;
+                bool inThisFolder = false;
                 try
                 {
                     if (p.Id != self)
@@ -189,7 +189,7 @@ namespace CageSetup.WinUI
                         // Reading another process's MainModule can throw, for example when access
                         // is denied. That process is counted as unknown and left running.
                         string path = p.MainModule?.FileName;
-                        here_ = path != null && string.Equals(Path.GetDirectoryName(path), here, StringComparison.OrdinalIgnoreCase);
+                        inThisFolder = path != null && string.Equals(Path.GetDirectoryName(path), here, StringComparison.OrdinalIgnoreCase);
                     }
                 }
                 catch (Exception ex)
@@ -197,7 +197,7 @@ namespace CageSetup.WinUI
                     WriteCrash(ex, "QuitRunningInstances");
                     unknown++;
                 }
-                if (here_) waiting.Add(p);
+                if (inThisFolder) waiting.Add(p);
                 else p.Dispose();
             }
             // With nothing to close the quit returns at once, and the report says "stopped" unless

@@ -88,7 +88,7 @@ public partial class MainWindow : Window
     public bool TryDialogGateEnter() => _dialogGate.TryEnter();
 
     /// <summary>Releases the slot claimed by TryDialogGateEnter(), so the next dialog can use the gate.</summary>
-    public void TryDialogGateExit() => _dialogGate.Exit();
+    public void DialogGateExit() => _dialogGate.Exit();
 
     public MainWindow()
     {
@@ -233,13 +233,13 @@ public partial class MainWindow : Window
                     {
                         // MissingPart returns null when nothing is missing, otherwise a sentence
                         // naming the missing part.
-                        string? present = await Task.Run(GameInstall.MissingPart);
+                        string? missing = await Task.Run(GameInstall.MissingPart);
                         // The user may have pressed Get started or started a check during the file
                         // scan; in that case the result is ignored and the screen stays where the
                         // user took it.
                         if (_busy || _mode != ShellMode.Welcome)
                             return;
-                        if (present is null)
+                        if (missing is null)
                         {
                             Log("Start: the game files are in place, opening the dashboard.");
                             // Re-running the wizard from this dashboard starts at step 1.
@@ -247,7 +247,7 @@ public partial class MainWindow : Window
                             NavigateDashboard(animate: true);
                             return;
                         }
-                        Log($"Start: {present}.");
+                        Log($"Start: {missing}.");
                     }
                     catch (Exception ex)
                     {
@@ -328,7 +328,7 @@ public partial class MainWindow : Window
             // WindowLayout.Fit is given the working area and margin so the window fits and centres
             // on the monitor it opened on.
             var (width, height, x, y) = WindowLayout.Fit(
-                (int)Math.Round(1120 * scale), (int)Math.Round(760 * scale),
+                (int)Math.Round(WindowLayout.DefaultWidthDip * scale), (int)Math.Round(WindowLayout.DefaultHeightDip * scale),
                 work.X, work.Y, work.Width, work.Height, margin);
             window.Resize(new SizeInt32(width, height));
             window.Move(new PointInt32(x, y));
@@ -403,9 +403,9 @@ public partial class MainWindow : Window
     {
         try
         {
-            // Theme.B can throw when the resource key is missing; the literal is the fallback
+            // Theme.Brush can throw when the resource key is missing; the literal is the fallback
             // colour.
-            return Theme.B(key).Color;
+            return Theme.Brush(key).Color;
         }
         catch
         {
@@ -934,11 +934,10 @@ public partial class MainWindow : Window
     /// </summary>
     private bool PageIsComplete() =>
         StepsFrame.Content is Step2Page or Step3Page or Step4Page or Step5Page
-            ? (StepsFrame.Content as Step2Page)?.IsComplete == true ||
+            && ((StepsFrame.Content as Step2Page)?.IsComplete == true ||
               (StepsFrame.Content as Step3Page)?.IsComplete == true ||
               (StepsFrame.Content as Step4Page)?.IsComplete == true ||
-              (StepsFrame.Content as Step5Page)?.IsComplete == true
-            : false;
+              (StepsFrame.Content as Step5Page)?.IsComplete == true);
 
     private void UpdateAction()
     {
@@ -1287,7 +1286,7 @@ public partial class MainWindow : Window
         var status = new TextBlock
         {
             FontSize = 12.5,
-            Foreground = Theme.B("CageBodyBrush"),
+            Foreground = Theme.Brush("CageBodyBrush"),
             TextWrapping = TextWrapping.Wrap,
             MaxWidth = 460,
             Text = "The doctor checks the installation and fixes only what it can do safely: the master data patch, the server profile, the server configuration, the installation markers and a first save version. It downloads no game files and never stops the server or the emulator."
@@ -1387,7 +1386,7 @@ public partial class MainWindow : Window
             {
                 Text = "Everything is in order.",
                 FontSize = 13,
-                Foreground = Theme.B("CageOkBrush"),
+                Foreground = Theme.Brush("CageOkBrush"),
                 TextWrapping = TextWrapping.Wrap,
                 MaxWidth = 460
             });
@@ -1401,7 +1400,7 @@ public partial class MainWindow : Window
             {
                 Text = finding.Title,
                 FontSize = 13.5,
-                Foreground = Theme.B(finding.Severity == DoctorSeverity.Attention ? "CageWarnBrush" : "CageOkBrush"),
+                Foreground = Theme.Brush(finding.Severity == DoctorSeverity.Attention ? "CageWarnBrush" : "CageOkBrush"),
                 TextWrapping = TextWrapping.Wrap,
                 MaxWidth = 460
             });
@@ -1409,7 +1408,7 @@ public partial class MainWindow : Window
             {
                 Text = finding.Detail,
                 FontSize = 12,
-                Foreground = Theme.B("CageBodyBrush"),
+                Foreground = Theme.Brush("CageBodyBrush"),
                 TextWrapping = TextWrapping.Wrap,
                 MaxWidth = 460
             });
@@ -1419,7 +1418,7 @@ public partial class MainWindow : Window
                 {
                     Text = finding.Advice,
                     FontSize = 11.5,
-                    Foreground = Theme.B("CageMutedBrush"),
+                    Foreground = Theme.Brush("CageMutedBrush"),
                     TextWrapping = TextWrapping.Wrap,
                     MaxWidth = 460
                 });
@@ -1799,7 +1798,7 @@ public partial class MainWindow : Window
         {
             Text = $"Lunar Tear · The Cage Setup  ·  v{Updates.Describe(CurrentVersion())}  ·  dark theme",
             FontSize = 12.5,
-            Foreground = Theme.B("CageBodyBrush"),
+            Foreground = Theme.Brush("CageBodyBrush"),
             TextWrapping = TextWrapping.Wrap,
             MaxWidth = 340
         });
@@ -1807,7 +1806,7 @@ public partial class MainWindow : Window
         {
             Text = $"Game data folder: {root}",
             FontSize = 12,
-            Foreground = Theme.B("CageMutedBrush"),
+            Foreground = Theme.Brush("CageMutedBrush"),
             TextWrapping = TextWrapping.Wrap,
             MaxWidth = 340
         });
@@ -1844,7 +1843,7 @@ public partial class MainWindow : Window
                 ? "Updates are checked at launch."
                 : $"Version {_updateVersion} is available.",
             FontSize = 12,
-            Foreground = Theme.B("CageMutedBrush"),
+            Foreground = Theme.Brush("CageMutedBrush"),
             TextWrapping = TextWrapping.Wrap,
             MaxWidth = 340,
             Margin = new Thickness(0, 10, 0, 0)
@@ -1913,7 +1912,7 @@ public partial class MainWindow : Window
         {
             Text = "Includes the version, Windows, the file state and the end of cage.log and agent.log. Your personal folders are replaced with %USERPROFILE% and %LOCALAPPDATA%.",
             FontSize = 12,
-            Foreground = Theme.B("CageMutedBrush"),
+            Foreground = Theme.Brush("CageMutedBrush"),
             TextWrapping = TextWrapping.Wrap,
             MaxWidth = 340,
             Margin = new Thickness(0, 10, 0, 0)
@@ -2230,12 +2229,12 @@ public partial class MainWindow : Window
             Minimum = 0,
             Maximum = 100,
             Width = 300,
-            Foreground = Theme.B("CageAccentBrush")
+            Foreground = Theme.Brush("CageAccentBrush")
         };
         var status = new TextBlock
         {
             FontSize = 12,
-            Foreground = Theme.B("CageMutedBrush"),
+            Foreground = Theme.Brush("CageMutedBrush"),
             TextWrapping = TextWrapping.Wrap,
             MaxWidth = 340,
             Text = $"Downloading {release.InstallerName}..."

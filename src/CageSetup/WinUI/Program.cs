@@ -5,14 +5,14 @@ namespace CageSetup.WinUI;
 
 static class Theme
 {
-    public static Microsoft.UI.Xaml.Media.SolidColorBrush B(string key)
+    public static Microsoft.UI.Xaml.Media.SolidColorBrush Brush(string key)
     {
         var resources = Application.Current?.Resources;
         if (resources is not null)
         {
             // The "Dark" theme dictionary wins over plain entries with the same key, so a themed
             // brush shadows a local or merged one.
-            if (FindThemed(resources, key) is Microsoft.UI.Xaml.Media.SolidColorBrush theme) return theme;
+            if (FindThemed(resources, key) is Microsoft.UI.Xaml.Media.SolidColorBrush themedBrush) return themedBrush;
             if (resources.TryGetValue(key, out var local)
                 && local is Microsoft.UI.Xaml.Media.SolidColorBrush localBrush) return localBrush;
             // Only two levels of merged dictionaries are searched here, unlike FindThemed, which
@@ -33,20 +33,20 @@ static class Theme
         return new(Windows.UI.Color.FromArgb(255, 234, 231, 218));
     }
 
-    public static string Key { get; } = "Dark";
+    public static string ThemeDictionaryKey { get; } = "Dark";
 
     public static void StyleDialog(Microsoft.UI.Xaml.Controls.ContentDialog dialog)
     {
         var hasPrimary = !string.IsNullOrEmpty(dialog.PrimaryButtonText);
         // Only fills styles left unset, so styles assigned earlier by the caller are kept.
-        dialog.PrimaryButtonStyle ??= S("CagePrimaryButtonStyle");
-        dialog.SecondaryButtonStyle ??= S("CageSoftButtonStyle");
+        dialog.PrimaryButtonStyle ??= Style("CagePrimaryButtonStyle");
+        dialog.SecondaryButtonStyle ??= Style("CageSoftButtonStyle");
         // With no primary button the close button becomes the main action, so it takes the primary
         // style.
-        dialog.CloseButtonStyle ??= hasPrimary ? S("CageSoftButtonStyle") : S("CagePrimaryButtonStyle");
+        dialog.CloseButtonStyle ??= hasPrimary ? Style("CageSoftButtonStyle") : Style("CagePrimaryButtonStyle");
     }
 
-    static Microsoft.UI.Xaml.Style? S(string key)
+    static Microsoft.UI.Xaml.Style? Style(string key)
     {
         var resources = Application.Current?.Resources;
         if (resources is null) return null;
@@ -61,7 +61,7 @@ static class Theme
     static object? FindThemed(Microsoft.UI.Xaml.ResourceDictionary dictionary, string key)
     {
         // Looks up the fixed "Dark" theme only, whatever theme the system requests.
-        if (dictionary.ThemeDictionaries.TryGetValue(Key, out var themeObject)
+        if (dictionary.ThemeDictionaries.TryGetValue(ThemeDictionaryKey, out var themeObject)
             && themeObject is Microsoft.UI.Xaml.ResourceDictionary themed
             && themed.TryGetValue(key, out var value)) return value;
         foreach (var nested in dictionary.MergedDictionaries)

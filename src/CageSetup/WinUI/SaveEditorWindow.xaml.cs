@@ -54,8 +54,8 @@ public sealed partial class SaveEditorWindow : Window
         try
         {
             var titleBar = this.AppWindow.TitleBar;
-            var foreground = Theme.B("CageTextBrush").Color;
-            var muted = Theme.B("CageMutedBrush").Color;
+            var foreground = Theme.Brush("CageTextBrush").Color;
+            var muted = Theme.Brush("CageMutedBrush").Color;
 
             // Transparent backgrounds let the window content show through the extended title bar.
             titleBar.ButtonBackgroundColor = global::Windows.UI.Color.FromArgb(0, 0, 0, 0);
@@ -496,7 +496,7 @@ public sealed partial class SaveEditorWindow : Window
         UpdateControls();
     }
 
-    private System.Collections.Generic.IEnumerable<StackPanel> Sections()
+    private IEnumerable<StackPanel> Sections()
     {
         yield return MaterialsSection;
         yield return ConsumablesSection;

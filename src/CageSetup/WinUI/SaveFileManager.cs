@@ -38,7 +38,7 @@ public sealed class SaveFileManager {
     readonly StackPanel _content = new() { Spacing = 10 };
     readonly TextBlock _status = new() {
         FontSize = 12,
-        Foreground = Theme.B("CageMutedBrush"),
+        Foreground = Theme.Brush("CageMutedBrush"),
         TextWrapping = TextWrapping.Wrap,
         MaxWidth = 420,
         Text = "The save is the server database on this PC. Nothing is sent anywhere.",
@@ -73,8 +73,7 @@ public sealed class SaveFileManager {
     async Task RunAsync() {
         await BuildAsync();
 
-        var confirmPanel = BuildConfirmPanel();
-        _content.Children.Add(confirmPanel);
+        _content.Children.Add(BuildConfirmPanel());
         _content.Children.Add(_status);
 
         _dialog = new ContentDialog {
@@ -167,7 +166,7 @@ public sealed class SaveFileManager {
             }
             try {
                 _status.Text = "Saving a version…";
-                var result = await Task.Run(() => SaveHistory.CreateAsync("manual", Report, CancellationToken.None));
+                await Task.Run(() => SaveHistory.CreateAsync("manual", Report, CancellationToken.None));
                 // Refreshed so the new version shows up in the restore list right away.
                 FillList();
                 _status.Text = "Version saved.";
@@ -505,7 +504,7 @@ public sealed class SaveFileManager {
         _confirm = panel;
         _confirmText = new TextBlock {
             FontSize = 12,
-            Foreground = Theme.B("CageBodyBrush"),
+            Foreground = Theme.Brush("CageBodyBrush"),
             TextWrapping = TextWrapping.Wrap,
             MaxWidth = 420,
         };
@@ -562,14 +561,14 @@ public sealed class SaveFileManager {
         Text = title,
         FontSize = 13,
         FontWeight = Microsoft.UI.Text.FontWeights.SemiBold,
-        Foreground = Theme.B("CageTextBrush"),
+        Foreground = Theme.Brush("CageTextBrush"),
         Margin = new Thickness(0, 12, 0, 0),
     };
 
     static TextBlock Line(string text) => new() {
         Text = text,
         FontSize = 12,
-        Foreground = Theme.B("CageMutedBrush"),
+        Foreground = Theme.Brush("CageMutedBrush"),
         TextWrapping = TextWrapping.Wrap,
         MaxWidth = 420,
     };

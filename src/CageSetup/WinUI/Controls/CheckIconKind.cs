@@ -1,7 +1,7 @@
 namespace CageSetup.WinUI.Controls;
 
 /// <summary>
-/// Icon choices for check rows; the order carries no meaning in the code shown.
+/// Icon choices for check rows; the order carries no meaning.
 /// </summary>
 public enum CheckIconKind
 {

@@ -93,11 +93,11 @@ public partial class CheckRow : UserControl
     {
         var (soft, strong, label) = _status switch
         {
-            CheckStatus.Ok             => (Theme.B("CageOkSoftBrush"),      Theme.B("CageOkBrush"),      "OK"),
-            CheckStatus.Warn           => (Theme.B("CageWarnSoftBrush"),    Theme.B("CageWarnBrush"),    "CHECK"),
-            CheckStatus.Error          => (Theme.B("CageErrorSoftBrush"),   Theme.B("CageErrorBrush"),   "ERROR"),
-            CheckStatus.NotApplicable  => (Theme.B("CagePendingSoftBrush"), Theme.B("CagePendingBrush"), "N/A"),
-            _                          => (Theme.B("CagePendingSoftBrush"), Theme.B("CagePendingBrush"), "PENDING"),
+            CheckStatus.Ok             => (Theme.Brush("CageOkSoftBrush"),      Theme.Brush("CageOkBrush"),      "OK"),
+            CheckStatus.Warn           => (Theme.Brush("CageWarnSoftBrush"),    Theme.Brush("CageWarnBrush"),    "CHECK"),
+            CheckStatus.Error          => (Theme.Brush("CageErrorSoftBrush"),   Theme.Brush("CageErrorBrush"),   "ERROR"),
+            CheckStatus.NotApplicable  => (Theme.Brush("CagePendingSoftBrush"), Theme.Brush("CagePendingBrush"), "N/A"),
+            _                          => (Theme.Brush("CagePendingSoftBrush"), Theme.Brush("CagePendingBrush"), "PENDING"),
         };
 
         Pill.Background = soft;

@@ -63,7 +63,7 @@ public partial class StepStrip : UserControl
                 CornerRadius = new CornerRadius(2),
                 Height = 4,
                 VerticalAlignment = VerticalAlignment.Center,
-                Background = Theme.B("CageStepIdleBrush"),
+                Background = Theme.Brush("CageStepIdleBrush"),
             };
             // The 8-pixel gap sits on the right of every segment but the last, keeping the strip
             // flush at both ends.
@@ -85,13 +85,13 @@ public partial class StepStrip : UserControl
             bool isDone = i < _completed;
             // The current step wins over done, so a current step already counted as completed
             // still shows the current brush.
-            var color = isCurrent
-                ? Theme.B("CageStepCurrentBrush")
-                : isDone ? Theme.B("CageAccentBrush") : Theme.B("CageStepIdleBrush");
+            var brush = isCurrent
+                ? Theme.Brush("CageStepCurrentBrush")
+                : isDone ? Theme.Brush("CageAccentBrush") : Theme.Brush("CageStepIdleBrush");
             var segment = _segments[i];
             double currentHeight = segment.Height;
             double target = isCurrent ? 7 : 4;
-            if (segment.Background != color) segment.Background = color;
+            if (segment.Background != brush) segment.Background = brush;
             // Skips the storyboard when the height is already within 0.1 of the target, setting it
             // directly instead.
             if (animate && Math.Abs(currentHeight - target) > 0.1)

@@ -210,7 +210,7 @@ public sealed partial class DashboardPage : Page, IActivatablePage
 
         // The agent is not probed here; its tile says so and stamps the time of this read.
         AgentStatus.Text = "Not probed: the tiles are measured directly";
-        AgentStatus.Foreground = Theme.B("CageMutedBrush");
+        AgentStatus.Foreground = Theme.Brush("CageMutedBrush");
         // The time is local wall-clock time at the moment the session is applied, not when the
         // logs were read.
         AgentLastCheck.Text = DateTime.Now.ToString("HH:mm:ss");
@@ -220,7 +220,7 @@ public sealed partial class DashboardPage : Page, IActivatablePage
         TextBlock state, TextBlock owner, TextBlock pid, bool running)
     {
         state.Text = running ? "Running" : "Not started";
-        state.Foreground = Theme.B(running ? "CageOkBrush" : "CageMutedBrush");
+        state.Foreground = Theme.Brush(running ? "CageOkBrush" : "CageMutedBrush");
         owner.Text = running ? "not recorded" : Placeholder;
         // The local probe reports only on or off, so no pid or serial is ever shown from it.
         pid.Text = Placeholder;
@@ -235,7 +235,7 @@ public sealed partial class DashboardPage : Page, IActivatablePage
         if (line == null)
         {
             state.Text = "Unknown";
-            state.Foreground = Theme.B("CageMutedBrush");
+            state.Foreground = Theme.Brush("CageMutedBrush");
             owner.Text = Placeholder;
             pid.Text = Placeholder;
             return;
@@ -247,7 +247,7 @@ public sealed partial class DashboardPage : Page, IActivatablePage
         if (!running)
         {
             state.Text = "Not started";
-            state.Foreground = Theme.B("CageMutedBrush");
+            state.Foreground = Theme.Brush("CageMutedBrush");
             owner.Text = Placeholder;
             pid.Text = Placeholder;
             return;
@@ -256,12 +256,12 @@ public sealed partial class DashboardPage : Page, IActivatablePage
         // Ownership is recorded only when the line carries "(owned". Every other running line
         // reads as not started by this app.
         bool ours = line.Contains("(owned", StringComparison.OrdinalIgnoreCase);
-        string detail = ExtractPid(line);
+        string pidText = ExtractPid(line);
 
         state.Text = "Running";
-        state.Foreground = Theme.B("CageOkBrush");
+        state.Foreground = Theme.Brush("CageOkBrush");
         owner.Text = ours ? "This installation" : "not started by this app";
-        pid.Text = string.IsNullOrEmpty(detail) ? Placeholder : detail;
+        pid.Text = string.IsNullOrEmpty(pidText) ? Placeholder : pidText;
     }
 
     /// <summary>
@@ -315,14 +315,14 @@ public sealed partial class DashboardPage : Page, IActivatablePage
         if (string.IsNullOrWhiteSpace(root))
         {
             GameStatus.Text = Placeholder;
-            GameStatus.Foreground = Theme.B("CageBodyBrush");
+            GameStatus.Foreground = Theme.Brush("CageBodyBrush");
             GameDataRoot.Text = Placeholder;
             ToolTipService.SetToolTip(GameDataRoot, null);
             return;
         }
 
         GameStatus.Text = found ? "Data folder found" : "Data folder not found";
-        GameStatus.Foreground = Theme.B(found ? "CageOkBrush" : "CageWarnBrush");
+        GameStatus.Foreground = Theme.Brush(found ? "CageOkBrush" : "CageWarnBrush");
         GameDataRoot.Text = DisplayFolder(root);
         ToolTipService.SetToolTip(GameDataRoot, root);
     }
@@ -505,7 +505,7 @@ public sealed partial class DashboardPage : Page, IActivatablePage
             var tb = new TextBlock
             {
                 Text = line,
-                Foreground = Theme.B("CageBodyBrush"),
+                Foreground = Theme.Brush("CageBodyBrush"),
                 TextWrapping = TextWrapping.NoWrap,
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 HorizontalAlignment = HorizontalAlignment.Stretch

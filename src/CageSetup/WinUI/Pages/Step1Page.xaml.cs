@@ -91,7 +91,7 @@ public partial class Step1Page : Page
         {
             // Without a shell window the picker gets a zero owner handle.
             var hwnd = App.Shell is null ? IntPtr.Zero : WinRT.Interop.WindowNative.GetWindowHandle(App.Shell);
-            var chosen = CageSetup.WinUI.Core.NativePicker.PickFolder(hwnd, GameFiles.DataRoot, "Choose the game files folder");
+            var chosen = NativePicker.PickFolder(hwnd, GameFiles.DataRoot, "Choose the game files folder");
             if (string.IsNullOrWhiteSpace(chosen))
             {
                 MainWindow.LogToWindow?.Invoke("Folder picker: nothing was chosen.");
@@ -127,7 +127,7 @@ public partial class Step1Page : Page
         }
         catch (Exception ex)
         {
-            MainWindow.LogToWindow?.Invoke("Restart as administrator cancelled: " + CageSetup.WinUI.Core.Failure.Describe(ex));
+            MainWindow.LogToWindow?.Invoke("Restart as administrator cancelled: " + Failure.Describe(ex));
         }
     }
 }

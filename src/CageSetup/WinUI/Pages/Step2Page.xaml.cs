@@ -96,11 +96,9 @@ public partial class Step2Page : Page, IActivatablePage
         try
         {
             await RefreshStateAsync(false);
-            return;
         }
         catch
         {
-            return;
         }
     }
 
@@ -123,14 +121,13 @@ public partial class Step2Page : Page, IActivatablePage
             return;
         _state = state;
 
-        string muMu = state.MuMuDir;
         ApplyRow(_rows[0],
             state.Installed ? "Installed" : "Not installed",
             state.Installed ? "MuMuManager available" : "Install with the button below",
             state.Installed ? CheckStatus.Ok : CheckStatus.Missing);
         ApplyRow(_rows[1],
             state.Installed ? "Found" : "Not found",
-            state.Installed ? muMu : "Use the registry + Program Files discovery",
+            state.Installed ? state.MuMuDir : "Use the registry + Program Files discovery",
             state.Installed ? CheckStatus.Ok : CheckStatus.Missing);
         ApplyRow(_rows[2],
             state.EnginePresent ? "Present" : "Not downloaded",
@@ -183,7 +180,7 @@ public partial class Step2Page : Page, IActivatablePage
             RefreshStateEnabled(false);
             try
             {
-                await InstallPipelineAsync(new CageSetup.WinUI.Core.Downloader.ReportDelegate(Actions.Report), token);
+                await InstallPipelineAsync(Actions.Report, token);
                 // force lets this refresh through even though the gate is still busy, so the rows
                 // show the post-install state.
                 await RefreshStateAsync(false, true);
@@ -198,7 +195,7 @@ public partial class Step2Page : Page, IActivatablePage
                 // An error is not necessarily a failed install; if the installer process still
                 // runs, the user is told to refresh later instead.
                 bool stillInstalling = Emulator.InstallerRunning();
-                MainWindow.LogToWindow?.Invoke("Emulator: installation " + (stillInstalling ? "still running" : "failed") + " - " + CageSetup.WinUI.Core.Failure.Describe(ex));
+                MainWindow.LogToWindow?.Invoke("Emulator: installation " + (stillInstalling ? "still running" : "failed") + " - " + Failure.Describe(ex));
                 try { await RefreshStateAsync(false, true); } catch { }
                 Actions.Activity = stillInstalling
                     ? "Installer still running - press Refresh state when it finishes."
@@ -220,7 +217,7 @@ public partial class Step2Page : Page, IActivatablePage
         Actions.SecondaryButtonEnabled = enabled;
     }
 
-    async Task InstallPipelineAsync(CageSetup.WinUI.Core.Downloader.ReportDelegate report, CancellationToken ct)
+    async Task InstallPipelineAsync(Downloader.ReportDelegate report, CancellationToken ct)
     {
         string baseDir = GameFiles.BaseDir;
 
@@ -236,8 +233,8 @@ public partial class Step2Page : Page, IActivatablePage
         // download writes to InstallerPath.
         string onDisk = current.OfflineInstallerPresent ? current.OfflineInstallerPath : current.InstallerPath;
         if (!(current.OfflineInstallerPresent || current.InstallerPresent))
-            await CageSetup.WinUI.Core.Downloader.SendDownloadAsync(
-                "https://api.mumuplayer.com/api/dl/win?channel=gw-overseas12", onDisk, "MuMu Player installer", 0, "", "", 3, report, ct);
+            await Downloader.SendDownloadAsync(
+                Emulator.InstallerUrl, onDisk, "MuMu Player installer", 0, "", "", 3, report, ct);
         else
             report(-1, "Using the local installer: " + Path.GetFileName(onDisk));
 
@@ -255,7 +252,7 @@ public partial class Step2Page : Page, IActivatablePage
         var startInfo = new ProcessStartInfo
         {
             FileName = onDisk,
-            Arguments = "/S /fchannel=gw-overseas12 /auto_start=false",
+            Arguments = Emulator.SilentArgs,
             UseShellExecute = true,
             Verb = "runas"
         };
@@ -292,7 +289,7 @@ public partial class Step2Page : Page, IActivatablePage
             if (watchDir != null && File.Exists(Path.Combine(watchDir, "nx_main", "MuMuManager.exe")))
             {
                 report(100, "MuMu Player installed: " + watchDir);
-                CageSetup.WinUI.Core.SetupState.MarkDone(2);
+                SetupState.MarkDone(2);
                 return;
             }
             long size = Emulator.MeasuredInstallBytes(watchDir);
@@ -307,7 +304,7 @@ public partial class Step2Page : Page, IActivatablePage
             // Rough progress against an assumed 4.2 GB total, capped at 99 so only the completion
             // check reports 100; e.g. 2.1e9 bytes gives 50. Zero size reports -1, which the report
             // calls use as "no percentage".
-            double pct = size > 0 ? Math.Min(99.0, size / 4.2e9 * 100.0) : -1.0;
+            double pct = size > 0 ? Math.Min(99.0, size / Emulator.EngineBytes * 100.0) : -1.0;
             string detail = uacSeen
                 ? "Installing MuMu Player (silent)..."
                 : alive ? "Installer running (downloading/extracting)..." : "Waiting for the UAC prompt...";

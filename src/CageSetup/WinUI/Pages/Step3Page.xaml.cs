@@ -149,8 +149,7 @@ public sealed partial class Step3Page : Page, IActivatablePage
                     MainWindow.LogToWindow?.Invoke("APK: the chosen file was not used.");
                     return;
                 }
-                string chosen = path;
-                bool adopted = ClientBuild.AdoptExternal(chosen, (_, message) => MainWindow.LogToWindow?.Invoke(message));
+                bool adopted = ClientBuild.AdoptExternal(path, (_, message) => MainWindow.LogToWindow?.Invoke(message));
                 // A failed adoption leaves _apkFailed set, so the Select APK action stays visible
                 // for another try.
                 if (adopted) _apkFailed = false;
@@ -185,7 +184,7 @@ public sealed partial class Step3Page : Page, IActivatablePage
             Theme.StyleDialog(dialog);
             await dialog.ShowAsync();
         }
-        finally { owner.TryDialogGateExit(); }
+        finally { owner.DialogGateExit(); }
     }
 
     private void BuildRows()
@@ -343,9 +342,9 @@ public sealed partial class Step3Page : Page, IActivatablePage
         foreach (ReconcileAction action in missing)
         {
             var block = new StackPanel { Spacing = 2 };
-            block.Children.Add(new TextBlock { Text = action.Title, FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = Theme.B("CageTextBrush") });
-            block.Children.Add(new TextBlock { Text = action.Detail, FontSize = 12, TextWrapping = TextWrapping.Wrap, Foreground = Theme.B("CageBodyBrush") });
-            block.Children.Add(new TextBlock { Text = "Press Download the files to repair it: the other blocks are kept.", FontSize = 12, TextWrapping = TextWrapping.Wrap, Foreground = Theme.B("CageMutedBrush") });
+            block.Children.Add(new TextBlock { Text = action.Title, FontSize = 13, FontWeight = FontWeights.SemiBold, Foreground = Theme.Brush("CageTextBrush") });
+            block.Children.Add(new TextBlock { Text = action.Detail, FontSize = 12, TextWrapping = TextWrapping.Wrap, Foreground = Theme.Brush("CageBodyBrush") });
+            block.Children.Add(new TextBlock { Text = "Press Download the files to repair it: the other blocks are kept.", FontSize = 12, TextWrapping = TextWrapping.Wrap, Foreground = Theme.Brush("CageMutedBrush") });
             panel.Children.Add(block);
         }
         ContentDialog dialog = new() { XamlRoot = this.XamlRoot, Title = "Some files need attention" };

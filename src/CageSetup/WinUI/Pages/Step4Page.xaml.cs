@@ -253,8 +253,7 @@ namespace CageSetup.WinUI.Pages
                     Actions.SecondaryButtonEnabled = false;
                     try
                     {
-                        var report = new Downloader.ReportDelegate(Actions.Report);
-                        await InstallPipelineAsync(report, ct);
+                        await InstallPipelineAsync(Actions.Report, ct);
                     }
                     catch (ReinstallDeclinedException)
                     {
@@ -307,7 +306,7 @@ namespace CageSetup.WinUI.Pages
             }
             else
             {
-                report(-1, "Patched APK already present: " + System.IO.Path.GetFileName(apk));
+                report(-1, "Patched APK already present: " + Path.GetFileName(apk));
             }
 
             if (!await Adb.EnsureEmulatorRunningAsync(muMuDir, GameFiles.Root, report, ct))

@@ -77,8 +77,8 @@ public partial class Step5Page : Page, IActivatablePage
         Actions.SecondaryRequested += async () =>
         {
             if (_gate.IsBusy) return;
-            var snap = (await ServerRun.DetectAsync(GameFiles.ServerDir)).Status;
-            if (snap == ServerRun.ServerStatus.Running || snap == ServerRun.ServerStatus.Partial)
+            var status = (await ServerRun.DetectAsync(GameFiles.ServerDir)).Status;
+            if (status == ServerRun.ServerStatus.Running || status == ServerRun.ServerStatus.Partial)
                 await RunStopAsync();
             else await RefreshStateAsync(report: true);
         };
@@ -311,8 +311,7 @@ public partial class Step5Page : Page, IActivatablePage
             Actions.SecondaryButtonEnabled = false;
             try
             {
-                Downloader.ReportDelegate report = Actions.Report;
-                if (!await Session.StopServerAsync(report, ct))
+                if (!await Session.StopServerAsync(Actions.Report, ct))
                     Actions.Activity = "Warning: the server is still listening.";
                 // The finally block refreshes again; this earlier refresh shows the result before
                 // the busy state clears.
