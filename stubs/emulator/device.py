@@ -9,7 +9,13 @@ instance. Both keep the device in one state file: state.json in $CAGE_DEVICE_DIR
 A test APK is a zip holding an AndroidManifest.xml with package="..." and a META-INF/*.RSA
 whose bytes stand for the signing key.
 """
-import hashlib, json, os, re, shlex, sys, zipfile
+import hashlib
+import json
+import os
+import re
+import shlex
+import sys
+import zipfile
 
 SERIAL = "127.0.0.1:7555"
 HOME = os.environ.get("CAGE_DEVICE_DIR") or os.path.join(os.path.dirname(os.path.abspath(__file__)), "device")

@@ -9,9 +9,7 @@ public class CareTests : ReportingTests
     public async Task TheDoctorMakesItsSafeRepairs_AndSendsTheMissingDownloadsToStep3()
     {
         using var root = new TempRoot();
-        TempRoot.UseFreePorts();
-        root.Put(Path.Combine("server", "wizard.exe"));
-        Directory.CreateDirectory(Path.Combine(root.Dir, "server", "bin"));
+        root.PlaceServer();
         // a save with an account but no backup folder, no configuration, no version, step 3 marked done without its files
         SmallSave.Create("Ann");
         Assert.True(SetupState.MarkDone(3));

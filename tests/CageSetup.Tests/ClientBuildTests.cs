@@ -4,7 +4,7 @@ using Xunit;
 
 namespace CageSetup.Tests;
 
-public class ClientBuildTests
+public class ClientBuildTests : ReportingTests
 {
     /// <summary>A zip with the given entries, each holding its own name.</summary>
     private static string Zip(TempRoot root, string name, params string[] entries)
@@ -34,9 +34,8 @@ public class ClientBuildTests
     {
         using var root = new TempRoot();
         string picked = Zip(root, "picked.apk", "AndroidManifest.xml", "classes.dex");
-        var lines = new List<string>();
 
-        Assert.True(ClientBuild.AdoptExternal(picked, (_, message) => lines.Add(message)));
+        Assert.True(ClientBuild.AdoptExternal(picked, Report));
         // Step 3 counts the client as ready the same way.
         Assert.Equal(Path.Combine(root.Dir, "apk", "out", "client.apk"), GameFiles.GetClientApkPath());
         Assert.True(GameInstall.ClientReady() && ClientBuild.BuiltForThisRelease());
@@ -63,12 +62,11 @@ public class ClientBuildTests
     public async Task GetClientApk_WithoutTheStockApk_FailsAndPointsToSelectApk()
     {
         using var root = new TempRoot();
-        var lines = new List<string>();
 
-        bool ok = await GameInstall.GetClientApk((_, message) => lines.Add(message), CancellationToken.None);
+        bool ok = await GameInstall.GetClientApk(Report, CancellationToken.None);
 
         Assert.False(ok);
-        Assert.Contains(lines, line => line.Contains("stock APK is missing") && line.Contains("Select APK"));
+        Assert.Contains(Lines, line => line.Contains("stock APK is missing") && line.Contains("Select APK"));
         Assert.Null(GameFiles.GetClientApkPath());
     }
 }

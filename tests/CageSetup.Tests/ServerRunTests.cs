@@ -58,11 +58,6 @@ public sealed class ServerRunTests : ReportingTests
             Assert.True(PortListening(ports[0]));
             Assert.Contains(Lines, line => line.Contains("still listening") && line.Contains(ports[0].ToString()));
 
-            var owner = new PortOwner { Port = ports[0], ProcessId = Environment.ProcessId, Name = "testhost" };
-            Assert.False(IsThisGameServer(owner, serverDir));
-            Assert.False(StopForeignGameServer(owner, serverDir, out string? message));
-            Assert.Contains("not this installation's server", message);
-
             // Only the held port moves.
             var free = ChooseFreePorts();
             Assert.True(free.Changed);

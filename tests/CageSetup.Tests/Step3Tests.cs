@@ -8,7 +8,7 @@ namespace CageSetup.Tests;
 /// Step 3: the plan that Download the files and Verify files build, and the server block run
 /// through the executor as the page runs it, offline on an archive already in Downloads.
 /// </summary>
-public class Step3Tests
+public class Step3Tests : ReportingTests
 {
     private static Artifact A(ArtifactId id, ArtifactStatus status) => new(id, status, "");
 
@@ -16,7 +16,7 @@ public class Step3Tests
     /// A zip of exactly the pinned release's length: a top folder with wizard.exe and bin/, and
     /// a stored padding file beside it that fills up to that length.
     /// </summary>
-    private static void PinnedServerZip(string path, long length = 33872763L)
+    private static void PinnedServerZip(string path)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         long padding = 0;
@@ -29,7 +29,7 @@ public class Step3Tests
                 using var fill = zip.CreateEntry("padding.bin", CompressionLevel.NoCompression).Open();
                 fill.Write(new byte[padding]);
             }
-            long off = length - new FileInfo(path).Length;
+            long off = GameInstall.ServerZipBytes - new FileInfo(path).Length;
             if (off == 0) return;
             padding += off;
             File.Delete(path);
@@ -80,17 +80,16 @@ public class Step3Tests
         Assert.Equal("Needs confirmation before it can run.", refused.Outcomes.Single().Detail);
         Assert.False(GameFiles.ServerFilesPresent());
 
-        var lines = new List<string>();
-        var done = await ReconcileExecutor.ApplyAsync(plan, profile, new AutomatedReconcileOperations(true, (_, message) => lines.Add(message)));
+        var done = await ReconcileExecutor.ApplyAsync(plan, profile, new AutomatedReconcileOperations(true, Report));
         Assert.True(done.Success, done.Summary());
         Assert.Equal("the server binaries are present", done.Outcomes.Single().Detail);
-        Assert.Contains(lines, line => line.StartsWith("Server binaries: using the archive already downloaded"));
+        Assert.Contains(Lines, line => line.StartsWith("Server binaries: using the archive already downloaded"));
         // The top folder's contents are placed; the file beside that folder is not.
         Assert.Equal("server", File.ReadAllText(GameFiles.ServerExe));
         Assert.True(File.Exists(Path.Combine(GameFiles.ServerDir, "bin", "data.txt")));
         Assert.False(File.Exists(Path.Combine(GameFiles.ServerDir, "padding.bin")));
         // The ledger names what the archive on disk is, for the next press.
-        Assert.Equal(new[] { GameInstall.ServerReleaseUrl, "33872763" }, File.ReadAllLines(zip + ".url").Take(2));
+        Assert.Equal(new[] { GameInstall.ServerReleaseUrl, GameInstall.ServerZipBytes.ToString() }, File.ReadAllLines(zip + ".url").Take(2));
         Assert.Equal("the master data is missing or not patched", GameInstall.MissingPart());
     }
 

@@ -146,7 +146,8 @@ public sealed class StepsTests : ReportingTests
             Assert.True(ServerRun.StopForeignGameServer(ours, null, out string? message));
             Assert.Null(message);
             Assert.True(outside.HasExited);
-            Assert.False(ServerRun.StopForeignGameServer(other, null, out _));
+            Assert.False(ServerRun.StopForeignGameServer(other, null, out string? refused));
+            Assert.Contains("not this installation's server", refused);
             Assert.False(foreign.HasExited);
 
             // Stop in step 5 finds a server of this installation by its folder as well.

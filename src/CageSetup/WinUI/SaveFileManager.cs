@@ -326,8 +326,11 @@ public sealed class SaveFileManager {
             SaveData.RestoreResult result;
             // Discarded whether the restore ends or throws, and before the close check, so the
             // inspected copy is released even when the window is already gone.
-            try { result = await Task.Run(() => SaveHistory.RestoreAsync(save, save.HasAuth, Report, CancellationToken.None)); }
-            finally { SaveData.Discard(save); }
+            try {
+                result = await Task.Run(() => SaveHistory.RestoreAsync(save, save.HasAuth, Report, CancellationToken.None));
+            } finally {
+                SaveData.Discard(save);
+            }
             // The restore itself has finished; only the report is skipped because the window is
             // closed.
             if (_closed) {
@@ -376,8 +379,11 @@ public sealed class SaveFileManager {
             _status.Text = "Restoring…";
             // The account database is replaced only when the inspected file contains one.
             SaveData.RestoreResult result;
-            try { result = await Task.Run(() => SaveHistory.RestoreAsync(save, save.HasAuth, Report, CancellationToken.None)); }
-            finally { SaveData.Discard(save); }
+            try {
+                result = await Task.Run(() => SaveHistory.RestoreAsync(save, save.HasAuth, Report, CancellationToken.None));
+            } finally {
+                SaveData.Discard(save);
+            }
             if (_closed) {
                 return;
             }

@@ -92,10 +92,8 @@ internal sealed class ChunkMap
         {
             try
             {
-                string temp = statePath + ".tmp";
-                File.WriteAllText(temp, Header(ChunkSize, TotalBytes) + "\n"
+                GameInstall.WriteAtomic(statePath, Header(ChunkSize, TotalBytes) + "\n"
                     + string.Concat(_done.Select(done => done ? '1' : '0')) + "\n");
-                File.Move(temp, statePath, overwrite: true);
             }
             catch { }
         }

@@ -14,9 +14,6 @@ public static class ClientBuild
     /// <summary>The patch script, fetched like the master data patcher; its arguments are in <see cref="PatchArguments"/>.</summary>
     private const string PatchScript = "patch_client.py";
 
-    /// <summary>The host as the emulator sees it: the server runs on this PC.</summary>
-    private const string ServerAddress = "10.0.2.2";
-
     /// <summary>A fixed name, so a rebuild or an adoption replaces the client instead of piling up beside it.</summary>
     private const string ClientName = "client.apk";
 
@@ -24,8 +21,7 @@ public static class ClientBuild
     private const string KeyAlias = "client";
     private const string KeyPassword = "cagesetup";
 
-    private static string ApkDir => Path.Combine(GameFiles.Root, "apk");
-    private static string ClientTarget => Path.Combine(ApkDir, "out", ClientName);
+    private static string ClientTarget => Path.Combine(GameFiles.ApkDir, "out", ClientName);
     private static string RecordPath => Path.Combine(GameFiles.Root, "state", "client.json");
 
     /// <summary>What a build or an adoption was made for, and the file it belongs to (name and length, so no hashing on every check).</summary>
@@ -119,8 +115,8 @@ public static class ClientBuild
         var keytool = Toolchain.FindKeytool(java)!;
         var (zipalign, apksigner) = Toolchain.BuildToolsState;
 
-        var dir = BuildWorkdir.For(ApkDir, out var staged);
-        report(-1, BuildWorkdir.Describe(ApkDir, dir, staged));
+        var dir = BuildWorkdir.For(GameFiles.ApkDir, out var staged);
+        report(-1, BuildWorkdir.Describe(GameFiles.ApkDir, dir, staged));
         var work = BuildWorkdir.WorkTree(dir);
         try
         {
@@ -145,7 +141,7 @@ public static class ClientBuild
             var signer = Stage(apksigner!);
 
             // The key is kept beside the client, so every rebuild is signed alike.
-            var keystore = Path.Combine(ApkDir, "client.keystore");
+            var keystore = Path.Combine(GameFiles.ApkDir, "client.keystore");
             var key = File.Exists(keystore) ? Stage(keystore) : staged ? Path.Combine(work, "client.keystore") : keystore;
             if (!File.Exists(key))
             {
@@ -192,7 +188,7 @@ public static class ClientBuild
     /// </summary>
     private static string[] PatchArguments(string script, string decoded) => new[]
     {
-        "-X", "utf8", script, "--input", decoded, "--host", ServerAddress,
+        "-X", "utf8", script, "--input", decoded, "--host", ServerRun.DefaultIp,
         "--grpc-port", ServerRun.GrpcPort.ToString(), "--http-port", ServerRun.HttpPort.ToString(), "--auth-port", ServerRun.AuthPort.ToString(),
     };
 

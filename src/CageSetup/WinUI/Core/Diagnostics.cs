@@ -235,7 +235,7 @@ public static class Diagnostics
     /// <summary>The settings override and what it resolves to, so a shared download folder is visible at a glance.</summary>
     private static string SettingsText()
     {
-        var settingsPath = Path.Combine(GameFiles.BaseDir, "settings.ini");
+        var settingsPath = GameFiles.SettingsFile;
         if (!File.Exists(settingsPath)) return "not set (game files in the app folder)";
         try
         {

@@ -7,9 +7,7 @@ public enum DoctorSeverity
     Ok,
     /// <summary>Off, but the client can be played as it is.</summary>
     Note,
-    /// <summary>
-    /// Fixed marks a problem the doctor repaired itself, separate from Ok.
-    /// </summary>
+    /// <summary>A problem the doctor repaired itself.</summary>
     Fixed,
     /// <summary>Needs the member's attention.</summary>
     Attention,

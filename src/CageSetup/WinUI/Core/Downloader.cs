@@ -98,7 +98,7 @@ public static class Downloader
     {
         foreach (string path in new[] { part, part + ".state", part + ".segmented" })
         {
-            try { File.Delete(path); } catch { }
+            SegmentedDownload.TryDelete(path);
         }
     }
 

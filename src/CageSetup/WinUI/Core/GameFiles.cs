@@ -34,7 +34,7 @@ public static class GameFiles
         }
     }
 
-    private static string SettingsFile => Path.Combine(BaseDir, "settings.ini");
+    internal static string SettingsFile => Path.Combine(BaseDir, "settings.ini");
 
     /// <summary>Records a new game files folder in settings.ini and in the profile.</summary>
     public static void SetRoot(string root)
@@ -51,7 +51,7 @@ public static class GameFiles
     public static string ServerDir => Path.Combine(DataRoot, "server");
     /// <summary>Where the server archive is unpacked: the folder ServerFilesPresent reads.</summary>
     public static string WorkServerDir => ServerDir;
-    public static string ServerExe => Path.Combine(ServerDir, "wizard.exe");
+    public static string ServerExe => Path.Combine(ServerDir, ServerRun.ExeName);
     /// <summary>The asset tree the server expects; the master data lies inside it.</summary>
     public static string AssetsDir => Path.Combine(ServerDir, "assets");
     public static string MasterFile => Path.Combine(AssetsDir, "20240404193219.bin.e");
@@ -69,7 +69,8 @@ public static class GameFiles
     public static string ApktoolJar => Path.Combine(ToolsDir, "apktool.jar");
     public static string ScriptsDir => Path.Combine(Root, "scripts");
     /// <summary>The stock APK that the next build patches.</summary>
-    public static string ApkStockFile => Path.Combine(Root, "apk", "stock.apk");
+    public static string ApkDir => Path.Combine(Root, "apk");
+    public static string ApkStockFile => Path.Combine(ApkDir, "stock.apk");
     public static string LogsDir => Path.Combine(Root, "logs");
 
     /// <summary>Both the executable and server\bin: the executable alone means incomplete binaries.</summary>
@@ -149,7 +150,7 @@ public static class GameFiles
     /// <summary>The patched client: the newest APK in apk\out, or null. Step 3 builds it there, or the user drops it there.</summary>
     public static string? GetClientApkPath()
     {
-        var folder = new DirectoryInfo(Path.Combine(Root, "apk", "out"));
+        var folder = new DirectoryInfo(Path.Combine(ApkDir, "out"));
         if (!folder.Exists) return null;
         return folder.EnumerateFiles("*.apk").OrderByDescending(file => file.LastWriteTimeUtc).FirstOrDefault()?.FullName;
     }
@@ -166,14 +167,14 @@ public static class GameFiles
     public static string? MissingProfilePart()
     {
         if (!Directory.Exists(Path.Combine(ServerDir, "db"))) return "the save folder (server\\db)";
-        if (!Directory.Exists(Path.Combine(ServerDir, "db", "backups"))) return "the backup folder (server\\db\\backups)";
+        if (!Directory.Exists(SaveData.LocalBackupDir)) return "the backup folder (server\\db\\backups)";
         return null;
     }
 
     /// <summary>Puts the missing folders back without touching anything there; returns what is still missing.</summary>
     public static string? RebuildServerProfile()
     {
-        try { Directory.CreateDirectory(Path.Combine(ServerDir, "db", "backups")); }
+        try { Directory.CreateDirectory(SaveData.LocalBackupDir); }
         catch { }
         return MissingProfilePart();
     }

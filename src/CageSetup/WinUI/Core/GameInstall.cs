@@ -241,7 +241,7 @@ public static class GameInstall
             // An archive holding one top-level folder has that folder's contents placed; with no
             // folder, or with the executable itself at the root, the files at the temp root are
             // placed instead.
-            string? src = File.Exists(Path.Combine(temp, Path.GetFileName(GameFiles.ServerExe))) ? null : Directory.GetDirectories(temp).FirstOrDefault();
+            string? src = File.Exists(Path.Combine(temp, ServerRun.ExeName)) ? null : Directory.GetDirectories(temp).FirstOrDefault();
             // Short of the executable at the root, directories are looked for first, so an archive
             // holding both a folder and loose root files places only that folder.
             if (src == null) src = temp;   // binaries at the root of the archive

@@ -533,7 +533,7 @@ internal static class SegmentedDownload
         File.Delete(markerPath);
     }
 
-    static void TryDelete(string path)
+    internal static void TryDelete(string path)
     {
         try { if (File.Exists(path)) File.Delete(path); } catch { }
     }

@@ -17,8 +17,8 @@ public static class ServerRun
     // the CDN port.
     private const int DefaultGrpc = 8003, DefaultHttp = 8080, DefaultAuth = 8081;
     // The address the emulator reaches the host PC at; SaveData.IsLocalServer counts it as local.
-    private const string DefaultIp = "10.0.2.2";
-    private const string ExeName = "wizard.exe";
+    internal const string DefaultIp = "10.0.2.2";
+    internal const string ExeName = "wizard.exe";
     // The server loads its data before it binds, so a first start is given a minute.
     private const int StartTimeoutSeconds = 60;
     // Long enough for one page to ask several times in a pass, short enough that Refresh shows
@@ -245,8 +245,7 @@ public static class ServerRun
         config["http_port"] = HttpPort;
         config["auth_port"] = AuthPort;
         Directory.CreateDirectory(serverDir);
-        File.WriteAllText(path + ".tmp", config.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
-        File.Move(path + ".tmp", path, true);
+        GameInstall.WriteAtomic(path, config.ToJsonString(new JsonSerializerOptions { WriteIndented = true }));
         report(-1, $"Server: configuration written ({GrpcPort} gRPC, {HttpPort} CDN, {AuthPort} auth)");
     }
 
