@@ -55,24 +55,25 @@ public class DownloaderTests : ReportingTests
     {
         using var root = new TempRoot();
         byte[] data = RandomNumberGenerator.GetBytes((int)SegmentedDownload.ThresholdBytes + 8 * 1024 * 1024);
-        using var server = new FileServer(data);
+        using var server = new FileServer(data) { HoldFrom = data.Length / 2 };
         string sha256 = Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
         string archive = Path.Combine(root.Dir, "downloads", "jdk17.zip");
 
-        // cut off once half of the file went out
+        // the second half is held back, and the download is cut off once the first half arrived
         using var cut = new CancellationTokenSource();
-        server.OnServed = total => { if (total >= data.Length / 2) cut.Cancel(); };
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Downloader.SendDownloadAsync(
-            server.Url, archive, "Java JDK 17", data.Length, "", sha256, 6, Report, cut.Token));
+            server.Url, archive, "Java JDK 17", data.Length, "", sha256, 6,
+            (percent, message) => { if (percent >= 50) cut.Cancel(); }, cut.Token));
         Assert.False(File.Exists(archive));
         Assert.True(File.Exists(archive + ".part.state"));
         Assert.True(server.RangeRequests > 2);
 
-        server.OnServed = null;
-        long served = server.Served;
-        await Downloader.SendDownloadAsync(server.Url, archive, "Java JDK 17", data.Length, "", sha256, 6, Report, default);
+        // a second server, so no request of the cut-off run can arrive late and be counted
+        using var resumed = new FileServer(data);
+        await Downloader.SendDownloadAsync(resumed.Url, archive, "Java JDK 17", data.Length, "", sha256, 6, Report, default);
         Assert.Equal(data, File.ReadAllBytes(archive));
-        Assert.True(server.Served - served <= data.Length - 4 * 1024 * 1024, "the chunks already there were fetched again");
+        // only the second half is fetched, after a one-byte range probe
+        Assert.Equal(data.Length / 2 + 1, resumed.Served);
         Assert.Equal(new[] { archive }, Directory.GetFiles(Path.GetDirectoryName(archive)!));
     }
 
@@ -181,7 +182,8 @@ public class DownloaderTests : ReportingTests
         public string Url { get; }
         public long Served => Interlocked.Read(ref _served);
         public int RangeRequests => Volatile.Read(ref _ranges);
-        public Action<long>? OnServed { get; set; }
+        /// <summary>Range requests from this offset on are held until the server closes, and never served.</summary>
+        public long HoldFrom { get; init; } = long.MaxValue;
 
         private async Task LoopAsync()
         {
@@ -214,12 +216,17 @@ public class DownloaderTests : ReportingTests
                     response.StatusCode = 206;
                     response.AddHeader("Content-Range", $"bytes {start}-{end}/{_data.Length}");
                     Interlocked.Increment(ref _ranges);
+                    if (start >= HoldFrom)
+                    {
+                        while (_listener.IsListening) Thread.Sleep(20);
+                        response.Abort();
+                        return;
+                    }
                 }
                 // counted before the client can have it all, so a test never reads a stale count
-                long served = Interlocked.Add(ref _served, end - start + 1);
+                Interlocked.Add(ref _served, end - start + 1);
                 response.ContentLength64 = end - start + 1;
                 response.OutputStream.Write(_data, (int)start, (int)(end - start + 1));
-                OnServed?.Invoke(served);
                 response.Close();
             }
             catch
